@@ -1,0 +1,9 @@
+namespace At
+{
+	public enum  AttackType {
+		STONE,
+		PAPER,
+		SCISSORS,
+		COUNT,
+	};
+}

@@ -1,0 +1,4 @@
+namespace At
+{
+	public delegate bool PlayerAcceptable(Player p);
+}

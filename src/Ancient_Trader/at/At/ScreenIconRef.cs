@@ -1,0 +1,11 @@
+namespace At
+{
+	public enum ScreenIconRef {
+		Min,
+		Max,
+		Center,
+		MinRel,
+		MaxRel,
+		CenterRel
+	};
+}

@@ -1,0 +1,6 @@
+using Microsoft.Xna.Framework;
+
+namespace At
+{
+	public delegate void UpdateEvent(GameTime gt);
+}
