@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Net;
-using Microsoft.Xna.Framework.Storage;
 using System.IO;
 
 namespace At
@@ -390,7 +389,7 @@ namespace At
 
             game.match.FinalMonsterPosition = new MapPathPoint(x, y);
             ref TileAttribute ta = ref game.match.TileAttributes[x, y];
-            ta.Flags |= TileAttributeFlags.BattleVictory;
+            ta.Flags |= TileAttributeFlags.FinalMonster;
         }
     }
 

@@ -12,7 +12,7 @@ namespace At
 {
 	public class Match
 	{
-		public System.Random Rnd = new Random();
+		public Random Rnd = new Random();
 		public AtGame Game;
 		public List<Player> PlayersInTurn = new List<Player>();
 		public Dictionary<uint,Player> Players = new Dictionary<uint,Player>();
@@ -154,7 +154,7 @@ namespace At
 			for (int tries = 0; tries < 1000; ++tries) {
 				x = rnd.Next(MapWidth);
 				y = rnd.Next(MapHeight);
-				if (TileAttributes[x, y].Flags == TileAttributeFlags.None) {
+				if (TileAttributes[x, y].Flags == TileAttributeFlags.Nothing) {
 					return 0;
 				}
 			}
@@ -856,7 +856,7 @@ namespace At
 					{
 						if (island.Mask.IsUsed(x, y))
 						{
-							TileAttributes[island.X + x, island.Y + y].Flags |= TileAttributeFlags.LandMask;
+							TileAttributes[island.X + x, island.Y + y].Flags |= TileAttributeFlags.Obstacle;
 						}
 					}
 				}
@@ -865,7 +865,7 @@ namespace At
 			{
 				Port port = Map.Ports[i];
 				
-				TileAttributes[port.X, port.Y].Flags |= TileAttributeFlags.PortMask;
+				TileAttributes[port.X, port.Y].Flags |= TileAttributeFlags.Port;
 			}
 			IslandsDirty = true;
 		}
@@ -981,10 +981,10 @@ namespace At
 
 				MapPathPoint[] points = new MapPathPoint[]
 				{
-					cur.x > 0							&& (m.TileAttributes[cur.x-1,cur.y].Flags & avoid_flags) == TileAttributeFlags.None			? new MapPathPoint(cur.x-1,cur.y) : null, // WEST
-					cur.x < m.MapWidth - 1				&& (m.TileAttributes[cur.x+1,cur.y].Flags & avoid_flags) == TileAttributeFlags.None			? new MapPathPoint(cur.x+1,cur.y) : null, // EAST
-					cur.y > 0							&& (m.TileAttributes[cur.x,cur.y-1].Flags & avoid_flags) == TileAttributeFlags.None			? new MapPathPoint(cur.x,cur.y-1) : null, // NORTH
-					cur.y < m.MapHeight - 1				&& (m.TileAttributes[cur.x,cur.y+1].Flags & avoid_flags) == TileAttributeFlags.None			? new MapPathPoint(cur.x,cur.y+1) : null, // SOUTH
+					cur.x > 0							&& (m.TileAttributes[cur.x-1,cur.y].Flags & avoid_flags) == TileAttributeFlags.Nothing			? new MapPathPoint(cur.x-1,cur.y) : null, // WEST
+					cur.x < m.MapWidth - 1				&& (m.TileAttributes[cur.x+1,cur.y].Flags & avoid_flags) == TileAttributeFlags.Nothing			? new MapPathPoint(cur.x+1,cur.y) : null, // EAST
+					cur.y > 0							&& (m.TileAttributes[cur.x,cur.y-1].Flags & avoid_flags) == TileAttributeFlags.Nothing			? new MapPathPoint(cur.x,cur.y-1) : null, // NORTH
+					cur.y < m.MapHeight - 1				&& (m.TileAttributes[cur.x,cur.y+1].Flags & avoid_flags) == TileAttributeFlags.Nothing			? new MapPathPoint(cur.x,cur.y+1) : null, // SOUTH
 				};
 				for (int i = 0; i < 4; ++i) {
 					MapPathPoint mp = points[checks[i + best_dir * 4]];
@@ -994,7 +994,7 @@ namespace At
 						int newmp_len = bp.GetLength() + 1;
 						if (newmp_len < mpm_len && newmp_len <= maxlen) {
 							bmp[mp.x, mp.y] = bp.CloneAndAddPoint(mp);
-							if (!MapPathPoint.Equals(mp, dest) && (m.TileAttributes[mp.x,mp.y].Flags & path_stop_flags) == TileAttributeFlags.None) {
+							if (!MapPathPoint.Equals(mp, dest) && (m.TileAttributes[mp.x,mp.y].Flags & path_stop_flags) == TileAttributeFlags.Nothing) {
 								queue_todo.Add(mp);
 							}
 						}
@@ -1036,7 +1036,7 @@ namespace At
 			int[] pos_x = new int[4];
 			int[] pos_y = new int[4];
 
-			if (cx >= 0 && cx < w && cy >= 0 && cy < h && (TileAttributes[cx, cy].Flags & avoid_flags) == TileAttributeFlags.None) {
+			if (cx >= 0 && cx < w && cy >= 0 && cy < h && (TileAttributes[cx, cy].Flags & avoid_flags) == TileAttributeFlags.Nothing) {
 				res_x = cx;
 				res_y = cy;
 				return true;
@@ -1063,7 +1063,7 @@ namespace At
 					for (int i = 0; i < 4; ++i) {
 						int tx = pos_x[i];
 						int ty = pos_y[i];
-						if (tx >= 0 && tx < w && ty >= 0 && ty < h && (TileAttributes[tx, ty].Flags & avoid_flags) == TileAttributeFlags.None) {
+						if (tx >= 0 && tx < w && ty >= 0 && ty < h && (TileAttributes[tx, ty].Flags & avoid_flags) == TileAttributeFlags.Nothing) {
 							res_x = tx;
 							res_y = ty;
 							return true;

@@ -242,7 +242,7 @@ namespace At
                     SearchPathBitmap((x, y, mp) =>
                     {
                         var ta = match.TileAttributes[x, y];
-                        if ((ta.Flags == TileAttributeFlags.None) &&
+                        if ((ta.Flags == TileAttributeFlags.Nothing) &&
                             (match.Map.Distance(x, y, GuardX, GuardY) <= GuardRadius))
                         {
                             free_tiles.Add(mp);
@@ -289,7 +289,7 @@ namespace At
                     SearchPathBitmap((x, y, mp) =>
                         {
                             TileAttribute t = match.TileAttributes[x, y];
-                            if (t.Flags == TileAttributeFlags.None)
+                            if (t.Flags == TileAttributeFlags.Nothing)
                             {
                                 float v_x = (float)(x - this.ShipX);
                                 float v_y = (float)(y - this.ShipY);

@@ -107,6 +107,8 @@ namespace At
 				case Command.Id.PlayerDone: result = new Player.CommandPlayerDone(); break;
 				case Command.Id.HumanSell: result = new Player.CommandHumanSell(); break;
 				case Command.Id.HumanBuy: result = new Player.CommandHumanBuy(); break;
+				case Command.Id.HumanUpgrade: result = new Player.CommandHumanUpgrade(); break;
+				case Command.Id.HumanAcceptQuest: result = new Player.CommandHumanAcceptQuest(); break;
 				case Command.Id.SpawnPickup: result = new CommandSpawnPickup(); break;
 				case Command.Id.GameOver: result = new CommandGameOver(); break;
 				case Command.Id.SpawnMonster: result = new CommandSpawnMonster(); break;

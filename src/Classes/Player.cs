@@ -8,7 +8,7 @@ using System.IO;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.GamerServices;
 
-using Net;
+using static At.Net;
 
 
 namespace At
@@ -248,7 +248,7 @@ namespace At
             match = m;
             VisibleBitmap = new bool[m.MapWidth + 2 * m.MapBorder, m.MapHeight + 2 * m.MapBorder];
             VisibleBitmapMovement = new VisibleTileMovement[match.MapWidth + 2 * match.MapBorder, match.MapHeight + 2 * match.MapBorder];
-            match.TileAttributes[ShipX, ShipY].Flags |= TileAttributeFlags.ContainsPlayer;
+            match.TileAttributes[ShipX, ShipY].Flags |= TileAttributeFlags.Player;
         }
 
         public virtual AtBaseGamePad GetGamepad()
@@ -368,7 +368,7 @@ namespace At
                 player.CursorX = player.ShipX = (int)x;
                 player.CursorY = player.ShipY = (int)y;
                 player.SetVisible(game.match.t);
-                game.match.TileAttributes[player.ShipX, player.ShipY].Flags |= TileAttributeFlags.ContainsPlayer;
+                game.match.TileAttributes[player.ShipX, player.ShipY].Flags |= TileAttributeFlags.Player;
             }
         }
         public class CommandPickupMoney : Command
@@ -408,7 +408,7 @@ namespace At
                 if (match.IsTutorialActive() && ( ! match.TutorialMessageShownMoney))
                 {
                     match.TutorialMessageShownMoney = true;
-                    PlayerControlMessage m = match.ShowPlayerMessage(match.Game.GetText("TutorialMoney"), delegate(int choice) { }, hp);
+                    Match.PlayerMessage m = match.ShowPlayerMessage(match.Game.GetText("TutorialMoney"), delegate(int choice) { }, hp);
                     m.big = true;
                 }
 
@@ -466,7 +466,7 @@ namespace At
                 if (match.IsTutorialActive() && ( ! match.TutorialMessageShownCargo))
                 {
                     match.TutorialMessageShownCargo = true;
-                    PlayerControlMessage m = match.ShowPlayerMessage(match.Game.GetText("TutorialCargo"), delegate(int choice) { }, hp);
+                    Match.PlayerMessage m = match.ShowPlayerMessage(match.Game.GetText("TutorialCargo"), delegate(int choice) { }, hp);
                     m.big = true;
                 }
 
@@ -604,7 +604,7 @@ namespace At
                 if (match.IsTutorialActive() && ( ! match.TutorialMessageShownWhirpool))
                 {
                     match.TutorialMessageShownWhirpool = true;
-                    PlayerControlMessage m = match.ShowPlayerMessage(match.Game.GetText("TutorialWhirpool"), delegate(int choice) { }, hp);
+                    Match.PlayerMessage m = match.ShowPlayerMessage(match.Game.GetText("TutorialWhirpool"), delegate(int choice) { }, hp);
                     m.big = true;
                 }
 
@@ -652,7 +652,7 @@ namespace At
                 if (match.IsTutorialActive() && (!match.TutorialMessageShownSpeed))
                 {
                     match.TutorialMessageShownSpeed = true;
-                    PlayerControlMessage m = match.ShowPlayerMessage(match.Game.GetText("TutorialSpeed"), delegate(int choice) { }, hp);
+                    Match.PlayerMessage m = match.ShowPlayerMessage(match.Game.GetText("TutorialSpeed"), delegate(int choice) { }, hp);
                     m.big = true;
                 }
 
@@ -809,7 +809,7 @@ namespace At
         {
             public CommandHumanTurnFinished()
             {
-                id = (byte)Id.HumanTurnFinished;
+                id = (byte)Id.HumanEndTurn;
             }
 
             public override void Execute(AtGame game, Player player)
@@ -1198,11 +1198,11 @@ namespace At
             private byte index;
             public CommandHumanUpgrade()
             {
-                id = (byte)Id.HumanBuy;
+                id = (byte)Id.HumanUpgrade;
             }
             public CommandHumanUpgrade(int i)
             {
-                id = (byte)Id.HumanBuy;
+                id = (byte)Id.HumanUpgrade;
                 index = (byte)i;
             }
 
@@ -1235,7 +1235,7 @@ namespace At
                     if (match.IsTutorialActive() && (!match.TutorialMessageShownAllArtefacts))
                     {
                         match.TutorialMessageShownAllArtefacts = true;
-                        PlayerControlMessage m = match.ShowPlayerMessage(match.Game.GetText("TutorialAllArtefacts"), delegate(int choice) { }, hp);
+                        Match.PlayerMessage m = match.ShowPlayerMessage(match.Game.GetText("TutorialAllArtefacts"), delegate(int choice) { }, hp);
                         m.big = true;
                     }
 
@@ -1551,7 +1551,7 @@ namespace At
             // only one player may reset the flag (otherwise it could wipe out stuff when some pickup bounces two or more players)
             if (match.GetPlayerAt(ShipX, ShipY, this) == null)
             {
-                match.TileAttributes[ShipX, ShipY].Flags &= ~TileAttributeFlags.ContainsPlayer;
+                match.TileAttributes[ShipX, ShipY].Flags &= ~TileAttributeFlags.Player;
             }
         }
 		public virtual void NewTileVisible(int tx, int ty, int x, int y, int r)
@@ -1653,7 +1653,7 @@ namespace At
             MovementStart = match.t;
             MovementIsFast = fast_move;
             SetVisible(match.t);
-            match.TileAttributes[ShipX, ShipY].Flags &= ~TileAttributeFlags.ContainsPlayer;
+            match.TileAttributes[ShipX, ShipY].Flags &= ~TileAttributeFlags.Player;
             movement_cue = GetMovementCue();
             movement_cue.Play();
             MoveStarted();
@@ -1662,7 +1662,7 @@ namespace At
         public virtual void MoveEnd()
         {
 			AtGame game = match.Game;
-			int control_mode = game.GetGameControlMode();
+			GameControlMode control_mode = game.GetGameControlMode();
 
             if (movement_cue != null)
                 if (movement_cue.IsPlaying)
@@ -1677,7 +1677,7 @@ namespace At
             LastPosition = new MapPathPoint(MovementPath.points[MovementPath.points.Count - 2].x, MovementPath.points[MovementPath.points.Count - 2].y);
             Moving = false;
 			SetVisible(match.t);
-            match.TileAttributes[ShipX, ShipY].Flags |= TileAttributeFlags.ContainsPlayer;
+            match.TileAttributes[ShipX, ShipY].Flags |= TileAttributeFlags.Player;
 
             TileAttributeFlags f = match.TileAttributes[ShipX, ShipY].Flags;
             if (f.HasFlag(TileAttributeFlags.Port))
@@ -1697,7 +1697,7 @@ namespace At
                 }
 				MoveFinished();
 			}
-			else if (f.HasFlag(TileAttributeFlags.ContainsPlayer))
+			else if (f.HasFlag(TileAttributeFlags.Player))
 			{
 				Player o = match.GetPlayerAt(ShipX, ShipY, this);
 				if (o != null)
@@ -1720,7 +1720,7 @@ namespace At
         public virtual void Move()
         {
 			AtGame game = match.Game;
-			int control_mode = game.GetGameControlMode();
+			GameControlMode control_mode = game.GetGameControlMode();
             CurrentCursor = null;
 
             double visual_speed = GetVisualMovementSpeed();
@@ -1850,7 +1850,7 @@ namespace At
                             Attack attacker_attack = combat.last_attacker_attack;
                             Attack victim_attack = combat.last_victim_attack;
 
-                            if (combat.last_fight_result == Combat.FightResult.AttackerWins)
+                            if (combat.last_fight_result == Combat.FightResult.AttackerWon)
                             {
                                 combat.attacker.PlaySound(attacker_attack.card.Sound);
                                 combat.attacker.PlaySound(victim_attack.card.Sound + "_lose");

@@ -77,7 +77,7 @@ namespace At
 			
 			float blend = game.GetDialogOpacity(game.match.ShowAttackScreenStartTime);
 			byte opacity = (byte)(255.0f * blend);
-			Color dialog_color = new Color(255, 255, 255, opacity);
+			Color dialog_color = new Color((byte)255, (byte)255, (byte)255, opacity);
 			Color shadow_color = new Color(dialog_color.R / 2, dialog_color.G / 2, dialog_color.B / 2, dialog_color.A);
 			Color text_color = game.GetFontColor(opacity, TextColor.Normal);
 			Color text_color_grey = game.GetFontColor(opacity, TextColor.Grey);
@@ -139,12 +139,12 @@ namespace At
 					wave_dest_rc.X = clip_rect.X + (float)Math.Cos(wave_ang) * 8.0f - 100;
 					wave_dest_rc.Y = clip_rect.Y + clip_rect.Height - 128 + (float)Math.Sin(wave_ang) * 4;
                 
-					game.DrawIconToRectangle("wave", wave_dest_rc, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.Clip, 0);
+					game.DrawIconToRectangle("wave", wave_dest_rc, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, 0);
 
 					wave_ang = 2 * game.match.t + 4.45;
 					wave_dest_rc.X = clip_rect.X + (float)Math.Cos(wave_ang) * 8.0f + 64 - 100;
 					wave_dest_rc.Y = clip_rect.Y + clip_rect.Height - 128 + 32 + (float)Math.Sin(wave_ang) * 4;
-					game.DrawIconToRectangle("wave", wave_dest_rc, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.Clip, 0);				
+					game.DrawIconToRectangle("wave", wave_dest_rc, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, 0);				
 				};
 				
 				var state = c.state;
@@ -176,7 +176,7 @@ namespace At
 						icol.A = dialog_color.A;
 						
 						game.DrawIconToRegion(scr, game.match.combat.attacker.Icon, "TopPicture", icol, AlignFlags.FillKeepRatio | AlignFlags.HMirror);
-						game.DrawIconToRectangle(game.match.combat.attacker.BigIcon, attacker_rc, dialog_color, AlignFlags.FillKeepRatio | AlignFlags.HMirror, SpriteEffect.Clip, attacker_rot);
+						game.DrawIconToRectangle(game.match.combat.attacker.BigIcon, attacker_rc, dialog_color, AlignFlags.FillKeepRatio | AlignFlags.HMirror, SpriteEffect.NormalClipped, attacker_rot);
 						game.DrawTextToRegion(scr, game.match.combat.attacker.Name, "TopName", game.game_font, text_scale, text_scale, enabled ? text_color : text_color_grey, AlignFlags.HCenter | AlignFlags.VCenter);
 
 						Color number_col = new Color(card_number_color.R, card_number_color.G, card_number_color.B, Math.Min(card_blend, dialog_color.A));
@@ -196,7 +196,7 @@ namespace At
 						icol.A = dialog_color.A;
 
 						game.DrawIconToRegion(scr, c.victim.Icon, "BottomPicture", icol, AlignFlags.FillKeepRatio);
-						game.DrawIconToRectangle(game.match.combat.victim.BigIcon, victim_rc, dialog_color, AlignFlags.FillKeepRatio, SpriteEffect.Clip, victim_rot);
+						game.DrawIconToRectangle(game.match.combat.victim.BigIcon, victim_rc, dialog_color, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, victim_rot);
 						game.DrawTextToRegion(scr, c.victim.Name, "BottomName", game.game_font, text_scale, text_scale, enabled ? text_color : text_color_grey, AlignFlags.HCenter | AlignFlags.VCenter);
 
 						for (int i = 0; i < draw_attacks.Count; i++)
@@ -218,7 +218,7 @@ namespace At
 					{
 						byte blend_bg_icons = (byte) (255.0f * Math.Max(0, 1.0f - 0.3f * (float) (game.match.t - game.match.combat.last_fight_start)));
 
-						game.DrawIconToRegion(scr, "pyramid", "pyramid", new Color(255, 255, 255, blend_bg_icons), AlignFlags.FillKeepRatio);
+						game.DrawIconToRegion(scr, "pyramid", "pyramid", new Color((byte)255, (byte)255, (byte)255, blend_bg_icons), AlignFlags.FillKeepRatio);
 
 						Vector2 offset_top = new Vector2(0, 0);
 						Vector2 offset_bottom = new Vector2(0, 0);
@@ -289,7 +289,7 @@ namespace At
 						attacker_rc.Y += offset_top.Y;
 						
 						game.DrawIconToRegion(scr, c.attacker.Icon, "TopPicture", Color.White, AlignFlags.FillKeepRatio | AlignFlags.HMirror);
-						game.DrawIconToRectangle(game.match.combat.attacker.BigIcon, attacker_rc, Color.White, AlignFlags.FillKeepRatio | AlignFlags.HMirror, SpriteEffect.Clip, attacker_rot);
+						game.DrawIconToRectangle(game.match.combat.attacker.BigIcon, attacker_rc, Color.White, AlignFlags.FillKeepRatio | AlignFlags.HMirror, SpriteEffect.NormalClipped, attacker_rot);
 						
 						game.DrawTextToRegion(scr, c.attacker.Name, "TopName", game.game_font, text_scale, text_scale, text_color, AlignFlags.HCenter | AlignFlags.VCenter);
 
@@ -297,7 +297,7 @@ namespace At
 						victim_rc.Y += offset_bottom.Y;
 
 						game.DrawIconToRegion(scr, c.victim.Icon, "BottomPicture", Color.White, AlignFlags.FillKeepRatio);
-						game.DrawIconToRectangle(game.match.combat.victim.BigIcon, victim_rc, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.Clip, victim_rot);
+						game.DrawIconToRectangle(game.match.combat.victim.BigIcon, victim_rc, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, victim_rot);
 						
 						game.DrawTextToRegion(scr, c.victim.Name, "BottomName", game.game_font, text_scale, text_scale, text_color, AlignFlags.HCenter | AlignFlags.VCenter);
 
@@ -473,7 +473,7 @@ namespace At
 			GraphicsDevice device = game.GraphicsDevice;
 
 			SpriteBatch sb = game.spriteBatch;
-			AtFont font = game.game_font;
+			AtgFont font = game.game_font;
 			Match match = game.match;
 
 			int scr_x, scr_y, scr_w, scr_h;
@@ -550,7 +550,7 @@ namespace At
 			GraphicsDevice device = game.GraphicsDevice;
 
 			SpriteBatch sb = game.spriteBatch;
-			AtFont font = game.game_font;
+			AtgFont font = game.game_font;
 			Match match = game.match;
 
 			int scr_x, scr_y, scr_w, scr_h;
@@ -604,11 +604,11 @@ namespace At
 						{
 							TileAttributeFlags flags = match.TileAttributes[x - match.MapBorder, y - match.MapBorder].Flags;
 							col = new Vector3();
-							if ((byte) ((byte) flags & (byte) TileAttributeFlags.LandTile) != 0)
+							if ((byte) ((byte) flags & (byte) TileAttributeFlags.Obstacle) != 0)
 								col += Color.Red.ToVector3();
-							if ((byte) ((byte) flags & (byte) TileAttributeFlags.IslandTile) != 0)
+							if ((byte) ((byte) flags & (byte) TileAttributeFlags.Port) != 0)
 								col += Color.Green.ToVector3();
-							if ((byte) ((byte) flags & (byte) TileAttributeFlags.WaterTile) != 0)
+							if ((byte) ((byte) flags & (byte) TileAttributeFlags.Player) != 0)
 								col += Color.Blue.ToVector3();
 						}
 					}
@@ -627,7 +627,7 @@ namespace At
 			Match.PlayerMessage msg = game.match.PlayerMessages[0];
 			
 			float blend = game.GetDialogOpacity(game.match.PlayerMessageStartTime);
-			Color dialog_color = new Color(255, 255, 255, (byte) (blend * 255));
+			Color dialog_color = new Color((byte)255, (byte)255, (byte)255, (byte) (blend * 255));
 			Color text_color = game.GetFontColor((byte)(blend * 255), TextColor.Normal);
 
 			FadeExistingGraphics(blend);
@@ -662,7 +662,7 @@ namespace At
 				return;
 
 			float blend = 1.0f;
-			Color dialog_color = new Color(255, 255, 255, (byte) (blend * 255));
+			Color dialog_color = new Color((byte)255, (byte)255, (byte)255, (byte) (blend * 255));
 			Color text_color = game.GetFontColor((byte) (blend * 255), TextColor.Normal);
 			
 			Screen scr = game.GetScreen("PlayerControlMessage");
@@ -682,7 +682,7 @@ namespace At
 			GraphicsDevice device = game.GraphicsDevice;
 
 			SpriteBatch sb = game.spriteBatch;
-			AtFont font = game.game_font;
+			AtgFont font = game.game_font;
 			Match match = game.match;
 
 			int scr_x, scr_y, scr_w, scr_h;
@@ -728,7 +728,7 @@ namespace At
 			GraphicsDevice device = game.GraphicsDevice;
 
 			SpriteBatch sb = game.spriteBatch;
-			AtFont font = game.game_font;
+			AtgFont font = game.game_font;
 			Match match = game.match;
 
 			int scr_x, scr_y, scr_w, scr_h;
@@ -792,7 +792,7 @@ namespace At
 			GraphicsDevice device = game.GraphicsDevice;
 
 			SpriteBatch sb = game.spriteBatch;
-			AtFont font = game.game_font;
+			AtgFont font = game.game_font;
 			Match match = game.match;
 
 			int scr_x, scr_y, scr_w, scr_h;
@@ -899,7 +899,7 @@ namespace At
 								tile_t /= spd_fade_time;
 								tile_t = Math.Max(0.0f, tile_t);
 								tile_t = Math.Min(1.0f, tile_t);
-								Color col_faded = new Color(255, 255, 255, (byte) ((1.0f - tile_t) * 255));
+								Color col_faded = new Color((byte)255, (byte)255, (byte)255, (byte) ((1.0f - tile_t) * 255));
 
 								for (int iter = 0; iter < ptr; iter++)
 								{
@@ -947,7 +947,7 @@ namespace At
 			GraphicsDevice device = game.GraphicsDevice;
 
 			SpriteBatch sb = game.spriteBatch;
-			AtFont font = game.game_font;
+			AtgFont font = game.game_font;
 			Match match = game.match;
 
 			int scr_x, scr_y, scr_w, scr_h;
@@ -975,7 +975,7 @@ namespace At
 				Icon ic = game.GetIcon(ani.Icon);
 				ani.GetSubTile(game.match.t, ic, out ic.TextureTileX, out ic.TextureTileY);
 
-				game.DrawIcon(ic, dest_r, Color.White, SpriteEffect.None);
+				game.DrawIcon(ic, dest_r, Color.White, SpriteEffect.Normal);
 			}
 
 			device.Viewport = oldvp;
@@ -986,7 +986,7 @@ namespace At
 			GraphicsDevice device = game.GraphicsDevice;
 
 			SpriteBatch sb = game.spriteBatch;
-			AtFont font = game.game_font;
+			AtgFont font = game.game_font;
 			Match match = game.match;
 
 			int scr_x, scr_y, scr_w, scr_h;
@@ -1007,7 +1007,7 @@ namespace At
 				dest_r.Width = (island.Mask.Width + 1) * 128;
 				dest_r.Height = (island.Mask.Height + 1) * 128;
 
-				game.DrawIcon(island.Icon, dest_r, Color.White, SpriteEffect.None);
+				game.DrawIcon(island.Icon, dest_r, Color.White, SpriteEffect.Normal);
  			}
 
 			device.Viewport = oldvp;
@@ -1018,7 +1018,7 @@ namespace At
 			GraphicsDevice device = game.GraphicsDevice;
 
 			SpriteBatch sb = game.spriteBatch;
-			AtFont font = game.game_font;
+			AtgFont font = game.game_font;
 			Match match = game.match;
 
 			int scr_x, scr_y, scr_w, scr_h;
@@ -1047,7 +1047,7 @@ namespace At
 					src.Width = 2048;
 					src.Height = 1024;
 
-					game.DrawIcon("big_paper", src, Color.White, SpriteEffect.None);
+					game.DrawIcon("big_paper", src, Color.White, SpriteEffect.Normal);
 				}
 			}
 
@@ -1209,7 +1209,7 @@ namespace At
 			GraphicsDevice device = game.GraphicsDevice;
 
 			SpriteBatch sb = game.spriteBatch;
-			AtFont font = game.game_font;
+			AtgFont font = game.game_font;
 			Match match = game.match;
 
 			int scr_x, scr_y, scr_w, scr_h;
@@ -1281,7 +1281,7 @@ namespace At
 					r.X += ix;
 					r.Y += iy;
                     
-					game.DrawIcon(str, r, Color.White, SpriteEffect.None);
+					game.DrawIcon(str, r, Color.White, SpriteEffect.Normal);
 
 					var r2 = game.GetVirtualScreenRectangle();
 					r2.X += ix;
@@ -1341,7 +1341,7 @@ namespace At
 			double fade_time = 3.5;	// How much time in seconds is arrow displayed until start of fade
 			double pp = 0.5;		// How much time in seconds it takes to fade the arrow
 
-			foreach (var p in (new ValidPlayers(game.match.Players)))
+			foreach (Player p in (new ValidPlayers(game.match.Players)))
 			{
 				if (p.MovementPath == null)
 					continue;
@@ -1358,7 +1358,7 @@ namespace At
 					timebcalc = (float) (1 - (dt - (fade_time - pp)) / pp);
 
 				dest_r.Width = dest_r.Height = 128;
-				Color col = new Color(255, 255, 255, (byte) (128.0f * timebcalc));
+				Color col = new Color((byte)255, (byte)255, (byte)255, (byte) (128.0f * timebcalc));
 
 				for (int i = 0; i < p.MovementPath.points.Count - 1; i++)
 				{
@@ -1382,7 +1382,7 @@ namespace At
 					else
 						icon = "arrow_down";
 
-					game.DrawIcon(icon, dest_r, col, SpriteEffect.None);
+					game.DrawIcon(icon, dest_r, col, SpriteEffect.Normal);
 				}
 			}
 
@@ -1440,7 +1440,7 @@ namespace At
 							else
 								icon = "arrow_down";
 
-							game.DrawIcon(icon, dest_r, Color.White, SpriteEffect.None);
+							game.DrawIcon(icon, dest_r, Color.White, SpriteEffect.Normal);
 						}
 					}
 					
@@ -1488,7 +1488,7 @@ namespace At
 								}
 							}
 
-							game.DrawIcon(hp.CurrentCursor, dest_r, new Color(255, 255, 255, (byte) (Global.Settings.CursorMinOpacity + (byte) (cursor_t * (255 - Global.Settings.CursorMinOpacity)))), SpriteEffect.None);
+							game.DrawIcon(hp.CurrentCursor, dest_r, new Color((byte)255, (byte)255, (byte)255, (byte) (Global.Settings.CursorMinOpacity + (byte) (cursor_t * (255 - Global.Settings.CursorMinOpacity)))), SpriteEffect.Normal);
 						}
 					}
 				}
@@ -1555,7 +1555,7 @@ namespace At
 							dest_r.Y = scr_y + (p.y + map_border) * 128 - vy;
 							dest_r.Width = dest_r.Height = 128;
 
-							game.DrawIcon(cm, dest_r, col, SpriteEffect.None);
+							game.DrawIcon(cm, dest_r, col, SpriteEffect.Normal);
 						}
 					}
 				}
@@ -1610,14 +1610,14 @@ namespace At
 
 					Icon ps_icon = game.GetIcon(p.MapIcon);
 					FRectangle ps_src = ps_icon.ComputeFRectangle(ps_icon.TextureHandle.Width, ps_icon.TextureHandle.Height);
-					game.SpriteDraw(ps_icon.TextureHandle, dest_r, ps_src, Color.White, SpriteEffect.None, rot);
+					game.SpriteDraw(ps_icon.TextureHandle, dest_r, ps_src, Color.White, SpriteEffect.Normal, rot);
 
 					if (!string.IsNullOrEmpty(p.MapIconMask))
 					{
 						Icon psm_icon = game.GetIcon(p.MapIconMask);
 						FRectangle psm_src = psm_icon.ComputeFRectangle(psm_icon.TextureHandle.Width, psm_icon.TextureHandle.Height);
 
-						game.SpriteDraw(psm_icon.TextureHandle, dest_r, psm_src, p.MapIconMaskColor, SpriteEffect.FlipHorizontally, rot);
+						game.SpriteDraw(psm_icon.TextureHandle, dest_r, psm_src, p.MapIconMaskColor, SpriteEffect.Multiply, rot);
 					}
 
 					if ((p.Attacks.Count > 0) && ((p is HumanPlayer) == false))
@@ -1625,7 +1625,7 @@ namespace At
 						FRectangle level_dest = new FRectangle(dest_r.X + dest_r.Width / 8 * 5, dest_r.Y + dest_r.Width / 4, dest_r.Width / 4, dest_r.Height / 4);
 						Icon level_icon = game.GetIcon("level_" + (p.DisplayLevel - 1));
 						FRectangle level_src = level_icon.ComputeFRectangle(level_icon.TextureHandle.Width, level_icon.TextureHandle.Height);
-						game.SpriteDraw(level_icon.TextureHandle, level_dest, level_src, Color.White, SpriteEffect.None, rot);
+						game.SpriteDraw(level_icon.TextureHandle, level_dest, level_src, Color.White, SpriteEffect.Normal, rot);
 					}
 
 					if (DebugShowAI && (p is HumanPlayer))
@@ -1656,7 +1656,7 @@ namespace At
 			minimap_w = MINIMAP_TILE_SIZE * (game.match.MapWidth + game.match.MapBorder * 2);
 			minimap_h = MINIMAP_TILE_SIZE * (game.match.MapHeight + game.match.MapBorder * 2);
 
-			rt_minimap = new RenderTarget2D(game.GraphicsDevice, minimap_w, minimap_h, 1, SurfaceFormat.Color);
+			rt_minimap = new RenderTarget2D(game.GraphicsDevice, minimap_w, minimap_h, false, SurfaceFormat.Color, DepthFormat.None);
 		}
 
 		protected void RenderMiniMap(HumanPlayer human_player)
@@ -1666,8 +1666,8 @@ namespace At
 			GraphicsDevice device = game.GraphicsDevice;
 			SpriteBatch sb = game.spriteBatch;
 
-			var old_rt = device.GetRenderTarget(0) as RenderTarget2D;
-			device.SetRenderTarget(0, rt_minimap);
+			var old_rt = device.GetRenderTargets().FirstOrDefault().RenderTarget as RenderTarget2D;
+			device.SetRenderTarget(rt_minimap);
 			game.SetSpriteRenderTargetSize(rt_minimap.Width, rt_minimap.Height);
 			
 			device.Clear(new Color(0, 0, 0, 0));
@@ -1685,7 +1685,7 @@ namespace At
 				dest_r.Width = (island.Mask.Width + 1) * MINIMAP_TILE_SIZE;
 				dest_r.Height = (island.Mask.Height + 1) * MINIMAP_TILE_SIZE;
 
-				game.DrawIcon(island.Icon, dest_r, Color.White, SpriteEffect.None);
+				game.DrawIcon(island.Icon, dest_r, Color.White, SpriteEffect.Normal);
 			}
 
 			Icon htouch = game.GetIcon("ship_symbol");
@@ -1693,7 +1693,7 @@ namespace At
 
 			dest_r = new FRectangle(0, 0, 128, 128);
             
-			foreach (var p in (new ValidPlayers(match.Players)))
+			foreach (Player p in (new ValidPlayers(match.Players)))
 			{
 				int psz = p.GetIconSize() / 2 / 128 * MINIMAP_TILE_SIZE;
 
@@ -1709,11 +1709,11 @@ namespace At
 				if (hp_touch != null)
 				{
 					col = new Color(hp_touch.MapIconMaskColor.R, hp_touch.MapIconMaskColor.G, hp_touch.MapIconMaskColor.B, (byte) 255);
-					game.DrawIcon(htouch, dest_r, col, SpriteEffect.None);
+					game.DrawIcon(htouch, dest_r, col, SpriteEffect.Normal);
 				}
 				else
 				{
-					game.DrawIcon(ht2, dest_r, col, SpriteEffect.None);
+					game.DrawIcon(ht2, dest_r, col, SpriteEffect.Normal);
 				}
             }
 
@@ -1758,7 +1758,7 @@ namespace At
 
 							dest_r.X = x * dest_r.Width - 128 / 64;
 						
-							game.SpriteDraw(map_cloud_mask, dest_r, src, clr, SpriteEffect.MinimapClouds);
+							game.SpriteDraw(map_cloud_mask, dest_r, src, clr, SpriteEffect.MinimapTile);
 						}
 					}
 
@@ -1766,7 +1766,7 @@ namespace At
 				}
 			}
 
-			device.SetRenderTarget(0, old_rt);
+			device.SetRenderTarget(old_rt);
 			game.SetSpriteRenderTargetSize();
 		}
 
@@ -1873,7 +1873,7 @@ namespace At
 
 		public override void Update(GameTime gameTime)
 		{
-			double t = gameTime.TotalRealTime.TotalSeconds;
+			double t = gameTime.TotalGameTime.TotalSeconds;
 			double dt;
 			if (last_gt > 0)
 				dt = t - last_gt;
@@ -1889,7 +1889,7 @@ namespace At
 			if (local_player != null && !(local_player is ComputerPlayer))
 			{
 				HumanPlayer current_player = game.match.GetCurrentHumanPlayer();
-				if (current_player != null && !current_player.ShowInfo && game.match.PlayerMessages.Count == 0 && Match.IsHumanPlayer(current_player) && match.state == Match.State.PlayerMove)
+				if (current_player != null && !current_player.ShowInfo && game.match.PlayerMessages.Count == 0 && Match.IsHumanPlayer(current_player) && match.state == Match.State.PlayerControl)
 				{
 					MoveView(match.dt, local_player.ShipX, local_player.ShipY);
 				}
@@ -2155,7 +2155,7 @@ namespace At
 						pointer_rc.Width = 52;
 						pointer_rc.Height = 52;
 
-						game.DrawIconToRectangle("pointer", pointer_rc, Color.White, AlignFlags.HCenter | AlignFlags.VCenter | AlignFlags.FillKeepRatio, SpriteEffect.None, 0);
+						game.DrawIconToRectangle("pointer", pointer_rc, Color.White, AlignFlags.HCenter | AlignFlags.VCenter | AlignFlags.FillKeepRatio, SpriteEffect.Normal, 0);
 					}
 				}
 
@@ -2170,7 +2170,7 @@ namespace At
 						pointer_rc.Width = 52;
 						pointer_rc.Height = 52;
 
-						game.DrawIconToRectangle("pointer", pointer_rc, Color.White, AlignFlags.HCenter | AlignFlags.VCenter | AlignFlags.FillKeepRatio, SpriteEffect.None, 0);
+						game.DrawIconToRectangle("pointer", pointer_rc, Color.White, AlignFlags.HCenter | AlignFlags.VCenter | AlignFlags.FillKeepRatio, SpriteEffect.Normal, 0);
 					}
 				}
 			}
@@ -2182,7 +2182,7 @@ namespace At
 		{
 			GraphicsDevice device = game.GraphicsDevice;
 			SpriteBatch sb = game.spriteBatch;
-			AtFont font = game.menu_font;
+			AtgFont font = game.menu_font;
 			Match match = game.match;
 
 			Vector2 pos = new Vector2(16, 16);
@@ -2212,7 +2212,7 @@ namespace At
 				lprint("Players");
 				lprint("");
 
-				foreach (var k in (new ValidPlayers(game.match.Players)))
+				foreach (Player k in (new ValidPlayers(game.match.Players)))
 				{
 					lprint(string.Format("Id:{0} {1} LocalCmds:{2} ServerCmds:{3} PktMax:{4} PktAvg:{5}", k.Id, k.ToString(), k.stat_local_cmds, k.stat_server_cmds, k.stat_packet_max, k.stat_packet_avg));
 				}
@@ -2229,7 +2229,7 @@ namespace At
 		{
 			GraphicsDevice device = game.GraphicsDevice;
 			SpriteBatch sb = game.spriteBatch;
-			AtFont font = game.menu_font;
+			AtgFont font = game.menu_font;
 			Match match = game.match;
 
 			Vector2 pos = new Vector2(device.Viewport.Width - 300, 16);
@@ -2305,7 +2305,7 @@ namespace At
 			game.eff_sprites.Parameters["CardMask"].SetValue(new Vector4(at.X, at.Y, at.Width, at.Height));
 			game.eff_sprites.Parameters["VanishMask"].SetValue(new Vector4(bt.X, bt.Y, bt.Width, bt.Height));
 				
-			game.DrawIconToRectangle(ai, dest_rect, col, AlignFlags.FillKeepRatio | (flip ? AlignFlags.HMirror : AlignFlags.NoAlign), SpriteEffect.VanishAnimation, 0);
+			game.DrawIconToRectangle(ai, dest_rect, col, AlignFlags.FillKeepRatio | (flip ? AlignFlags.HMirror : AlignFlags.NoAlign), SpriteEffect.VanishCard, 0);
 
 			game.SpriteEnd();
 			game.SpriteBegin();
@@ -2324,7 +2324,7 @@ namespace At
 			}
 			else
 			{
-				game.DrawIconToRectangle(attack.card.Icon, dest_rect, col, AlignFlags.FillKeepRatio | (flip ? AlignFlags.HMirror : AlignFlags.NoAlign), SpriteEffect.None, 0);
+				game.DrawIconToRectangle(attack.card.Icon, dest_rect, col, AlignFlags.FillKeepRatio | (flip ? AlignFlags.HMirror : AlignFlags.NoAlign), SpriteEffect.Normal, 0);
 			}
 
 			var fsz = (dest_rect.Height / 4);
@@ -2358,7 +2358,7 @@ namespace At
 			GraphicsDevice device = game.GraphicsDevice;
 			
 			float blend = game.GetDialogOpacity(game.match.ShowInfoStartTime);
-			Color dialog_color = new Color(255, 255, 255, (byte) (blend * 255));
+			Color dialog_color = new Color((byte)255, (byte)255, (byte)255, (byte) (blend * 255));
 			Color text_color = game.GetFontColor((byte) (blend * 255), TextColor.Normal);
 			Color text_color_grey = game.GetFontColor((byte) (blend * 255), TextColor.Grey);
 
@@ -2490,7 +2490,7 @@ namespace At
 					Color c = game.GetFontColor(TextColor.Normal);
 
 					int i = 0;
-                    foreach (var x in (new ValidHumanPlayers(game.match)))
+                    foreach (HumanPlayer x in (new ValidHumanPlayers(game.match)))
 					{
                         // Display max 4
 
@@ -2501,13 +2501,13 @@ namespace At
 	                    
 						var itma = game.GetIcon(x.MapIcon);
 						var frt = itma.ComputeFRectangle(itma.TextureHandle.Width, itma.TextureHandle.Height);
-						game.SpriteDraw(itma.TextureHandle, orig, frt, Color.White, SpriteEffect.None, 0);
+						game.SpriteDraw(itma.TextureHandle, orig, frt, Color.White, SpriteEffect.Normal, 0);
 
 						if (!string.IsNullOrEmpty(x.MapIconMask))
 						{
 							var msk = game.GetIcon(x.MapIconMask);
 							var frtm = msk.ComputeFRectangle(msk.TextureHandle.Width, msk.TextureHandle.Height);
-							game.SpriteDraw(msk.TextureHandle, orig, frtm, x.MapIconMaskColor, SpriteEffect.FlipHorizontally, 0);
+							game.SpriteDraw(msk.TextureHandle, orig, frtm, x.MapIconMaskColor, SpriteEffect.Multiply, 0);
 						}
 
 						game.DrawTextToRectangle((1 + i).ToString(), number_pos_src + item_pos_src[i], game.game_font, text_scale, text_scale, c, AlignFlags.Left | AlignFlags.VCenter, 1.2f);
@@ -2549,7 +2549,7 @@ namespace At
 					var rmini = br.GetRectangle(new Vector2(0, 0), game.GetVirtualScreenSize(), scr);
 					{
 						game.SpriteBegin();
-						game.SpriteDraw(rt_minimap.GetTexture(), rmini, new FRectangle(0, 0, 1, 1), Color.White);
+						game.SpriteDraw(rt_minimap, rmini, new FRectangle(0, 0, 1, 1), Color.White);
 						game.SpriteEnd();
 					}
 				}
@@ -2638,14 +2638,14 @@ namespace At
 		{
 			Match match = game.match;
 
-			double t = gameTime.TotalRealTime.TotalSeconds;
+			double t = gameTime.TotalGameTime.TotalSeconds;
 			double fps = 1.0 / (t - last_fps_t);
 			last_fps_t = t;
 
 			GraphicsDevice device = game.GraphicsDevice;
 
 			SpriteBatch sb = game.spriteBatch;
-			AtFont font = game.menu_font;
+			AtgFont font = game.menu_font;
 
 			Player focus_player = GetFocusPlayer();
 			HumanPlayer focus_human_player = focus_player as HumanPlayer;
@@ -2665,7 +2665,7 @@ namespace At
 			RenderPorts(focus_human_player, true, false);
 
 			var player_draw_list = new List<PlayerSortItem>();
-			foreach (var p in (new AlivePlayers(match)))
+			foreach (Player p in (new AlivePlayers(match)))
 			{
 				var px = new PlayerSortItem();
 
@@ -2750,7 +2750,7 @@ namespace At
 			{
 				int y = 600;
 				game.SpriteBegin();
-				foreach (var p in (new ValidHumanPlayers(game.match)))
+				foreach (HumanPlayer p in (new ValidHumanPlayers(game.match)))
 				{
 					FRectangle ri = new FRectangle(4, y, 500, 60);
 					y += 30;
@@ -2766,11 +2766,11 @@ namespace At
 		{
 			Color transp = Global.Settings.BackgroundFadeColor;
 			if (blend < 1)
-				transp = Color.Lerp(new Color(255, 255, 255, (byte) 0), transp, blend);
+				transp = Color.Lerp(new Color((byte)255, (byte)255, (byte)255, (byte) 0), transp, blend);
 
 			game.SpriteBegin();
 			
-			game.DrawIcon("white", new FRectangle(0, 0, 3840, 1080), transp, SpriteEffect.FlipHorizontally);
+			game.DrawIcon("white", new FRectangle(0, 0, 3840, 1080), transp, SpriteEffect.Multiply);
 			
 			game.SpriteEnd();
 		}
@@ -2781,7 +2781,7 @@ namespace At
 
 			game.SpriteBegin();
 			
-			game.DrawIcon("white", new FRectangle(0, 0, 3840, 1080), transp, SpriteEffect.FlipHorizontally);
+			game.DrawIcon("white", new FRectangle(0, 0, 3840, 1080), transp, SpriteEffect.Multiply);
 			
 			game.SpriteEnd();
 
@@ -2793,7 +2793,7 @@ namespace At
 			const int text_scale = 2;
 
 			float blend = game.GetDialogOpacity(game.match.GameOverStartTime);
-			Color dialog_color = new Color(255, 255, 255, (byte) (blend * 255));
+			Color dialog_color = new Color((byte)255, (byte)255, (byte)255, (byte) (blend * 255));
 			Color text_color = game.GetFontColor((byte) (blend * 255), TextColor.Normal);
 			
 			FadeExistingGraphics(blend);
@@ -2866,13 +2866,13 @@ namespace At
                     
 					var itma = game.GetIcon(x.MapIcon);
 					var frt = itma.ComputeFRectangle(itma.TextureHandle.Width, itma.TextureHandle.Height);
-					game.SpriteDraw(itma.TextureHandle, orig, frt, Color.White, SpriteEffect.None, 0);
+					game.SpriteDraw(itma.TextureHandle, orig, frt, Color.White, SpriteEffect.Normal, 0);
 
 					if (!string.IsNullOrEmpty(x.MapIconMask))
 					{
 						var msk = game.GetIcon(x.MapIconMask);
 						var frtm = msk.ComputeFRectangle(msk.TextureHandle.Width, msk.TextureHandle.Height);
-						game.SpriteDraw(msk.TextureHandle, orig, frtm, x.MapIconMaskColor, SpriteEffect.FlipHorizontally, 0);
+						game.SpriteDraw(msk.TextureHandle, orig, frtm, x.MapIconMaskColor, SpriteEffect.Multiply, 0);
 					}
 
 					game.DrawTextToRectangle((1 + cnt).ToString(), number_pos_src + item_pos_src[cnt], game.game_font, 2, 2, text_color, AlignFlags.Left | AlignFlags.VCenter, 1.2f);
@@ -2917,7 +2917,7 @@ namespace At
 
 			var lin = new List<HumanPlayer>();
 
-			foreach (var p in (new ValidHumanPlayers(game.match)))
+			foreach (HumanPlayer p in (new ValidHumanPlayers(game.match)))
 			{
 				lin.Add(p);
 			}

@@ -274,12 +274,12 @@ namespace At
         public void DrawMessage(AtGame game, string msg, double start_time)
         {
             float timeout_opacity = game.GetDialogOpacity(start_time);
-            Color timeout_col = new Color(255, 255, 255, (byte)(timeout_opacity * 255.0f));
+            Color timeout_col = new Color((byte)255, (byte)255, (byte)255, (byte)(timeout_opacity * 255.0f));
             Color timeout_font_col = game.GetFontColor((byte)(timeout_opacity * 255.0f), TextColor.Normal);
             Color col = Global.Settings.BackgroundFadeColor;
             if (timeout_opacity < 1)
                 col = Color.Lerp(new Color(255, 255, 255, 0), col, timeout_opacity);
-            game.DrawIcon("white", new FRectangle(0, 0, 3840, 1080), col, SpriteEffect.FlipVertically | SpriteEffect.FlipHorizontally);
+            game.DrawIcon("white", new FRectangle(0, 0, 3840, 1080), col, SpriteEffect.Multiply);
             // Display menu message to the user
             Screen screen = game.GetScreen("PlayerControlMessageBig");
             if (screen != null)

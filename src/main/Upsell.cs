@@ -28,7 +28,8 @@ namespace At
         {
             var ps = new ProcessStartInfo
             {
-                FileName = "http://www.shop.example/ancient-trader/"
+                FileName = "http://www.shop.example/ancient-trader/",
+                UseShellExecute = true
             };
             Process.Start(ps);
 

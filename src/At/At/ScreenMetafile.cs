@@ -137,7 +137,7 @@ namespace At
         public string Name;
 
         [XmlElement("EraseColor")]
-        public Microsoft.Xna.Framework.Graphics.Color EraseColor = new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0, 0);
+        public Microsoft.Xna.Framework.Color EraseColor = new Microsoft.Xna.Framework.Color(0, 0, 0, 0);
 
         [XmlElement("Icon")]
         public List<ScreenIcon> IconList;

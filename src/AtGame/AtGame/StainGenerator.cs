@@ -165,7 +165,7 @@ namespace At
 					go.Y = best_rect.Y1;
 					go.H = best_rect.Y2 - best_rect.Y1;
 					go.Icon = def.Icon;
-					go.Color = new Color(255, 255, 255, (byte)(opacity * 255));
+					go.Color = new Color((byte)255, (byte)255, (byte)255, (byte)(opacity * 255));
 					go.Effect = def.Effect;
 					go.Rotation = def.EnableRandomRotation ? (float)(rand.NextDouble() * Math.PI * 2.0) : (float)0.0;
 					gen.Add(go);

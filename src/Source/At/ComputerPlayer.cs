@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 namespace At
 {
@@ -195,7 +196,7 @@ namespace At
 			VisiblePossiblePickups.Clear();
 			InvisibleMapTiles.Clear();
 			InterestingPorts.Clear();
-			match.ComputePath(new MapPathPoint(ShipX,ShipY),new MapPathPoint(),GetSpeed()+1-TileMovesInThisTurn-1,TileAttributeFlags.Mud | (AllArtefactsFound ? 0 : TileAttributeFlags.PossibleArtefact),TileAttributeFlags.Player,out PathsBitmap);
+			match.ComputePath(new MapPathPoint(ShipX,ShipY),new MapPathPoint(),GetSpeed()+1-TileMovesInThisTurn-1,TileAttributeFlags.Obstacle | (AllArtefactsFound ? 0 : TileAttributeFlags.FinalMonster),TileAttributeFlags.Player,out PathsBitmap);
 			int border=match.MapBorder;
 			for(int y=0;y<match.Map.Height;y++)
 			{
@@ -546,7 +547,7 @@ namespace At
 							{
 								newdanger+=30;
 							}
-							if((attr & TileAttributeFlags.Artefact)!=0)
+							if((attr & TileAttributeFlags.Port)!=0)
 							{
 								newdanger-=100;
 							}

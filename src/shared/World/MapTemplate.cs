@@ -75,6 +75,10 @@ namespace At
 
         public int OverridePlayerMoney = -1;
 
+        // the map's WinningCondition: FinalMonster, VisitAllPorts, KillAllMonsters, FinishQuests (GoalValue quests), Wealth (GoalValue wealth) or Money (after GoalValue turns)
+        public string Goal = "FinalMonster";
+        public int GoalValue;
+
         [XmlElement("Artefact")]
         public List<MapTemplateArtefact> Artefacts;
 

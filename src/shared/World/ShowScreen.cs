@@ -31,7 +31,7 @@ namespace At
         {
             GraphicsDevice device = game.GraphicsDevice;
             var sb = game.spriteBatch;
-            SpriteFont font = game.menu_font;
+            AtgFont font = game.menu_font;
 
             Screen screen = game.GetScreen(Screen);
 

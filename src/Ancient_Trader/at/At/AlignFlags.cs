@@ -5,6 +5,7 @@ namespace At
 	[Flags]
 	public enum AlignFlags
 	{
+		NoAlign				= 0,
 		Left				= 1 << 0,
 		Right				= 1 << 1,
 		HCenter				= 1 << 2,
