@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Net;
 
 namespace At
 {
@@ -58,6 +60,7 @@ namespace At
 			new_game_menu += map_item;
 			new_game_menu += diff_item;
 			new_game_menu += new MenuItem(game.GetText("MainMenuStart"), OnStartGame);
+			new_game_menu += new MenuItem(game.GetText("MainMenuNetworkGame"), OnNetworkGame);
 			new_game_menu.Eval += (id) => UpdateFlags();
 			UpdateFlags();
 
@@ -80,6 +83,8 @@ namespace At
 			};
 
 			Menu m_menu = new Menu();
+			if (File.Exists(SavePath))
+				m_menu += new MenuItem(game.GetText("MainMenuContinue"), OnContinue);
 			m_menu += new MenuItem(game.GetText("MainMenuNewGame"), new_game_menu);
 			m_menu += new MenuItem(game.GetText("MainMenuTutorial"), OnTutorial);
 			m_menu += new MenuItem(game.GetText("HelpHowToPlay"), new MenuScreen(game, "Explore", "Trading", "Fighting", "Quests"));
@@ -95,6 +100,14 @@ namespace At
 			map_item.flag = game.CurrentSettings.IsMapFinished(map_item.cur_index, diff_item.cur_index);
 		}
 
+		// Back in the main menu, a network session of the match before ends.
+		public override void Enter(GameTime gameTime)
+		{
+			base.Enter(gameTime);
+			if (game.ns != null)
+				game.ns.Dispose();
+		}
+
 		public override void OnMenuExit()
 		{
 			game.Exit();
@@ -103,6 +116,73 @@ namespace At
 		public void OnStartGame()
 		{
 			StartGame(map_item.cur_index, diff_item.cur_index);
+			game.SwitchControlMode("GameControlMode");
+		}
+
+		// Hosts the chosen map on a session of this machine; every command then travels through the session.
+		public void OnNetworkGame()
+		{
+			StartGame(map_item.cur_index, diff_item.cur_index);
+			game.GetGameControlMode().SetupNetworkGame(NetworkSession.Create(NetworkSessionType.SystemLink, 1, 8));
+			game.SwitchControlMode("GameControlMode");
+		}
+
+		public static string SavePath
+		{
+			get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "AncientTrader", "SavedMatch.bin"); }
+		}
+
+		// Written when the program is closed during a match.
+		public void SaveMatch()
+		{
+			Match match = game.match;
+			Directory.CreateDirectory(Path.GetDirectoryName(SavePath));
+			using (BinaryWriter w = new BinaryWriter(File.Create(SavePath)))
+			{
+				MapTemplate t = match.WinCondition.IsTutorial ? game.map_templates.Map.First(m => m.Name == TutorialMapName) : (match.WinSetMap >= 0 && match.WinSetMap < GameMaps.Count ? GameMaps[match.WinSetMap] : null);
+				w.Write(t != null ? t.Name : "");
+				w.Write(match.WinCondition.IsTutorial);
+				w.Write(match.WinSetMap);
+				w.Write(match.WinSetDiff);
+				match.WriteTo(w);
+			}
+		}
+
+		// Continues the saved match where it was left.
+		public void OnContinue()
+		{
+			Match match = new Match();
+			match.Game = game;
+			game.match = match;
+			string template;
+			bool tutorial;
+			using (BinaryReader r = new BinaryReader(File.OpenRead(SavePath)))
+			{
+				template = r.ReadString();
+				tutorial = r.ReadBoolean();
+				match.WinSetMap = r.ReadInt32();
+				match.WinSetDiff = r.ReadInt32();
+				match.ReadFrom(r);
+			}
+			File.Delete(SavePath);
+			match.Map.ComputeStaticMapData(match);
+			foreach (Player p in new ValidPlayers(match.Players))
+			{
+				if (Match.IsHumanPlayer(p) && match.single_human_player == null)
+					match.single_human_player = p as HumanPlayer;
+				p.TurnStarted();
+				if (p.IsPlaying())
+					match.PlayersInTurn.Add(p);
+			}
+			match.PlayersInTurn.Sort(Match.PlayerIdCompare);
+			MapTemplate t = game.map_templates.Map.FirstOrDefault(m => m.Name == template);
+			if (t != null)
+				match.WinCondition = CreateWinCondition(match, t);
+			match.WinCondition.IsTutorial = tutorial;
+			if (AtGame.IsTrialMode())
+				match.TrialTurns = TrialTurnCount;
+			match.ChangeState(Match.State.PlayerControl);
+			BuildMenu();
 			game.SwitchControlMode("GameControlMode");
 		}
 

@@ -49,7 +49,6 @@ namespace At
 		MouseState mouse, old_mouse;
 		bool mouse_clicked_l;
 		Dictionary<string, FRectangle> buttons_drawn = new Dictionary<string, FRectangle>();
-		Dictionary<string, FRectangle> buttons_last_frame = new Dictionary<string, FRectangle>();
 		HashSet<string> buttons_clicked = new HashSet<string>();
 
 		public delegate bool EnableRegion(BaseRegion r);
@@ -209,8 +208,14 @@ namespace At
 		public void SwitchToMainMenu()
 		{
 			SwitchControlMode("MainMenu");
-			if (ns != null)
-				ns.Dispose();
+		}
+
+		// A match left by closing the program is saved, for the main menu to continue it.
+		protected override void OnExiting(object sender, ExitingEventArgs args)
+		{
+			if (cur_mode is GameControlMode && !match.GameOver)
+				(GetControlMode("MainMenu") as MainMenu).SaveMatch();
+			base.OnExiting(sender, args);
 		}
 
 		#endregion
@@ -221,7 +226,7 @@ namespace At
 		{
 			last_game_time = gameTime;
 			RealTime = gameTime.TotalGameTime.TotalSeconds;
-			UpdateInput(IsActive ? Mouse.GetState() : old_mouse);
+			UpdateInput(Mouse.GetState());
 			gamepad.Update();
 			audio_engine.Update();
 			cur_mode.Update(gameTime);
@@ -270,14 +275,14 @@ namespace At
 		{
 			old_mouse = mouse;
 			mouse_clicked_l = false;
-			buttons_last_frame.Clear();
+			buttons_drawn.Clear();
 		}
 
 		// A button drawn in the last frame, released over by the left button in this one: reported once.
 		public bool ButtonClicked(string id)
 		{
 			FRectangle r;
-			if (!mouse_clicked_l || !buttons_last_frame.TryGetValue(id, out r) || !MouseIn(r.X, r.Y, r.Width, r.Height))
+			if (!mouse_clicked_l || !buttons_drawn.TryGetValue(id, out r) || !MouseIn(r.X, r.Y, r.Width, r.Height))
 				return false;
 			return buttons_clicked.Add(id);
 		}
@@ -339,8 +344,7 @@ namespace At
 
 		protected override void Draw(GameTime gameTime)
 		{
-			buttons_last_frame = buttons_drawn;
-			buttons_drawn = new Dictionary<string, FRectangle>();
+			buttons_drawn.Clear();
 			GraphicsDevice.Clear(Color.Black);
 			cur_mode.Draw(gameTime);
 			base.Draw(gameTime);

@@ -15,7 +15,7 @@ namespace At
 
 		public static string FilePath
 		{
-			get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AncientTrader", "PlayerSettings.xml"); }
+			get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "AncientTrader", "PlayerSettings.xml"); }
 		}
 
 		public void FinishMap(int map, int diff)

@@ -135,6 +135,9 @@ namespace At
 			TopLevelGoal=Goal.Explore;
 			UpgradeIntention=UpgradeIntentionA;
 		}
+		public ComputerPlayer() : this(0,0,"","","")
+		{
+		}
 		public override void TurnStarted()
 		{
 			WatchDogCounter=0;
