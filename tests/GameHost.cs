@@ -11,6 +11,7 @@ namespace At.Tests
 	public static class GameHost
 	{
 		static AtGame game;
+		public static ControlMode FirstMode;
 
 		public static AtGame Game
 		{
@@ -23,6 +24,7 @@ namespace At.Tests
 					Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
 					game = new AtGame();
 					game.RunOneFrame();
+					FirstMode = game.CurrentControlMode;
 				}
 				return game;
 			}
@@ -70,6 +72,41 @@ namespace At.Tests
 			MainMenu mm = Game.GetControlMode("MainMenu") as MainMenu;
 			mm.cur_menu = mm.root_menu;
 			return mm;
+		}
+
+		// Runs frames until cond holds (at most max frames); false when it never did.
+		public static bool RunUntil(Func<bool> cond, int max = 600)
+		{
+			for (int i = 0; i < max; i++)
+			{
+				if (cond())
+					return true;
+				Game.RunOneFrame();
+			}
+			return cond();
+		}
+
+		// Starts a match on the new-game menu's map and difficulty, as its Start entry does.
+		public static Match StartMatch(int map, int difficulty = 0)
+		{
+			MainMenu mm = ToMainMenu();
+			Match m = mm.StartGame(map, difficulty);
+			Game.SwitchControlMode("GameControlMode");
+			CloseMessages();
+			return m;
+		}
+
+		public static int MapIndex(string name)
+		{
+			return (Game.GetControlMode("MainMenu") as MainMenu).GameMaps.FindIndex(t => t.Name == name);
+		}
+
+		// Closes the messages shown to the player with their OK button.
+		public static void CloseMessages()
+		{
+			Frames(2);
+			for (int i = 0; i < 20 && Game.match.PlayerMessages.Count > 0; i++)
+				ClickRegion(Game.match.PlayerMessages[0].big ? "PlayerControlMessageBig" : "PlayerControlMessage", "ButtonOk");
 		}
 
 		// Clicks the main menu's item with this text.

@@ -21,7 +21,7 @@ namespace At.Tests
 		{
 			AtGame game = GameHost.Game;
 
-			Assert.IsType<MainMenu>(game.CurrentControlMode);
+			Assert.IsType<MainMenu>(GameHost.FirstMode);
 			Assert.NotNull(game.menu_font);
 			Assert.Equal(3, game.CardDefinitionsByName.Count);
 			Assert.NotEmpty(game.map_templates.Map);
