@@ -45,6 +45,11 @@ namespace At.Tests
 		public static void Click(float x, float y)
 		{
 			Frames(1);
+			ClickNow(x, y);
+		}
+
+		public static void ClickNow(float x, float y)
+		{
 			float s = Game.GraphicsDevice.PresentationParameters.BackBufferHeight / 1080f;
 			int px = (int)Math.Round(x * s), py = (int)Math.Round(y * s);
 			Game.UpdateInput(new MouseState(px, py, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
@@ -72,6 +77,27 @@ namespace At.Tests
 			MainMenu mm = Game.GetControlMode("MainMenu") as MainMenu;
 			mm.cur_menu = mm.root_menu;
 			return mm;
+		}
+
+		// Clicks a map tile where the game view shows it.
+		public static void ClickTile(int x, int y)
+		{
+			Frames(1);
+			GameControlMode gcm = Game.GetGameControlMode();
+			int b = Game.match.MapBorder;
+			ClickNow((float)(385 + (x + b) * 128 - gcm.view_x + 64), (float)((y + b) * 128 - gcm.view_y + 64));
+		}
+
+		// Lets match time pass (ship moves, fight animations, the other players' turns) until cond holds.
+		public static bool Play(Func<bool> cond, int max = 400)
+		{
+			for (int i = 0; i < max; i++)
+			{
+				if (cond())
+					return true;
+				Game.match.Update(0.25);
+			}
+			return cond();
 		}
 
 		// Runs frames until cond holds (at most max frames); false when it never did.

@@ -1,0 +1,360 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace At.Tests
+{
+	public class PlayTests
+	{
+		static AtGame Game { get { return GameHost.Game; } }
+
+		static Match Start()
+		{
+			return GameHost.StartMatch(GameHost.MapIndex("Island Hopping"));
+		}
+
+		// A free water tile next to the ship.
+		static MapPathPoint FreeNeighbour(Match m, HumanPlayer hp)
+		{
+			int[] d = { -1, 0, 1, 0, 0, -1, 0, 1 };
+			for (int i = 0; i < 8; i += 2)
+				if (m.IsValidTilePos(hp.ShipX + d[i], hp.ShipY + d[i + 1]) && m.TileAttributes[hp.ShipX + d[i], hp.ShipY + d[i + 1]].Flags == TileAttributeFlags.Nothing)
+					return new MapPathPoint(hp.ShipX + d[i], hp.ShipY + d[i + 1]);
+			throw new InvalidOperationException("no free tile");
+		}
+
+		// Puts the ship into a port, as reaching it does.
+		static HumanPlayer EnterPort(Match m, Port port)
+		{
+			HumanPlayer hp = m.single_human_player;
+			m.TileAttributes[hp.ShipX, hp.ShipY].Flags &= ~TileAttributeFlags.Player;
+			hp.ShipX = hp.CursorX = port.X;
+			hp.ShipY = hp.CursorY = port.Y;
+			hp.CurrentPort = port;
+			m.ChangeState(Match.State.PlayerInPort);
+			hp.PlayerEnteredPort();
+			GameHost.Frames(1);
+			return hp;
+		}
+
+		static Port TradePort(Match m)
+		{
+			return m.Map.Ports.First(p => p.ArtefactInPort < 0);
+		}
+
+		[Fact]
+		public void ShipSailsWhereClickedAndNoFurtherThanItsSpeed()
+		{
+			Match m = Start();
+			HumanPlayer hp = m.single_human_player;
+			hp.UpdateTargets();
+			MapPathPoint target = hp.PossibleTargetTiles.First(p => hp.DistanceTo(p.x, p.y) == hp.GetSpeed() && m.TileAttributes[p.x, p.y].Flags == TileAttributeFlags.Nothing);
+
+			GameHost.ClickTile(target.x, target.y);
+			Assert.True(GameHost.Play(() => m.state == Match.State.PlayerControl && hp.ShipX == target.x && hp.ShipY == target.y));
+			Assert.Equal(hp.GetSpeed(), hp.TileMovesInThisTurn);
+
+			MapPathPoint next = FreeNeighbour(m, hp);
+			hp.UpdateTargets();
+			Assert.Empty(hp.PossibleTargetTiles);
+			GameHost.ClickTile(next.x, next.y);
+			GameHost.Play(() => false, 8);
+			Assert.Equal(target.x, hp.ShipX);
+			Assert.Equal(target.y, hp.ShipY);
+		}
+
+		[Fact]
+		public void BuyingAGoodCostsItsPriceAndFillsCargo()
+		{
+			Match m = Start();
+			Port port = TradePort(m);
+			HumanPlayer hp = EnterPort(m, port);
+			int money = hp.Money;
+
+			GameHost.ClickRegion("GameInPortTrade", "TradeBuyGood1");
+
+			Assert.Equal(money - port.StaticGoodsPrices[1], hp.Money);
+			Assert.Equal(1, hp.Goods[1]);
+			Assert.Equal(port.StaticGoodsPrices[1], hp.GoodsPriceSum[1]);
+			GameHost.Update();
+			Assert.Equal(1, hp.PortTradeMenu[1].state);
+		}
+
+		[Fact]
+		public void SellingAGoodPaysThePortsPrice()
+		{
+			Match m = Start();
+			Port port = TradePort(m);
+			HumanPlayer hp = EnterPort(m, port);
+			hp.Goods[2] = 2;
+			hp.GoodsPriceSum[2] = 10;
+			int money = hp.Money;
+
+			GameHost.ClickRegion("GameInPortTrade", "TradeStateGood2");
+
+			Assert.Equal(money + port.StaticGoodsPrices[2], hp.Money);
+			Assert.Equal(1, hp.Goods[2]);
+			Assert.Equal(5, hp.GoodsPriceSum[2]);
+		}
+
+		[Fact]
+		public void BuyWithTooLittleMoneyOrNoSpaceIsRefused()
+		{
+			Match m = Start();
+			HumanPlayer hp = EnterPort(m, TradePort(m));
+			hp.Money = 0;
+			GameHost.ClickRegion("GameInPortTrade", "TradeBuyGood0");
+			GameHost.Update();
+			Assert.Equal(0, hp.Goods[0]);
+			Assert.False(hp.PortTradeMenu[0].can_buy);
+
+			hp.Money = 1000;
+			hp.Goods[0] = hp.Cargo;
+			Assert.Equal(-2, hp.Buy(1));
+			Assert.Equal(-1, hp.Sell(1));
+			Assert.Equal(1000, hp.Money);
+		}
+
+		[Fact]
+		public void UpgradesRaiseAttackCargoAndSpeedForTheirPrice()
+		{
+			Match m = Start();
+			Port port = TradePort(m);
+			HumanPlayer hp = EnterPort(m, port);
+			hp.Money = 1000;
+			GameHost.ClickRegion("GameInPortTrade", "UpgradeLabel");
+			Assert.Equal(1, hp.PortMenuTab);
+			int level = hp.GetAttackByType(port.UpgradeAttack).level, cargo = hp.Cargo, speed = hp.Speed;
+			int cost = hp.UpgradePrice((int)port.UpgradeAttack) + hp.UpgradePrice(3) + hp.UpgradePrice(4);
+
+			GameHost.ClickRegion("GameInPortUpgrade", "Price0");
+			GameHost.ClickRegion("GameInPortUpgrade", "Price1");
+			GameHost.ClickRegion("GameInPortUpgrade", "Price2");
+
+			Assert.Equal(level + 1, hp.GetAttackByType(port.UpgradeAttack).level);
+			Assert.Equal(cargo + 1, hp.Cargo);
+			Assert.Equal(speed + 1, hp.Speed);
+			Assert.Equal(1000 - cost, hp.Money);
+		}
+
+		[Fact]
+		public void AnArtefactCanBeBoughtAndGetsDearerForTheNextBuyer()
+		{
+			Match m = Start();
+			Port port = m.Map.Ports.First(p => p.ArtefactInPort >= 0);
+			HumanPlayer hp = EnterPort(m, port);
+			hp.Money = 1000;
+			int price = Global.Settings.BaseArtefactPrice;
+			Assert.Equal(price, hp.UpgradePrice(5));
+			GameHost.ClickRegion("GameInPortTrade", "UpgradeLabel");
+
+			GameHost.ClickRegion("GameInPortUpgrade", "Price3");
+
+			Assert.Equal(1u << port.ArtefactInPort, hp.ArtefactMask);
+			Assert.Equal(1000 - price, hp.Money);
+			Assert.Equal(0, hp.UpgradePrice(5));
+			Assert.Equal(1, m.ArtefactPurchases[port.ArtefactInPort]);
+			Assert.False(hp.Upgrade(5));
+		}
+
+		[Fact]
+		public void AQuestIsAcceptedInPortAndShowsOnTheQuestScreen()
+		{
+			Match m = Start();
+			Port port = m.Map.Ports.First(p => p.Quests.Count > 0);
+			HumanPlayer hp = EnterPort(m, port);
+			GameHost.ClickRegion("GameInPortTrade", "QuestsLabel");
+			GameHost.CloseMessages();
+
+			GameHost.ClickRegion("GameInPortQuests", "Item0");
+
+			Assert.Same(port.Quests[0], hp.Quests.Single());
+			Assert.Equal(hp.Id, port.Quests[0].Accepted.Single().PlayerId);
+			GameHost.ClickRegion("GameInPortQuests", "ButtonOk");
+			Assert.Equal(Match.State.PlayerControl, m.state);
+			GameHost.ClickRegion("Game", "QuestButton");
+			Assert.True(hp.ShowInfo);
+			Assert.Equal(0, hp.ShowInfoTab);
+		}
+
+		[Fact]
+		public void AFightWithAMonsterIsPlayedCardByCardToTheEnd()
+		{
+			Match m = Start();
+			HumanPlayer hp = m.single_human_player;
+			foreach (Attack a in hp.Attacks)
+				a.level = 6;
+			MapPathPoint tile = FreeNeighbour(m, hp);
+			Monster monster = Game.CreateMonster(tile.x, tile.y, 1, 1);
+			m.SignalCommand(new CommandSpawnMonster(monster));
+			m.FlushLocalCommands();
+			Player victim = m.GetPlayerAt(tile.x, tile.y, hp);
+
+			GameHost.ClickTile(tile.x, tile.y);
+			Assert.True(GameHost.Play(() => m.state == Match.State.PlayerAttack));
+			Assert.Same(victim, m.combat.victim);
+			for (int i = 0; i < 60 && m.combat.state != Combat.State.FightFinished; i++)
+			{
+				if (m.combat.state == Combat.State.PlayerInput && m.combat.attacker_input && m.combat.attacker_chosen_attack < 0)
+					GameHost.ClickRegion("GameAttack", "TopAttack0");
+				else
+					m.Update(0.5);
+			}
+			Assert.Empty(m.combat.victim_attacks_left);
+			int money = hp.Money;
+			GameHost.ClickRegion("GameAttack", "ButtonOk");
+			m.Update(0);
+
+			Assert.False(m.Players.ContainsValue(victim));
+			Assert.True(hp.Money > money);
+			Assert.Equal(Match.State.PlayerControl, m.state);
+		}
+
+		[Fact]
+		public void AMoneyPickupGivesMoney()
+		{
+			Match m = Start();
+			HumanPlayer hp = m.single_human_player;
+			MapPathPoint tile = FreeNeighbour(m, hp);
+			m.SignalCommand(new CommandSpawnPickup(tile.x, tile.y, Pickup.Type.Money));
+			m.FlushLocalCommands();
+			int money = hp.Money;
+
+			GameHost.ClickTile(tile.x, tile.y);
+			Assert.True(GameHost.Play(() => m.PlayerMessages.Count > 0));
+			GameHost.CloseMessages();
+
+			Assert.InRange(hp.Money - money, Global.Settings.PickupMoneyMin, Global.Settings.PickupMoneyMax);
+			Assert.Null(m.GetPlayerAt(tile.x, tile.y, hp));
+		}
+
+		[Fact]
+		public void EndingTheTurnLetsTheOthersMoveAndStartsANewTurn()
+		{
+			Match m = Start();
+			GameHost.ClickRegion("Game", "EndTurnButton");
+			Assert.DoesNotContain(m.single_human_player, m.PlayersInTurn);
+
+			Assert.True(GameHost.Play(() => m.Turn == 2));
+			Assert.Same(m.single_human_player, m.GetCurrentPlayer());
+			m.Update(0);
+			Assert.Equal(string.Format(Game.GetText("TurnStartedTrial"), m.single_human_player.Name, 2, m.TrialTurns - 2, m.TrialTurns), m.PlayerMessages.Last().msg);
+		}
+
+		[Fact]
+		public void AWonMatchEndsOnTheGameOverScreenAndFlagsTheMap()
+		{
+			MainMenu mm = GameHost.ToMainMenu();
+			GameHost.ClickMenuItem(Game.GetText("MainMenuNewGame"));
+			Menu new_game = mm.cur_menu;
+			GameHost.ClickMenuItem(Game.GetText("MainMenuStart"));
+			Match m = Game.match;
+			GameHost.CloseMessages();
+			m.WinCondition = new WealthWinnningCondition(m, 1);
+
+			GameHost.Frames(1);
+			Assert.True(m.GameOver);
+			Assert.Equal(m.single_human_player.Id, m.WinnerId);
+			Assert.True(Game.CurrentSettings.IsMapFinished(m.WinSetMap, m.WinSetDiff));
+			Assert.True(GameHost.RunUntil(() => Game.RealTime - m.GameOverStartTime > 4.1));
+			GameHost.ClickRegion("GameOverVictory", "ButtonOk");
+
+			Assert.IsType<MainMenu>(Game.CurrentControlMode);
+			Assert.True(mm.root_menu.menu_items.First(mi => mi.text == Game.GetText("MainMenuNewGame")).child_menu.menu_items[0].flag);
+		}
+
+		[Fact]
+		public void PastTheTrialTurnsUpsellShowsAndBackReturnsToTheMainMenu()
+		{
+			Match m = Start();
+			Assert.Equal(MainMenu.TrialTurnCount, m.TrialTurns);
+			m.Turn = m.TrialTurns + 1;
+
+			GameHost.Frames(1);
+			Assert.IsType<Upsell>(Game.CurrentControlMode);
+			GameHost.ClickRegion("Upsell", "ButtonBack");
+
+			Assert.IsType<MainMenu>(Game.CurrentControlMode);
+		}
+
+		[Fact]
+		public void LeavingThroughTheGameMenuPassesThroughUpsellInTheTrial()
+		{
+			Start();
+			GameHost.ClickRegion("Game", "MenuButton");
+			Assert.True(Game.match.GameMenuActive);
+			GameHost.ClickRegion("GameMenu", "MenuItem3");
+			GameHost.ClickRegion("GameMenu", "MenuItem0");
+			Assert.IsType<Upsell>(Game.CurrentControlMode);
+
+			GameHost.ClickRegion("Upsell", "ButtonBack");
+
+			Assert.IsType<MainMenu>(Game.CurrentControlMode);
+			Assert.False(Game.match.GameMenuActive);
+		}
+
+		[Fact]
+		public void UpgradePricesFollowTheSettingsTables()
+		{
+			Match m = Start();
+			HumanPlayer hp = EnterPort(m, TradePort(m));
+			Settings s = Global.Settings;
+			Assert.Equal(s.AttackUpgradePricesTable[0], hp.GetAttackPrice(1));
+			Assert.Equal(-1, hp.GetAttackPrice(s.AttackUpgradePricesTable.Count + 1));
+			Assert.Equal(s.SpeedUpgradePricesTable[0], hp.UpgradePrice(4));
+			Assert.Equal(s.CargoUpgradePricesTable[0], hp.UpgradePrice(3));
+			Assert.Equal(int.MaxValue, hp.UpgradePrice(5));
+			hp.Money = hp.UpgradePrice(3) - 1;
+			Assert.False(hp.Upgrade(3));
+			hp.Speed = s.PlayerSpeed + s.SpeedUpgradePricesTable.Count;
+			Assert.Equal(-1, hp.UpgradePrice(4));
+			Assert.False(hp.Upgrade(4));
+		}
+
+		[Fact]
+		public void TheLooserGetsABonusFromPickups()
+		{
+			Match m = GameHost.StartMatch(GameHost.MapIndex("Merchant Race"));
+			HumanPlayer hp = m.single_human_player;
+			HumanPlayer rich = new ValidHumanPlayers(m).Cast<HumanPlayer>().First(p => p != hp);
+			Assert.False(m.IsLooserBonusActive(hp));
+			rich.Money += Global.Settings.LooserBonusThreshold + 50;
+			rich.UpdateShipLevel();
+			Assert.True(m.IsLooserBonusActive(hp));
+
+			MapPathPoint tile = FreeNeighbour(m, hp);
+			m.SignalCommand(new CommandSpawnPickup(tile.x, tile.y, Pickup.Type.Money));
+			m.FlushLocalCommands();
+			int money = hp.Money;
+			GameHost.ClickTile(tile.x, tile.y);
+			Assert.True(GameHost.Play(() => m.PlayerMessages.Count > 0));
+			GameHost.CloseMessages();
+			Assert.True(hp.Money - money >= Math.Ceiling(Global.Settings.PickupMoneyMin * Global.Settings.LooserBonusMultiplier));
+		}
+
+		[Fact]
+		public void AnExploreQuestPaysItsRewardAndAnOverdueOneFails()
+		{
+			Match m = Start();
+			HumanPlayer hp = m.single_human_player;
+			Port port = m.Map.Ports.First(p => p.Quests.OfType<ExplorationQuest>().Any());
+			ExplorationQuest q = port.Quests.OfType<ExplorationQuest>().First();
+			Assert.Equal(0, q.AcceptByPlayer(hp));
+			Port target = m.Map.Ports.First(p => q.GetDestination() == p.Name);
+			int money = hp.Money;
+			EnterPort(m, target);
+			m.Update(0);
+			GameHost.CloseMessages();
+			Assert.Equal(money + q.ComputeQuestReward(), hp.Money);
+			Assert.Empty(hp.Quests);
+
+			FightQuest fq = new FightQuest(m, 1, port, 5, 2, new ValidMonsters(m).Cast<Monster>().First().Id);
+			port.Quests.Add(fq);
+			fq.AcceptByPlayer(hp);
+			m.Turn += 3;
+			m.Update(0);
+			Assert.Equal(string.Format(Game.GetText("QuestFailed"), fq.GetDestination()), m.PlayerMessages.Last().msg);
+			Assert.Empty(fq.Accepted);
+		}
+	}
+}
