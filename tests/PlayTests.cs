@@ -37,6 +37,18 @@ namespace At.Tests
 			return hp;
 		}
 
+		// Sails onto a money pickup placed next to the ship and closes its message.
+		static MapPathPoint TakeMoneyPickup(Match m, HumanPlayer hp)
+		{
+			MapPathPoint tile = FreeNeighbour(m, hp);
+			m.SignalCommand(new CommandSpawnPickup(tile.x, tile.y, Pickup.Type.Money));
+			m.FlushLocalCommands();
+			GameHost.ClickTile(tile.x, tile.y);
+			Assert.True(GameHost.Play(() => m.PlayerMessages.Count > 0));
+			GameHost.CloseMessages();
+			return tile;
+		}
+
 		static Port TradePort(Match m)
 		{
 			return m.Map.Ports.First(p => p.ArtefactInPort < 0);
@@ -215,14 +227,9 @@ namespace At.Tests
 		{
 			Match m = Start();
 			HumanPlayer hp = m.single_human_player;
-			MapPathPoint tile = FreeNeighbour(m, hp);
-			m.SignalCommand(new CommandSpawnPickup(tile.x, tile.y, Pickup.Type.Money));
-			m.FlushLocalCommands();
 			int money = hp.Money;
 
-			GameHost.ClickTile(tile.x, tile.y);
-			Assert.True(GameHost.Play(() => m.PlayerMessages.Count > 0));
-			GameHost.CloseMessages();
+			MapPathPoint tile = TakeMoneyPickup(m, hp);
 
 			Assert.InRange(hp.Money - money, Global.Settings.PickupMoneyMin, Global.Settings.PickupMoneyMax);
 			Assert.Null(m.GetPlayerAt(tile.x, tile.y, hp));
@@ -322,13 +329,8 @@ namespace At.Tests
 			rich.UpdateShipLevel();
 			Assert.True(m.IsLooserBonusActive(hp));
 
-			MapPathPoint tile = FreeNeighbour(m, hp);
-			m.SignalCommand(new CommandSpawnPickup(tile.x, tile.y, Pickup.Type.Money));
-			m.FlushLocalCommands();
 			int money = hp.Money;
-			GameHost.ClickTile(tile.x, tile.y);
-			Assert.True(GameHost.Play(() => m.PlayerMessages.Count > 0));
-			GameHost.CloseMessages();
+			TakeMoneyPickup(m, hp);
 			Assert.True(hp.Money - money >= Math.Ceiling(Global.Settings.PickupMoneyMin * Global.Settings.LooserBonusMultiplier));
 		}
 

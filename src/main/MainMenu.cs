@@ -64,31 +64,13 @@ namespace At
 			new_game_menu.Eval += (id) => UpdateFlags();
 			UpdateFlags();
 
-			Menu settings_menu = new Menu();
-			MenuItemPercent mvol_slider = new MenuItemPercent("mvol", "Music volume", 10, (int)(game.CurrentSettings.MusicVolume * 100.0f));
-			MenuItemPercent svol_slider = new MenuItemPercent("svol", "Sound volume", 10, (int)(game.CurrentSettings.SoundVolume * 100.0f));
-			settings_menu += mvol_slider;
-			settings_menu += svol_slider;
-			settings_menu.Enter += (id) =>
-			{
-				mvol_slider.SetValue((int)(game.CurrentSettings.MusicVolume * 100.0f));
-				svol_slider.SetValue((int)(game.CurrentSettings.SoundVolume * 100.0f));
-			};
-			settings_menu.Eval += (id) =>
-			{
-				game.CurrentSettings.MusicVolume = mvol_slider.GetValue() * 0.01f;
-				game.CurrentSettings.SoundVolume = svol_slider.GetValue() * 0.01f;
-				game.ApplySettings();
-				game.SaveSettings();
-			};
-
 			Menu m_menu = new Menu();
 			if (File.Exists(SavePath))
 				m_menu += new MenuItem(game.GetText("MainMenuContinue"), OnContinue);
 			m_menu += new MenuItem(game.GetText("MainMenuNewGame"), new_game_menu);
 			m_menu += new MenuItem(game.GetText("MainMenuTutorial"), OnTutorial);
 			m_menu += new MenuItem(game.GetText("HelpHowToPlay"), new MenuScreen(game, "Explore", "Trading", "Fighting", "Quests"));
-			m_menu += new MenuItem(game.GetText("HelpSettings"), settings_menu);
+			m_menu += new MenuItem(game.GetText("HelpSettings"), GameMenu.CreateSettingsMenu(game));
 			m_menu += new MenuItem(game.GetText("MainMenuCredits"), new ScrollingScreen(game, "Credits", 30, "CreditsThanks"));
 			m_menu += new MenuItem(game.GetText("MainMenuQuit"), OnMenuExit);
 			root_menu = cur_menu = m_menu;

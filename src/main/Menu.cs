@@ -663,10 +663,9 @@ namespace At
         {
         }
 
-        // Special menu for in-game
-        public override void BuildMenu()
+        // The volumes, applied and saved as they change.
+        public static Menu CreateSettingsMenu(AtGame game)
         {
-
             Menu settings_menu = new Menu();
             MenuItemPercent mvol_slider = new MenuItemPercent("mvol", "Music volume", 10, (int)(game.CurrentSettings.MusicVolume * 50.0f));
             MenuItemPercent svol_slider = new MenuItemPercent("svol", "Sound volume", 10, (int)(game.CurrentSettings.SoundVolume * 50.0f));
@@ -679,11 +678,18 @@ namespace At
             };
             settings_menu.Eval += (id) =>
             {
-                this.game.CurrentSettings.MusicVolume = mvol_slider.GetValue() * 0.01f;
-                this.game.CurrentSettings.SoundVolume = svol_slider.GetValue() * 0.01f;
-                this.game.ApplySettings();
-                this.game.SaveSettings();
+                game.CurrentSettings.MusicVolume = mvol_slider.GetValue() * 0.01f;
+                game.CurrentSettings.SoundVolume = svol_slider.GetValue() * 0.01f;
+                game.ApplySettings();
+                game.SaveSettings();
             };
+            return settings_menu;
+        }
+
+        // Special menu for in-game
+        public override void BuildMenu()
+        {
+            Menu settings_menu = CreateSettingsMenu(game);
 
 
             Menu help_menu = new MenuScreen(game, "Explore", "Trading", "Fighting", "Quests");
