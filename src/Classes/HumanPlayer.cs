@@ -171,15 +171,10 @@ namespace At
 			return Match.IsHumanPlayer(this) && match.Game.IsLocalPlayer(this) ? match.Game.gamepad : null;
 		}
 
-		bool IsLocalHuman()
-		{
-			return IsCurrentLocalHumanPlayer();
-		}
-
 		public override void Control()
 		{
 			UpdateShipLevel();
-			if (!IsLocalHuman())
+			if (!IsCurrentLocalHumanPlayer())
 				return;
 			AtGame game = match.Game;
 			if (PossibleTargetTiles == null)
@@ -296,7 +291,7 @@ namespace At
 			UpdateShipLevel();
 			if (PortTradeMenuDirty)
 				BuildPortTradeMenu();
-			if (!IsLocalHuman())
+			if (!IsCurrentLocalHumanPlayer())
 				return;
 			AtGame game = match.Game;
 			if (game.ButtonClicked("TradeLabel"))
