@@ -223,6 +223,29 @@ namespace At.Tests
 		}
 
 		[Fact]
+		public void AFightBetweenAComputerCaptainAndAMonsterEndsAndTheTurnsGoOn()
+		{
+			Match m = GameHost.StartMatch(GameHost.MapIndex("Merchant Race"));
+			HumanPlayer ai = new ValidHumanPlayers(m).Cast<HumanPlayer>().First(p => !Match.IsHumanPlayer(p));
+			foreach (Attack a in ai.Attacks)
+				a.level = 6;
+			MapPathPoint tile = FreeNeighbour(m, ai);
+			Monster monster = Game.CreateMonster(tile.x, tile.y, 1, 1);
+			monster.SetAI_Wander(3, 3);
+			m.SignalCommand(new CommandSpawnMonster(monster));
+			m.FlushLocalCommands();
+			Player spawned = m.GetPlayerAt(tile.x, tile.y, ai);
+			ai.Money = 0;
+
+			GameHost.ClickRegion("Game", "EndTurnButton");
+
+			Assert.True(GameHost.Play(() => m.Turn == 2 && m.state == Match.State.PlayerControl));
+			Assert.True(m.combat.Silent);
+			Assert.False(m.Players.ContainsValue(spawned));
+			Assert.True(ai.Money > 0);
+		}
+
+		[Fact]
 		public void AMoneyPickupGivesMoney()
 		{
 			Match m = Start();

@@ -1872,6 +1872,7 @@ namespace At
                         }
                     }
                     break;
+                case Combat.State.SilentAfterFight:
                 case Combat.State.WaitAfterFight:
                     {
                         double dt = match.t - combat.state_change_t;
@@ -1952,7 +1953,6 @@ namespace At
                         }
                     }
                     break;
-                case Combat.State.SilentAfterFight:
                 case Combat.State.WaitForButton:
                     break;
                 default:
