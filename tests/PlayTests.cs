@@ -163,6 +163,7 @@ namespace At.Tests
 			GameHost.ClickRegion("GameInPortUpgrade", "Price3");
 
 			Assert.Equal(1u << port.ArtefactInPort, hp.ArtefactMask);
+			Assert.Equal(Match.State.PlayerInPort, m.state);
 			Assert.Equal(1000 - price, hp.Money);
 			Assert.Equal(0, hp.UpgradePrice(5));
 			Assert.Equal(1, m.ArtefactPurchases[port.ArtefactInPort]);

@@ -434,8 +434,6 @@ namespace At
 					int a = CurrentPort.ArtefactInPort;
 					ArtefactMask |= 1u << a;
 					match.ArtefactPurchases[a]++;
-					if (Match.IsHumanPlayer(this))
-						match.ShowPlayerMessage(string.Format(match.Game.GetText("ArtefactBought"), a + 1), null, this);
 					ShowTutorial(ref match.TutorialMessageShownArtefact, "TutorialArtefact");
 					break;
 				default: GetAttackByType((AttackType)index).level++; break;
