@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Xunit;
 
 namespace At.Tests
@@ -73,6 +76,23 @@ namespace At.Tests
 			GameHost.Play(() => false, 8);
 			Assert.Equal(target.x, hp.ShipX);
 			Assert.Equal(target.y, hp.ShipY);
+		}
+
+		[Fact]
+		public void TheMinimapCloudsTheSeaNotYetSeen()
+		{
+			Match m = Start();
+			GameHost.Frames(1);
+			RenderTarget2D rt = (RenderTarget2D)typeof(GameControlMode).GetField("rt_minimap", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Game.GetGameControlMode());
+			Color[] px = new Color[rt.Width * rt.Height];
+			rt.GetData(px);
+			Texture2D clouds = Game.GetIcon("minimap_clouds").TextureHandle;
+			Color[] cloud = new Color[clouds.Width * clouds.Height];
+			clouds.GetData(cloud);
+			int mb = m.MapBorder;
+			Island isle = m.Map.Islands.First(i => !m.single_human_player.VisibleBitmap[i.X + mb, i.Y + mb] && i.Mask.IsUsed(0, 0));
+
+			Assert.Equal(cloud[0], px[((isle.Y + mb) * 8 + 4) * rt.Width + (isle.X + mb) * 8 + 4]);
 		}
 
 		[Fact]

@@ -1,6 +1,6 @@
 // Stand-in for the game's sprite shader (the effect behind AtGame.eff_sprites and the At.SpriteEffect
 // modes): no shader compiler runs here, so no custom Effect can be built. The values the code sets are
-// only kept; AtGame draws every mode with SpriteBatch alone.
+// only kept; AtGame draws every mode with SpriteBatch alone (MinimapTile with the kept MinimapTexture).
 using System.Collections.Generic;
 
 namespace At

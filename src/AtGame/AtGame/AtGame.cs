@@ -435,7 +435,8 @@ namespace At
 		}
 
 		// src is in texture coordinates (0..1); a negative dest width or height mirrors the sprite.
-		// Every SpriteEffect mode is drawn as a plain alpha-blended sprite; NormalClipped is cut to ClipWindow.
+		// Every SpriteEffect mode is drawn as a plain alpha-blended sprite; NormalClipped is cut to ClipWindow,
+		// and MinimapTile covers its rectangle with the texture handed in as MinimapTexture.
 		public void SpriteDraw(Texture2D tex, FRectangle dest, FRectangle src, Color col, SpriteEffect eff, float rotation)
 		{
 			SpriteEffects flip = SpriteEffects.None;
@@ -450,6 +451,12 @@ namespace At
 				dest.Y += dest.Height;
 				dest.Height = -dest.Height;
 				flip |= SpriteEffects.FlipVertically;
+			}
+			if (eff == SpriteEffect.MinimapTile)
+			{
+				Vector4 r = (Vector4)eff_sprites.Parameters["MinimapTextureRect"].Value;
+				tex = (Texture2D)eff_sprites.Parameters["MinimapTexture"].Value;
+				src = new FRectangle(r.X, r.Y, r.Z, r.W);
 			}
 			if (eff == SpriteEffect.NormalClipped && !ClipRectangle(ref dest, ref src, flip))
 				return;
