@@ -133,6 +133,7 @@ namespace At.Tests
 			Frames(2);
 			for (int i = 0; i < 20 && Game.match.PlayerMessages.Count > 0; i++)
 				ClickRegion(Game.match.PlayerMessages[0].big ? "PlayerControlMessageBig" : "PlayerControlMessage", "ButtonOk");
+			Game.ClearMouseState();
 		}
 
 		// Clicks the main menu's item with this text.

@@ -33,13 +33,14 @@ namespace At.Tests
 		{
 			AtGame game = GameHost.Game;
 			int generated = (game.GetControlMode("MainMenu") as MainMenu).GameMaps.Count;
+			int[] width = { 20, 28, 36 }, height = { 16, 22, 28 };
 			for (int size = 0; size < 3; size++)
 			{
 				Match m = GameHost.StartMatch(generated + size, 2);
 
-				Assert.Equal(Map.GetGeneratedSetting(2, size, "Width"), m.Map.Width);
-				Assert.Equal(Map.GetGeneratedSetting(2, size, "Height"), m.Map.Height);
-				Assert.Equal(1 + Map.GetGeneratedSetting(2, size, "AIPlayers"), new ValidHumanPlayers(m).Cast<object>().Count());
+				Assert.Equal(width[size], m.Map.Width);
+				Assert.Equal(height[size], m.Map.Height);
+				Assert.Equal(2 + size, new ValidHumanPlayers(m).Cast<object>().Count());
 				Assert.Equal(3, m.Map.Ports.Count(p => p.ArtefactInPort >= 0));
 				Assert.IsType<FinalMonsterWinningCondition>(m.WinCondition);
 				Assert.NotEmpty(m.Map.BestUpgradePairs);
@@ -82,15 +83,14 @@ namespace At.Tests
 		[Fact]
 		public void PricesRiseWithDistanceFromAGoodsCentre()
 		{
-			Match m = GameHost.StartMatch(0);
-			Map map = m.Map;
-			int max = Global.Settings.MaxPrice - 1, range = Global.Settings.PriceRange;
-			Assert.Equal(1, map.PriceByDistance(0, range, max));
-			Assert.Equal(max, map.PriceByDistance(range * 3, range, max));
-			for (int d = 1; d < range * 2; d++)
-				Assert.True(map.PriceByDistance(d, range, max) >= map.PriceByDistance(d - 1, range, max));
-			foreach (Port p in map.Ports)
-				Assert.Equal(map.PriceByDistance(map.Distance(p.X, p.Y, map.TeaCenter.x, map.TeaCenter.y), range, max), p.StaticGoodsPrices[(int)MatchGood.Tea]);
+			Map map = GameHost.StartMatch(0).Map;
+			MapPathPoint[] centres = { map.TeaCenter, map.SpiceCenter, map.FruitCenter };
+			for (int g = 0; g < 3; g++)
+			{
+				int[] prices = map.Ports.OrderBy(p => map.Distance(p.X, p.Y, centres[g].x, centres[g].y)).Select(p => p.StaticGoodsPrices[g]).ToArray();
+				Assert.True(prices.First() < prices.Last());
+				Assert.Equal(prices.OrderBy(x => x), prices);
+			}
 		}
 	}
 }

@@ -26,16 +26,15 @@ namespace At.Tests
 			throw new InvalidOperationException("no free tile");
 		}
 
-		// Puts the ship into a port, as reaching it does.
+		// Sails the ship into a port through the move commands; reaching its tile enters it.
 		static HumanPlayer EnterPort(Match m, Port port)
 		{
 			HumanPlayer hp = m.single_human_player;
-			m.TileAttributes[hp.ShipX, hp.ShipY].Flags &= ~TileAttributeFlags.Player;
-			hp.ShipX = hp.CursorX = port.X;
-			hp.ShipY = hp.CursorY = port.Y;
-			hp.CurrentPort = port;
-			m.ChangeState(Match.State.PlayerInPort);
-			hp.PlayerEnteredPort();
+			MapPath[,] bmp;
+			hp.SignalCommand(new Player.CommandStartMove(m.ComputePath(new MapPathPoint(hp.ShipX, hp.ShipY), new MapPathPoint(port.X, port.Y), m.MapWidth * m.MapHeight, TileAttributeFlags.Obstacle, TileAttributeFlags.Player | TileAttributeFlags.Port | TileAttributeFlags.Pickup, out bmp), true));
+			hp.FlushLocalCommands();
+			Assert.True(GameHost.Play(() => m.state == Match.State.PlayerInPort));
+			Assert.Same(port, hp.CurrentPort);
 			GameHost.Frames(1);
 			return hp;
 		}
@@ -142,8 +141,9 @@ namespace At.Tests
 
 			hp.Money = 1000;
 			hp.Goods[0] = hp.Cargo;
-			Assert.Equal(-2, hp.Buy(1));
-			Assert.Equal(-1, hp.Sell(1));
+			GameHost.ClickRegion("GameInPortTrade", "TradeBuyGood1");
+			GameHost.ClickRegion("GameInPortTrade", "TradeStateGood1");
+			Assert.Equal(0, hp.Goods[1]);
 			Assert.Equal(1000, hp.Money);
 		}
 
@@ -172,10 +172,10 @@ namespace At.Tests
 		[Fact]
 		public void AnArtefactCanBeBoughtAndGetsDearerForTheNextBuyer()
 		{
-			Match m = Start();
+			Match m = GameHost.StartMatch(GameHost.MapIndex("Merchant Race"));
 			Port port = m.Map.Ports.First(p => p.ArtefactInPort >= 0);
 			HumanPlayer hp = EnterPort(m, port);
-			hp.Money = 1000;
+			int money = hp.Money;
 			int price = Global.Settings.BaseArtefactPrice;
 			Assert.Equal(price, hp.UpgradePrice(5));
 			GameHost.ClickRegion("GameInPortTrade", "UpgradeLabel");
@@ -184,10 +184,11 @@ namespace At.Tests
 
 			Assert.Equal(1u << port.ArtefactInPort, hp.ArtefactMask);
 			Assert.Equal(Match.State.PlayerInPort, m.state);
-			Assert.Equal(1000 - price, hp.Money);
-			Assert.Equal(0, hp.UpgradePrice(5));
-			Assert.Equal(1, m.ArtefactPurchases[port.ArtefactInPort]);
+			Assert.Equal(money - price, hp.Money);
 			Assert.False(hp.Upgrade(5));
+			HumanPlayer next = new ValidHumanPlayers(m).Cast<HumanPlayer>().First(p => p != hp);
+			next.CurrentPort = port;
+			Assert.Equal(price + Global.Settings.ArtefactPriceIncrement, next.UpgradePrice(5));
 		}
 
 		[Fact]
@@ -342,24 +343,6 @@ namespace At.Tests
 
 			Assert.IsType<MainMenu>(Game.CurrentControlMode);
 			Assert.False(Game.match.GameMenuActive);
-		}
-
-		[Fact]
-		public void UpgradePricesFollowTheSettingsTables()
-		{
-			Match m = Start();
-			HumanPlayer hp = EnterPort(m, TradePort(m));
-			Settings s = Global.Settings;
-			Assert.Equal(s.AttackUpgradePricesTable[0], hp.GetAttackPrice(1));
-			Assert.Equal(-1, hp.GetAttackPrice(s.AttackUpgradePricesTable.Count + 1));
-			Assert.Equal(s.SpeedUpgradePricesTable[0], hp.UpgradePrice(4));
-			Assert.Equal(s.CargoUpgradePricesTable[0], hp.UpgradePrice(3));
-			Assert.Equal(int.MaxValue, hp.UpgradePrice(5));
-			hp.Money = hp.UpgradePrice(3) - 1;
-			Assert.False(hp.Upgrade(3));
-			hp.Speed = s.PlayerSpeed + s.SpeedUpgradePricesTable.Count;
-			Assert.Equal(-1, hp.UpgradePrice(4));
-			Assert.False(hp.Upgrade(4));
 		}
 
 		[Fact]

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Net;
 using Xunit;
 
 namespace At.Tests
@@ -13,7 +14,7 @@ namespace At.Tests
 		[Fact]
 		public void AHostedNetworkGamePlaysThroughTheSession()
 		{
-			MainMenu mm = GameHost.ToMainMenu();
+			GameHost.ToMainMenu();
 			GameHost.ClickMenuItem(Game.GetText("MainMenuNewGame"));
 			GameHost.ClickMenuItem(Game.GetText("MainMenuNetworkGame"));
 			Assert.IsType<GameControlMode>(Game.CurrentControlMode);
@@ -21,17 +22,21 @@ namespace At.Tests
 			HumanPlayer hp = Game.match.single_human_player;
 			Assert.Same(hp, Game.ns.LocalGamers[0].Tag);
 			GameHost.CloseMessages();
+			hp.UpdateTargets();
+			MapPathPoint target = hp.PossibleTargetTiles.Last(p => Game.match.TileAttributes[p.x, p.y].Flags == TileAttributeFlags.Nothing);
+			hp.CmdCursorMove(target.x, target.y);
 
-			GameHost.ClickRegion("Game", "EndTurnButton");
-			Assert.True(GameHost.RunUntil(() => Game.match.Turn == 2));
-			Assert.True(hp.stat_packet_max > 0);
-			Assert.True(Game.ns.LocalGamers[0].IsDataAvailable);
+			// A move as another gamer of the session sends it: the match decodes and runs it.
+			PacketWriter pw = new PacketWriter();
+			pw.Write((byte)Net.PacketType.PlayerCommands);
+			pw.Write((byte)(Game.ns.LocalGamers[0].Id + 1));
+			pw.Write(hp.Id);
+			new Player.CommandStartMove(hp.CurrentPath, true).WriteTo(pw);
+			pw.Write((byte)123);
+			Game.ns.LocalGamers[0].SendData(pw, SendDataOptions.ReliableInOrder);
 
-			GameHost.ClickRegion("Game", "MenuButton");
-			GameHost.ClickRegion("GameMenu", "MenuItem3");
-			GameHost.ClickRegion("GameMenu", "MenuItem0");
-			GameHost.ClickRegion("Upsell", "ButtonBack");
-			Assert.IsType<MainMenu>(Game.CurrentControlMode);
+			Assert.True(GameHost.Play(() => hp.ShipX == target.x && hp.ShipY == target.y, 20));
+			GameHost.ToMainMenu();
 			Assert.Null(Game.ns);
 		}
 

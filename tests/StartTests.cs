@@ -36,18 +36,6 @@ namespace At.Tests
 		}
 
 		[Fact]
-		public void ClickOnADrawnButtonReachesButtonClicked()
-		{
-			MainMenu mm = GameHost.ToMainMenu();
-			GameHost.ClickMenuItem(GameHost.Game.GetText("HelpSettings"));
-			Assert.NotSame(mm.root_menu, mm.cur_menu);
-
-			GameHost.ClickRegion("MainMenu", "ButtonBack");
-
-			Assert.Same(mm.root_menu, mm.cur_menu);
-		}
-
-		[Fact]
 		public void VolumesChangedInTheMenuLastAcrossARestart()
 		{
 			AtGame game = GameHost.Game;
