@@ -1106,6 +1106,53 @@ namespace At
 				p.Write(type_name);
 				player.WriteTo(p);
 			}
+
+			// the turn, the ports' and the players' quests, spawns and limits, artefacts and tutorial hints
+			p.Write(PlayersInTurn.Count);
+			foreach (Player player in PlayersInTurn) {
+				p.Write(player.Id);
+			}
+			foreach (Port port in Map.Ports) {
+				p.Write(port.Quests.Count);
+				foreach (Quest q in port.Quests) {
+					p.Write(q.GetType().FullName);
+					q.WriteTo(p);
+				}
+			}
+			foreach (HumanPlayer hp in new ValidHumanPlayers(this)) {
+				p.Write(hp.Quests.Count);
+				foreach (Quest q in hp.Quests) {
+					Port port = Map.Ports.First(qp => qp.Quests.Contains(q));
+					p.Write(Map.Ports.IndexOf(port));
+					p.Write(port.Quests.IndexOf(q));
+				}
+			}
+			p.Write(TurnLastPickupSpawned);
+			p.Write(PickupMaxCount);
+			p.Write(TurnLastMonsterSpawned);
+			p.Write(MonsterMaxCount);
+			p.Write(TurnLastQuestSpawned);
+			p.Write(QuestMaxCount);
+			foreach (int purchases in ArtefactPurchases) {
+				p.Write(purchases);
+			}
+			p.Write(AllArtefactsFound);
+			p.Write(FinalMonsterPosition != null);
+			if (FinalMonsterPosition != null) {
+				FinalMonsterPosition.WriteTo(p);
+			}
+			p.Write(TutorialMessagesActive);
+			p.Write(TutorialMessageShownPort);
+			p.Write(TutorialMessageShownUpgrade);
+			p.Write(TutorialMessageShownQuest);
+			p.Write(TutorialMessageShownFight);
+			p.Write(TutorialMessageShownMoney);
+			p.Write(TutorialMessageShownCargo);
+			p.Write(TutorialMessageShownSpeed);
+			p.Write(TutorialMessageShownWhirpool);
+			p.Write(TutorialMessageShownArtefact);
+			p.Write(TutorialMessageShownAllArtefacts);
+			p.Write(TutorialMessageShownWin);
 		}
 
 		public void ReadFrom(BinaryReader p)
@@ -1145,6 +1192,51 @@ namespace At
 				player.ReadFrom(p);
 				Players[player.Id] = player;
 			}
+
+			int in_turn = p.ReadInt32();
+			for (int i = 0; i < in_turn; ++i) {
+				PlayersInTurn.Add(Players[p.ReadUInt32()]);
+			}
+			foreach (Port port in Map.Ports) {
+				int quest_count = p.ReadInt32();
+				for (int i = 0; i < quest_count; ++i) {
+					Quest q = System.Activator.CreateInstance(System.Type.GetType(p.ReadString())) as Quest;
+					q.ReadFrom(p);
+					port.Quests.Add(q);
+				}
+			}
+			foreach (HumanPlayer hp in new ValidHumanPlayers(this)) {
+				int quest_count = p.ReadInt32();
+				for (int i = 0; i < quest_count; ++i) {
+					hp.Quests.Add(Map.Ports[p.ReadInt32()].Quests[p.ReadInt32()]);
+				}
+			}
+			TurnLastPickupSpawned = p.ReadInt32();
+			PickupMaxCount = p.ReadInt32();
+			TurnLastMonsterSpawned = p.ReadInt32();
+			MonsterMaxCount = p.ReadInt32();
+			TurnLastQuestSpawned = p.ReadInt32();
+			QuestMaxCount = p.ReadInt32();
+			for (int i = 0; i < ArtefactPurchases.Length; ++i) {
+				ArtefactPurchases[i] = p.ReadInt32();
+			}
+			AllArtefactsFound = p.ReadBoolean();
+			if (p.ReadBoolean()) {
+				FinalMonsterPosition = new MapPathPoint();
+				FinalMonsterPosition.ReadFrom(p);
+			}
+			TutorialMessagesActive = p.ReadBoolean();
+			TutorialMessageShownPort = p.ReadBoolean();
+			TutorialMessageShownUpgrade = p.ReadBoolean();
+			TutorialMessageShownQuest = p.ReadBoolean();
+			TutorialMessageShownFight = p.ReadBoolean();
+			TutorialMessageShownMoney = p.ReadBoolean();
+			TutorialMessageShownCargo = p.ReadBoolean();
+			TutorialMessageShownSpeed = p.ReadBoolean();
+			TutorialMessageShownWhirpool = p.ReadBoolean();
+			TutorialMessageShownArtefact = p.ReadBoolean();
+			TutorialMessageShownAllArtefacts = p.ReadBoolean();
+			TutorialMessageShownWin = p.ReadBoolean();
 
 			IslandsDirty = true;
 			dt = 0.0f;

@@ -72,7 +72,12 @@ namespace At.Tests
 		[Fact]
 		public void AMatchWrittenAndReadBackKeepsItsMapPortsAndPlayers()
 		{
-			Match m = GameHost.StartMatch(GameHost.MapIndex("Quick Fortune"));
+			Match m = GameHost.StartMatch(GameHost.MapIndex("Island Hopping"));
+			HumanPlayer hp = m.single_human_player;
+			Port port = m.Map.Ports.First(p => p.Quests.Count > 0);
+			port.Quests[0].AcceptByPlayer(hp);
+			hp.VisitedPorts.Add(port);
+			hp.TileMovesInThisTurn = 2;
 			MemoryStream ms = new MemoryStream();
 			m.WriteTo(new BinaryWriter(ms));
 			ms.Position = 0;
@@ -96,6 +101,17 @@ namespace At.Tests
 				Assert.Equal(p.Attacks.Select(a => a.card.Name + a.level), q.Attacks.Select(a => a.card.Name + a.level));
 			}
 			Assert.Equal(m.Players.Count, copy.Players.Count);
+			HumanPlayer chp = (HumanPlayer)copy.Players[hp.Id];
+			Port cport = copy.Map.Ports[m.Map.Ports.IndexOf(port)];
+			Assert.Equal(m.Map.Ports.Select(p => p.Quests.Count), copy.Map.Ports.Select(p => p.Quests.Count));
+			Assert.Equal(port.Quests[0].GetDescription() + port.Quests[0].ExpireTurn, cport.Quests[0].GetDescription() + cport.Quests[0].ExpireTurn);
+			Assert.Equal(hp.Id, cport.Quests[0].Accepted.Single().PlayerId);
+			Assert.Same(cport.Quests[0], chp.Quests.Single());
+			Assert.Same(cport, chp.VisitedPorts.Single());
+			Assert.Equal(2, chp.TileMovesInThisTurn);
+			Assert.Equal(m.PlayersInTurn.Select(p => p.Id), copy.PlayersInTurn.Select(p => p.Id));
+			Assert.Equal(new[] { m.PickupMaxCount, m.MonsterMaxCount, m.QuestMaxCount, m.TurnLastPickupSpawned, m.TurnLastMonsterSpawned, m.TurnLastQuestSpawned },
+				new[] { copy.PickupMaxCount, copy.MonsterMaxCount, copy.QuestMaxCount, copy.TurnLastPickupSpawned, copy.TurnLastMonsterSpawned, copy.TurnLastQuestSpawned });
 		}
 	}
 }

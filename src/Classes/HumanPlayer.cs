@@ -524,6 +524,14 @@ namespace At
 			w.Write(AllArtefactsFound);
 			w.Write(TileMovesInThisTurn);
 			w.Write(AttackedThisTurn);
+			w.Write(AttackedFinalMonsterInThisTurn);
+			w.Write(ExtraSpeedTurn);
+			w.Write(SlowdownTurn);
+			w.Write(GoalMsgDisplayed);
+			w.Write(TurnStartMsgDisplayed);
+			w.Write(VisitedPorts.Count);
+			foreach (Port p in VisitedPorts)
+				w.Write(match.Map.Ports.IndexOf(p));
 			for (int y = 0; y < VisibleBitmap.GetLength(1); y++)
 				for (int x = 0; x < VisibleBitmap.GetLength(0); x++)
 					w.Write(VisibleBitmap[x, y]);
@@ -541,6 +549,14 @@ namespace At
 			AllArtefactsFound = r.ReadBoolean();
 			TileMovesInThisTurn = r.ReadInt32();
 			AttackedThisTurn = r.ReadBoolean();
+			AttackedFinalMonsterInThisTurn = r.ReadBoolean();
+			ExtraSpeedTurn = r.ReadInt32();
+			SlowdownTurn = r.ReadInt32();
+			GoalMsgDisplayed = r.ReadBoolean();
+			TurnStartMsgDisplayed = r.ReadBoolean();
+			int visited = r.ReadInt32();
+			for (int i = 0; i < visited; i++)
+				VisitedPorts.Add(match.Map.Ports[r.ReadInt32()]);
 			for (int y = 0; y < VisibleBitmap.GetLength(1); y++)
 				for (int x = 0; x < VisibleBitmap.GetLength(0); x++)
 					VisibleBitmap[x, y] = r.ReadBoolean();

@@ -127,6 +127,7 @@ namespace At
 				w.Write(match.WinSetMap);
 				w.Write(match.WinSetDiff);
 				match.WriteTo(w);
+				match.WinCondition.WriteTo(w);
 			}
 		}
 
@@ -136,31 +137,27 @@ namespace At
 			Match match = new Match();
 			match.Game = game;
 			game.match = match;
-			string template;
-			bool tutorial;
-			using (BinaryReader r = new BinaryReader(File.OpenRead(SavePath)))
-			{
-				template = r.ReadString();
-				tutorial = r.ReadBoolean();
-				match.WinSetMap = r.ReadInt32();
-				match.WinSetDiff = r.ReadInt32();
-				match.ReadFrom(r);
-			}
-			File.Delete(SavePath);
+			BinaryReader r = new BinaryReader(File.OpenRead(SavePath));
+			string template = r.ReadString();
+			bool tutorial = r.ReadBoolean();
+			match.WinSetMap = r.ReadInt32();
+			match.WinSetDiff = r.ReadInt32();
+			match.ReadFrom(r);
 			match.Map.ComputeStaticMapData(match);
 			foreach (Player p in new ValidPlayers(match.Players))
 			{
 				if (Match.IsHumanPlayer(p) && match.single_human_player == null)
 					match.single_human_player = p as HumanPlayer;
-				p.TurnStarted();
-				if (p.IsPlaying())
-					match.PlayersInTurn.Add(p);
+				else if (p is ComputerPlayer)
+					p.TurnStarted(); // a computer captain's plans for the turn are not saved
 			}
-			match.PlayersInTurn.Sort(Match.PlayerIdCompare);
 			MapTemplate t = game.map_templates.Map.FirstOrDefault(m => m.Name == template);
 			if (t != null)
 				match.WinCondition = CreateWinCondition(match, t);
 			match.WinCondition.IsTutorial = tutorial;
+			match.WinCondition.ReadFrom(r);
+			r.Close();
+			File.Delete(SavePath);
 			if (AtGame.IsTrialMode())
 				match.TrialTurns = TrialTurnCount;
 			match.ChangeState(Match.State.PlayerControl);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.IO;
 
 namespace At
 {
@@ -28,6 +29,24 @@ namespace At
             TurnsToFinish = turnsFinish;
 
             DescTextId = "QuestExploreDesc" + m.Rnd.Next(8);
+        }
+
+        public ExplorationQuest()
+        {
+        }
+
+        public override void WriteTo(BinaryWriter w)
+        {
+            base.WriteTo(w);
+            w.Write(Match.Map.Ports.IndexOf(TargetPort));
+            w.Write(DescTextId);
+        }
+
+        public override void ReadFrom(BinaryReader r)
+        {
+            base.ReadFrom(r);
+            TargetPort = Match.Map.Ports[r.ReadInt32()];
+            DescTextId = r.ReadString();
         }
 
         public override string GetTypeTextId()

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace At
 {
     public class FightQuest : Quest
@@ -28,6 +30,32 @@ namespace At
 
             TargetMonsterName = target.Name;
             TargetMonsterLevel = target.DisplayLevel;
+        }
+
+        public FightQuest()
+        {
+        }
+
+        public override void WriteTo(BinaryWriter w)
+        {
+            base.WriteTo(w);
+            w.Write(TargetId);
+            w.Write(Match.Map.Ports.IndexOf(TargetPort));
+            w.Write(Winner != null ? Winner.Id : uint.MaxValue);
+            w.Write(WinnerReward);
+            w.Write(TargetMonsterName);
+            w.Write(TargetMonsterLevel);
+        }
+
+        public override void ReadFrom(BinaryReader r)
+        {
+            base.ReadFrom(r);
+            TargetId = r.ReadUInt32();
+            TargetPort = Match.Map.Ports[r.ReadInt32()];
+            Winner = Match.GetPlayerById(r.ReadUInt32());
+            WinnerReward = r.ReadInt32();
+            TargetMonsterName = r.ReadString();
+            TargetMonsterLevel = r.ReadInt32();
         }
 
         public override string GetDestination()

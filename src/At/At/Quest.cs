@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.IO;
 using System.Collections.Generic;
 
 namespace At
@@ -118,6 +119,44 @@ namespace At
 
         public virtual void OnKill(Player winner, Player looser)
         {
+        }
+
+        public Quest()
+        {
+        }
+
+        public virtual void WriteTo(BinaryWriter w)
+        {
+            w.Write(Level);
+            w.Write((byte)CurState);
+            w.Write(CreateTurn);
+            w.Write(ExpireTurn);
+            w.Write(TurnsToFinish);
+            w.Write(Accepted.Count);
+            foreach (PlayerQuest pq in Accepted)
+            {
+                w.Write(pq.PlayerId);
+                w.Write(pq.StartTurn);
+            }
+        }
+
+        public virtual void ReadFrom(BinaryReader r)
+        {
+            Match = AtGame.Instance.match;
+            Level = r.ReadInt32();
+            CurState = (State)r.ReadByte();
+            CreateTurn = r.ReadInt32();
+            ExpireTurn = r.ReadInt32();
+            TurnsToFinish = r.ReadInt32();
+            Accepted = new List<PlayerQuest>();
+            int count = r.ReadInt32();
+            for (int i = 0; i < count; i++)
+            {
+                PlayerQuest pq = new PlayerQuest();
+                pq.PlayerId = r.ReadUInt32();
+                pq.StartTurn = r.ReadInt32();
+                Accepted.Add(pq);
+            }
         }
     }
 }

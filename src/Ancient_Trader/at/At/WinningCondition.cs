@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace At
@@ -33,6 +34,13 @@ namespace At
 
 		public virtual bool Failed() {
 			return false;
+		}
+
+		// the goal's progress, saved with the match
+		public virtual void WriteTo(BinaryWriter w) {
+		}
+
+		public virtual void ReadFrom(BinaryReader r) {
 		}
 	}
 
@@ -98,6 +106,18 @@ namespace At
 
 		public override string GetGameStartMessageText() {
 			return Match.Game.GetText("WinConditionExplore");
+		}
+
+		public override void WriteTo(BinaryWriter w) {
+			foreach(Port p in Match.Map.Ports) {
+				w.Write(PortVisited[p]);
+			}
+		}
+
+		public override void ReadFrom(BinaryReader r) {
+			foreach(Port p in Match.Map.Ports) {
+				PortVisited[p] = r.ReadBoolean();
+			}
 		}
 	}
 
@@ -177,6 +197,16 @@ namespace At
 
 		public override string GetGameStartMessageText() {
 			return Match.Game.GetText("WinConditionFinishQuests");
+		}
+
+		public override void WriteTo(BinaryWriter w) {
+			w.Write(QuestsFinished);
+			w.Write(AllQuestsFailed);
+		}
+
+		public override void ReadFrom(BinaryReader r) {
+			QuestsFinished = r.ReadInt32();
+			AllQuestsFailed = r.ReadBoolean();
 		}
 	}
 
