@@ -201,7 +201,7 @@ namespace At
 
             HumanPlayer hp = game.match.GetPlayerById(player_id) as HumanPlayer;
             game.match.ShowPlayerMessage(string.Format(game.match.Game.GetText("ExplorationQuestFinished"), money, port.Name),
-                (int a) => { hp.Money += money; }, hp);
+                (int a) => { hp.Money += money; hp.UpdateShipLevel(); }, hp);
         }
     }
 
@@ -250,7 +250,7 @@ namespace At
 
             HumanPlayer hp = game.match.GetPlayerById(player_id) as HumanPlayer;
             game.match.ShowPlayerMessage(string.Format(game.match.Game.GetText("FightQuestFinished"), money, port.Name),
-                (int a) => { hp.Money += money; }, hp);
+                (int a) => { hp.Money += money; hp.UpdateShipLevel(); }, hp);
         }
     }
 

@@ -26,13 +26,20 @@ namespace At.Tests
 			throw new InvalidOperationException("no free tile");
 		}
 
-		// Sails the ship into a port through the move commands; reaching its tile enters it.
-		static HumanPlayer EnterPort(Match m, Port port)
+		// Sets the ship sailing to a port through the move commands.
+		static HumanPlayer SailTo(Match m, Port port)
 		{
 			HumanPlayer hp = m.single_human_player;
 			MapPath[,] bmp;
 			hp.SignalCommand(new Player.CommandStartMove(m.ComputePath(new MapPathPoint(hp.ShipX, hp.ShipY), new MapPathPoint(port.X, port.Y), m.MapWidth * m.MapHeight, TileAttributeFlags.Obstacle, TileAttributeFlags.Player | TileAttributeFlags.Port | TileAttributeFlags.Pickup, out bmp), true));
 			hp.FlushLocalCommands();
+			return hp;
+		}
+
+		// Sails the ship into a port; reaching its tile enters it.
+		static HumanPlayer EnterPort(Match m, Port port)
+		{
+			HumanPlayer hp = SailTo(m, port);
 			Assert.True(GameHost.Play(() => m.state == Match.State.PlayerInPort));
 			Assert.Same(port, hp.CurrentPort);
 			GameHost.Frames(1);
@@ -313,6 +320,32 @@ namespace At.Tests
 
 			Assert.IsType<MainMenu>(Game.CurrentControlMode);
 			Assert.True(mm.root_menu.menu_items.First(mi => mi.text == Game.GetText("MainMenuNewGame")).child_menu.menu_items[0].flag);
+		}
+
+		[Fact]
+		public void TheTutorialEndsOnTheOkOfItsClosingHintAfterTheQuestsRewardIsPaid()
+		{
+			GameHost.ToMainMenu();
+			GameHost.ClickMenuItem(Game.GetText("MainMenuTutorial"));
+			GameHost.ClickRegion("Tutorial", "ButtonOK");
+			GameHost.Frames(2);
+			GameHost.ClickRegion("PlayerControlMessage", "ButtonOk");
+			GameHost.CloseMessages();
+			Match m = Game.match;
+			HumanPlayer hp = m.single_human_player;
+			ExplorationQuest q = m.Map.Ports.SelectMany(p => p.Quests).OfType<ExplorationQuest>().First();
+			Assert.Equal(0, q.AcceptByPlayer(hp));
+			int money = hp.Money;
+
+			SailTo(m, m.Map.Ports.First(p => q.GetDestination() == p.Name));
+			Assert.True(GameHost.Play(() => m.PlayerMessages.Any(pm => pm.msg == Game.GetText("TutorialWin"))));
+			m.Update(0);
+			Assert.False(m.GameOver);
+			GameHost.CloseMessages();
+
+			Assert.True(m.GameOver);
+			Assert.Equal(money + q.ComputeQuestReward(), hp.Money);
+			Assert.Equal(WealthWinnningCondition.ComputeWealth(hp), hp.Wealth);
 		}
 
 		[Fact]
