@@ -261,7 +261,7 @@ namespace At
 		// A tutorial message, shown once; the port stays open behind it.
 		void ShowTutorial(ref bool shown, string text_id)
 		{
-			if (!match.IsTutorialActive() || shown || !Match.IsHumanPlayer(this))
+			if (!match.TutorialMessagesActive || shown || !Match.IsHumanPlayer(this))
 				return;
 			shown = true;
 			bool in_port = match.state == Match.State.PlayerInPort;
@@ -477,6 +477,11 @@ namespace At
 		public override void AttackStarted()
 		{
 			AttackedThisTurn = true;
+			ShowTutorial(ref match.TutorialMessageShownFight, "TutorialFight");
+		}
+
+		public override void Attacked(Player attacker)
+		{
 			ShowTutorial(ref match.TutorialMessageShownFight, "TutorialFight");
 		}
 
