@@ -160,6 +160,7 @@ namespace At
 			File.Delete(SavePath);
 			if (AtGame.IsTrialMode())
 				match.TrialTurns = TrialTurnCount;
+			match.single_human_player.TurnStartMsgDisplayed = false; // the turn's message shows again and brings the view to the ship
 			match.ChangeState(Match.State.PlayerControl);
 			BuildMenu();
 			game.SwitchControlMode("GameControlMode");
