@@ -244,7 +244,7 @@ namespace At.Tests
 			Assert.Empty(m.combat.victim_attacks_left);
 			int money = hp.Money;
 			GameHost.ClickRegion("GameAttack", "ButtonOk");
-			m.Update(0);
+			GameHost.Frames(1);
 
 			Assert.False(m.Players.ContainsValue(victim));
 			Assert.True(hp.Money > money);
