@@ -368,7 +368,7 @@ namespace At
 							SignalCommand(new CommandGameOver(win_id));
 						};
 						ShowPlayerMessage(msg, mh, cpl).big = true;
-					} else if (!IsTutorialActive() || PlayerMessages.Count == 0) { // the tutorial ends on its hint's OK
+					} else if (!WinCondition.IsTutorial || PlayerMessages.Count == 0) { // the tutorial ends once its messages are closed
 						SignalCommand(new CommandGameOver(win_id));
 					}
 				}

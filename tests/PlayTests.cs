@@ -322,14 +322,16 @@ namespace At.Tests
 			Assert.True(mm.root_menu.menu_items.First(mi => mi.text == Game.GetText("MainMenuNewGame")).child_menu.menu_items[0].flag);
 		}
 
-		[Fact]
-		public void TheTutorialEndsOnTheOkOfItsClosingHintAfterTheQuestsRewardIsPaid()
+		[Theory]
+		[InlineData("ButtonOk")]
+		[InlineData("ButtonCancel")]
+		public void TheTutorialEndsOnceItsMessagesAreClosedAndTheQuestsRewardIsPaid(string hints)
 		{
 			GameHost.ToMainMenu();
 			GameHost.ClickMenuItem(Game.GetText("MainMenuTutorial"));
 			GameHost.ClickRegion("Tutorial", "ButtonOK");
 			GameHost.Frames(2);
-			GameHost.ClickRegion("PlayerControlMessage", "ButtonOk");
+			GameHost.ClickRegion("PlayerControlMessage", hints);
 			GameHost.CloseMessages();
 			Match m = Game.match;
 			HumanPlayer hp = m.single_human_player;
@@ -338,12 +340,13 @@ namespace At.Tests
 			int money = hp.Money;
 
 			SailTo(m, m.Map.Ports.First(p => q.GetDestination() == p.Name));
-			Assert.True(GameHost.Play(() => m.PlayerMessages.Any(pm => pm.msg == Game.GetText("TutorialWin"))));
+			Assert.True(GameHost.Play(() => m.WinCondition.GetWinnerId() == hp.Id));
 			m.Update(0);
 			Assert.False(m.GameOver);
+			Assert.Equal(hints == "ButtonOk", m.PlayerMessages.Any(pm => pm.msg == Game.GetText("TutorialWin")));
 			GameHost.CloseMessages();
 
-			Assert.True(m.GameOver);
+			Assert.True(GameHost.Play(() => m.GameOver));
 			Assert.Equal(money + q.ComputeQuestReward(), hp.Money);
 			Assert.Equal(WealthWinnningCondition.ComputeWealth(hp), hp.Wealth);
 		}
