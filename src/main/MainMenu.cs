@@ -156,6 +156,8 @@ namespace At
 				match.WinCondition = CreateWinCondition(match, t);
 			match.WinCondition.IsTutorial = tutorial;
 			match.WinCondition.ReadFrom(r);
+			foreach (HumanPlayer hp in new ValidHumanPlayers(match))
+				hp.UpdateShipLevel(); // the ship's worth is not saved
 			r.Close();
 			File.Delete(SavePath);
 			if (AtGame.IsTrialMode())
