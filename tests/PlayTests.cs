@@ -58,6 +58,24 @@ namespace At.Tests
 			return tile;
 		}
 
+		// The pixels that the game view draws into a region of a port's screen, once it has faded in.
+		static Color[] Drawn(string screen, string region)
+		{
+			GameHost.RunUntil(() => Game.GetDialogOpacity(Game.match.ShowInPortStartTime) >= 1);
+			GraphicsDevice gd = Game.GraphicsDevice;
+			RenderTarget2D rt = new RenderTarget2D(gd, gd.PresentationParameters.BackBufferWidth, gd.PresentationParameters.BackBufferHeight);
+			gd.SetRenderTarget(rt);
+			Game.GetGameControlMode().Draw(new GameTime(TimeSpan.FromSeconds(Game.RealTime), TimeSpan.Zero));
+			gd.SetRenderTarget(null);
+			FRectangle r = GameHost.Region(screen, region);
+			float s = rt.Height / 1080f;
+			Rectangle px = new Rectangle((int)(r.X * s), (int)(r.Y * s), (int)(r.Width * s), (int)(r.Height * s));
+			Color[] c = new Color[px.Width * px.Height];
+			rt.GetData(0, px, c, 0, c.Length);
+			rt.Dispose();
+			return c;
+		}
+
 		static Port TradePort(Match m)
 		{
 			return m.Map.Ports.First(p => p.ArtefactInPort < 0);
@@ -203,6 +221,8 @@ namespace At.Tests
 		{
 			Match m = Start();
 			Port port = m.Map.Ports.First(p => p.Quests.Count > 0);
+			m.SignalCommand(new CommandExploreQuest(m, port)); // a second quest to choose
+			m.FlushLocalCommands();
 			HumanPlayer hp = EnterPort(m, port);
 			GameHost.ClickRegion("GameInPortTrade", "QuestsLabel");
 			GameHost.CloseMessages();
@@ -211,6 +231,10 @@ namespace At.Tests
 
 			Assert.Same(port.Quests[0], hp.Quests.Single());
 			Assert.Equal(hp.Id, port.Quests[0].Accepted.Single().PlayerId);
+			Color[] description = Drawn("GameInPortQuests", "QuestDescription");
+			Assert.Equal(description, Drawn("GameInPortQuests", "QuestDescription"));
+			GameHost.ClickRegion("GameInPortQuests", "Item1");
+			Assert.NotEqual(description, Drawn("GameInPortQuests", "QuestDescription")); // the chosen quest's description shows
 			GameHost.ClickRegion("GameInPortQuests", "ButtonOk");
 			Assert.Equal(Match.State.PlayerControl, m.state);
 			GameHost.ClickRegion("Game", "QuestButton");

@@ -2129,8 +2129,8 @@ namespace At
 
 					game.DrawTextToRegion(scr, expire_text, string.Format("Expire{0}", i), game.game_font, text_scale, text_scale, col, AlignFlags.HCenter | AlignFlags.VCenter, 0.8f);
 
-					int desc_index = (p.CurrentPort.Quests.Count > 0) ? 0 : -1;
-					if (desc_index >= 0 && desc_index < p.CurrentPort.Quests.Count)
+					int desc_index = p.QuestMenuIndex;
+					if (desc_index == i)
 					{
 						Quest desc_quest = p.CurrentPort.Quests[desc_index];
 						string quest_desc = desc_quest.GetDescription() + " ($" + desc_quest.ComputeQuestReward() + ")";
