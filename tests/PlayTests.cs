@@ -117,6 +117,15 @@ namespace At.Tests
 			Island isle = m.Map.Islands.First(i => !m.single_human_player.VisibleBitmap[i.X + mb, i.Y + mb] && i.Mask.IsUsed(0, 0));
 
 			Assert.Equal(cloud[0], px[((isle.Y + mb) * 8 + 4) * rt.Width + (isle.X + mb) * 8 + 4]);
+
+			// a fast move reveals the sea around each tile that it passes
+			HumanPlayer hp = SailTo(m, m.Map.Ports.OrderBy(p => m.single_human_player.DistanceTo(p.X, p.Y)).Last());
+			Assert.True(GameHost.Play(() => m.state == Match.State.PlayerInPort));
+			int r = hp.VisibleRadius;
+			foreach (MapPathPoint p in hp.MovementPath.points)
+				for (int dy = -r; dy <= r; dy++)
+					for (int dx = -r; dx <= r; dx++)
+						Assert.True(dx * dx + dy * dy > r * r || !m.IsValidTilePos(p.x + dx, p.y + dy) || hp.VisibleBitmap[p.x + dx + mb, p.y + dy + mb]);
 		}
 
 		[Fact]

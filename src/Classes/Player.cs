@@ -1730,7 +1730,7 @@ namespace At
                 // we need to reveal fast path on all devices, otherwise different players have different gameplay on different platforms
                 foreach (MapPathPoint p in MovementPath.points)
                 {
-                    SetVisibleRadius(p.x, p.y, VisibleRadius);
+                    SetVisibleRadius(p.x + match.MapBorder, p.y + match.MapBorder, VisibleRadius);
                 }
                 if (game.IsHost)
                 {
