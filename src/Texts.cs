@@ -113,7 +113,7 @@ namespace At
             XmlSerializer xs = Helpers.CreateXmlSerializer(typeof(TextDB));
             try
             {
-                var fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                using var fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 var o = xs.Deserialize(fs);
                 TextDB texts = o as TextDB;
                 

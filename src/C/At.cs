@@ -224,7 +224,7 @@ namespace At
 			this.FontGraphicsTop = top;
 			this.FontGraphicsTop2 = top2;
 			this.SpecialCharGrow = special_char_grow;
-			FileStream fs = new FileStream("Content/Font/" + name + ".abc", FileMode.Open, FileAccess.Read);
+			using FileStream fs = new FileStream("Content/Font/" + name + ".abc", FileMode.Open, FileAccess.Read);
 			byte[] tmp = new byte[4];
 			DgGetData Read2 = delegate
 			{

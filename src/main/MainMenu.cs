@@ -137,7 +137,7 @@ namespace At
 			Match match = new Match();
 			match.Game = game;
 			game.match = match;
-			BinaryReader r = new BinaryReader(File.OpenRead(SavePath));
+			using BinaryReader r = new BinaryReader(File.OpenRead(SavePath));
 			string template = r.ReadString();
 			bool tutorial = r.ReadBoolean();
 			match.WinSetMap = r.ReadInt32();

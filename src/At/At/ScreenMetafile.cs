@@ -182,7 +182,7 @@ namespace At
             Log.Out("Screen.LoadFromXMLFile: " + path + "\n");
 
             var x_ser = Helpers.CreateXmlSerializer(typeof(Screen));
-            var fio = new FileStream(path, FileMode.Open, FileAccess.Read);
+            using var fio = new FileStream(path, FileMode.Open, FileAccess.Read);
             var scr = x_ser.Deserialize(fio) as Screen;
 
             scr.RegionList.RemoveAll(r => RemoveByPlatform(r.Platform));
@@ -220,7 +220,7 @@ namespace At
         public static Screens LoadFromXMLFile(string path)
         {
             var x_ser = Helpers.CreateXmlSerializer(typeof(Screens));
-            var fio = new FileStream(path, FileMode.Open, FileAccess.Read);
+            using var fio = new FileStream(path, FileMode.Open, FileAccess.Read);
             var scr = x_ser.Deserialize(fio) as Screens;
 
             foreach (var s in scr.ScreenList)

@@ -12,7 +12,7 @@ namespace At
 		{
 			try {
 				XmlSerializer s = Helpers.CreateXmlSerializer(typeof(Settings));
-				FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
+				using FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
 				Settings = s.Deserialize(fs) as Settings;
 				Settings.SpeedUpgradePricesTable = new List<int>();
 				Settings.SpeedUpgradePricesTable.Add(Settings.SpeedUpgradePrices.Level1);
