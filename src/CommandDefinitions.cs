@@ -55,7 +55,7 @@ namespace At
             Monster monster = m.Game.CreateMonster(this.monster_x, this.monster_y, this.level, this.level + 1);
             monster.SetDisplayLevel(this.level);
             monster.SetAI_Guard(this.port_x, this.port_y, 4, 3);
-            monster.Speed = 2 + level / 2;
+            monster.Speed = 2 + this.level / 2;
             m.SignalCommand(new CommandSpawnMonster(monster));
         }
 

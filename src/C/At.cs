@@ -491,7 +491,7 @@ namespace At
 						ww += (float)(g.Offset + g.Advance);
 					}
 					ww *= opt.ScaleX;
-					if (line.Width + sp_adv + ww > w)
+					if (line.Width > 0f && line.Width + sp_adv + ww > w)
 					{
 						line = new TextLine();
 						lines.Add(line);

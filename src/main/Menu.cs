@@ -338,7 +338,7 @@ namespace At
         public override void Update(GameTime gt)
         {
             bool button_back = false;
-            button_back = game.ButtonClicked("back");
+            button_back = game.ButtonClicked("ButtonBack");
 
             if (button_back || game.RealTime - this.start_time > this.show_time)
             {

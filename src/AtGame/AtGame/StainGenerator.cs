@@ -29,6 +29,7 @@ namespace At
 
 		public Stain(SpriteEffect eff, string icon, float min_op, float max_op, float min_scl, float max_scl, int dist_other, int dist_same)
 		{
+			EnableRandomRotation = true;
 			Effect = eff;
 			Icon = icon;
 			MinOpacity = min_op;

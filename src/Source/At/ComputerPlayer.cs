@@ -364,6 +364,7 @@ namespace At
 				DoUpgrades();
 				SetInitialFrame();
 				break;
+				case Goal.MoreMoney:
 				case Goal.Upgrade:
 				DoUpgrades();
 				UpgradeIntention();
@@ -613,6 +614,7 @@ namespace At
 					Log.Out("Ai {0} : Upgrade finished -> switch to FinishGame\n",Name);
 					TopLevelGoal=Goal.FinishGame;
 					SetInitialFrame();
+					break;
 				}
 				ControlFrame=ControlFrameIndex.End;
 				if(match.Turn%3==0)

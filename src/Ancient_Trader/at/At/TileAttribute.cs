@@ -9,7 +9,7 @@ namespace At {
 		Player				= 1 << 2,
 		Pickup				= 1 << 3,
 		FinalMonster		= 1 << 4,
-		All					= 0x0F,
+		All					= 0x1F,
 	};
 
 	public struct TileAttribute {
