@@ -230,7 +230,7 @@ namespace At.Tests
 		{
 			Match m = Start();
 			Port port = m.Map.Ports.First(p => p.Quests.Count > 0);
-			m.SignalCommand(new CommandExploreQuest(m, port)); // a second quest to choose
+			m.SignalCommand(new CommandFightQuest(m, port, 6)); // a second quest to choose, unlike the first
 			m.FlushLocalCommands();
 			HumanPlayer hp = EnterPort(m, port);
 			GameHost.ClickRegion("GameInPortTrade", "QuestsLabel");
