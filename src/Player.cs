@@ -309,13 +309,13 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((byte)type);
+                pw.Write(type);
             }
 
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                type = (byte)pr.ReadByte();
+                type = pr.ReadByte();
             }
 
             public override void Execute(AtGame game, Player player)
@@ -352,21 +352,21 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((byte)x);
-                pw.Write((byte)y);
+                pw.Write(x);
+                pw.Write(y);
             }
 
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                x = (byte)pr.ReadByte();
-                y = (byte)pr.ReadByte();
+                x = pr.ReadByte();
+                y = pr.ReadByte();
             }
 
             public override void Execute(AtGame game, Player player)
             {
-                player.CursorX = player.ShipX = (int)x;
-                player.CursorY = player.ShipY = (int)y;
+                player.CursorX = player.ShipX = x;
+                player.CursorY = player.ShipY = y;
                 player.SetVisible(game.match.t);
                 game.match.TileAttributes[player.ShipX, player.ShipY].Flags |= TileAttributeFlags.Player;
             }
@@ -391,15 +391,15 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((uint)pickup_id);
-                pw.Write((int)amount);
+                pw.Write(pickup_id);
+                pw.Write(amount);
             }
 
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                pickup_id = (uint)pr.ReadUInt32();
-                amount = (int)pr.ReadInt32();
+                pickup_id = pr.ReadUInt32();
+                amount = pr.ReadInt32();
             }
             public override void Execute(AtGame game, Player player)
             {
@@ -444,17 +444,17 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((uint)pickup_id);
-                pw.Write((int)good);
-                pw.Write((int)amount);
+                pw.Write(pickup_id);
+                pw.Write(good);
+                pw.Write(amount);
             }
 
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                pickup_id = (uint)pr.ReadUInt32();
-                good = (int)pr.ReadInt32();
-                amount = (int)pr.ReadInt32();
+                pickup_id = pr.ReadUInt32();
+                good = pr.ReadInt32();
+                amount = pr.ReadInt32();
             }
 
             public override void Execute(AtGame game, Player player)
@@ -528,17 +528,17 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((uint)pickup_id);
-                pw.Write((int)port_x);
-                pw.Write((int)port_y);
+                pw.Write(pickup_id);
+                pw.Write(port_x);
+                pw.Write(port_y);
             }
 
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                pickup_id = (uint)pr.ReadUInt32();
-                port_x = (int)pr.ReadInt32();
-                port_y = (int)pr.ReadInt32();
+                pickup_id = pr.ReadUInt32();
+                port_x = pr.ReadInt32();
+                port_y = pr.ReadInt32();
             }
 
             public override void Execute(AtGame game, Player player)
@@ -584,17 +584,17 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((uint)pickup_id);
-                pw.Write((int)target_x);
-                pw.Write((int)target_y);
+                pw.Write(pickup_id);
+                pw.Write(target_x);
+                pw.Write(target_y);
             }
 
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                pickup_id = (uint)pr.ReadUInt32();
-                target_x = (int)pr.ReadInt32();
-                target_y = (int)pr.ReadInt32();
+                pickup_id = pr.ReadUInt32();
+                target_x = pr.ReadInt32();
+                target_y = pr.ReadInt32();
             }
 
             public override void Execute(AtGame game, Player player)
@@ -636,13 +636,13 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((uint)pickup_id);
+                pw.Write(pickup_id);
             }
 
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                pickup_id = (uint)pr.ReadUInt32();
+                pickup_id = pr.ReadUInt32();
             }
 
             public override void Execute(AtGame game, Player player)
@@ -684,13 +684,13 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((int)amount);
+                pw.Write(amount);
             }
 
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                amount = (int)pr.ReadInt32();
+                amount = pr.ReadInt32();
             }
 
             public override void Execute(AtGame game, Player player)
@@ -719,17 +719,17 @@ namespace At
             public override void WriteTo(PacketWriter pw)
 			{
 				base.WriteTo(pw);
-				pw.Write((byte)x);
-				pw.Write((byte)y);
-                pw.Write((byte)r);
+				pw.Write(x);
+				pw.Write(y);
+                pw.Write(r);
             }
 
 			public override void ReadFrom(PacketReader pr)
 			{
 				base.ReadFrom(pr);
-				x = (byte)pr.ReadByte();
-				y = (byte)pr.ReadByte();
-				r = (byte)pr.ReadByte();
+				x = pr.ReadByte();
+				y = pr.ReadByte();
+				r = pr.ReadByte();
 			}
 
 			public override void Execute(AtGame game, Player player)
@@ -755,20 +755,20 @@ namespace At
 			public override void WriteTo(PacketWriter pw)
 			{
 				base.WriteTo(pw);
-				pw.Write((byte)good);
-				pw.Write((byte)amount);
+				pw.Write(good);
+				pw.Write(amount);
 			}
 
 			public override void ReadFrom(PacketReader pr)
 			{
 				base.ReadFrom(pr);
-				good = (byte)pr.ReadByte();
-				amount = (byte)pr.ReadByte();
+				good = pr.ReadByte();
+				amount = pr.ReadByte();
 			}
 
 			public override void Execute(AtGame game, Player player)
 			{
-				player.Goods[((int)good)] = Math.Max(0, (int)amount + player.Goods[((int)good)]);
+				player.Goods[good] = Math.Max(0, amount + player.Goods[good]);
 			}
 		}
 		
@@ -788,15 +788,15 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((byte)x);
-                pw.Write((byte)y);
+                pw.Write(x);
+                pw.Write(y);
             }
 
 			public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                x = (byte)pr.ReadByte();
-                y = (byte)pr.ReadByte();
+                x = pr.ReadByte();
+                y = pr.ReadByte();
             }
 
 			public override void Execute(AtGame game, Player player)
@@ -862,13 +862,13 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((byte)attack);
+                pw.Write(attack);
             }
 
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                attack = (byte)pr.ReadByte();
+                attack = pr.ReadByte();
             }
 
             public override void Execute(AtGame game, Player player)
@@ -913,28 +913,28 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((byte)result);
-                pw.Write((byte)attacker_attack);
-                pw.Write((byte)victim_attack);
+                pw.Write(result);
+                pw.Write(attacker_attack);
+                pw.Write(victim_attack);
             }
 
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                result = (byte)pr.ReadByte();
-                attacker_attack = (byte)pr.ReadByte();
-                victim_attack = (byte)pr.ReadByte();
+                result = pr.ReadByte();
+                attacker_attack = pr.ReadByte();
+                victim_attack = pr.ReadByte();
             }
 
             public override void Execute(AtGame game, Player player)
             {
                 Log.Out(String.Format("CommandFight.Execute: Result={0} attacker_attack={1} victim_attack={2}\n",
-                    (Combat.FightResult)result, (int)attacker_attack, (int)victim_attack));
+                    (Combat.FightResult)result, attacker_attack, victim_attack));
                 Combat c = game.match.combat;
                 Combat.FightResult r = (Combat.FightResult)result;
 
 				c.SetDrawAttacks();
-                c.Fight(r, (int)attacker_attack, (int)victim_attack);
+                c.Fight(r, attacker_attack, victim_attack);
                 c.sounds_played = false;
                 c.ChangeState(game.match.combat.Silent ? Combat.State.SilentAfterFight : Combat.State.FightAnimation);
                 c.attacker_chosen_attack = -1;
@@ -960,13 +960,13 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((uint)Victim);
+                pw.Write(Victim);
             }
 
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                Victim = (uint)pr.ReadUInt32();
+                Victim = pr.ReadUInt32();
             }
 
             public override void Execute(AtGame game, Player player)
@@ -1019,7 +1019,7 @@ namespace At
             {
                 base.WriteTo(pw);
 
-                pw.Write((bool)fast);
+                pw.Write(fast);
 
                 pw.Write((ushort)path.points.Count);
                 for (int i = 0; i < path.points.Count; ++i)
@@ -1077,12 +1077,12 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((byte)row);
+                pw.Write(row);
             }
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                row = (byte)pr.ReadByte();
+                row = pr.ReadByte();
             }
 
             public override void Execute(AtGame game, Player player)
@@ -1113,12 +1113,12 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((byte)row);
+                pw.Write(row);
             }
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                row = (byte)pr.ReadByte();
+                row = pr.ReadByte();
             }
 
             public override void Execute(AtGame game, Player player)
@@ -1150,12 +1150,12 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((byte)index);
+                pw.Write(index);
             }
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                index = (byte)pr.ReadByte();
+                index = pr.ReadByte();
             }
 
             public override void Execute(AtGame game, Player player)
@@ -1209,12 +1209,12 @@ namespace At
             public override void WriteTo(PacketWriter pw)
             {
                 base.WriteTo(pw);
-                pw.Write((byte)index);
+                pw.Write(index);
             }
             public override void ReadFrom(PacketReader pr)
             {
                 base.ReadFrom(pr);
-                index = (byte)pr.ReadByte();
+                index = pr.ReadByte();
             }
 
             public override void Execute(AtGame game, Player player)
