@@ -30,8 +30,8 @@ namespace At
 
 		public void WriteTo(System.IO.BinaryWriter w)
 		{
-			w.Write((int)x);
-			w.Write((int)y);
+			w.Write(x);
+			w.Write(y);
 		}
 
 		public void ReadFrom(System.IO.BinaryReader r)
@@ -73,19 +73,19 @@ namespace At
 
 		public MapPath Clone()
 		{
-			MapPath others = new MapPath();
+			MapPath copy = new MapPath();
 			foreach (var p in points)
 			{
-				others.points.Add(new MapPathPoint(p.x, p.y));
+				copy.points.Add(new MapPathPoint(p.x, p.y));
 			}
-			return others;
+			return copy;
 		}
 
 		public MapPath CloneAndAddPoint(MapPathPoint pt)
 		{
-			var others = this.Clone();
-			others.points.Add(pt);
-			return others;
+			var copy = this.Clone();
+			copy.points.Add(pt);
+			return copy;
 		}
 
 		public MapPathPoint GetLastPoint()
