@@ -54,15 +54,13 @@ namespace At
         public override void Init(Match m)
         {
             base.Init(m);
-            ref TileAttribute ta = ref match.TileAttributes[ShipX, ShipY];
-            ta.Flags |= TileAttributeFlags.Pickup;
+            match.TileAttributes[ShipX, ShipY].Flags |= TileAttributeFlags.Pickup;
         }
 
         public override void Destroyed()
         {
             base.Destroyed();
-            ref TileAttribute ta = ref match.TileAttributes[ShipX, ShipY];
-            ta.Flags &= ~TileAttributeFlags.Pickup;
+            match.TileAttributes[ShipX, ShipY].Flags &= ~TileAttributeFlags.Pickup;
         }
 
         public static Pickup Create(int x, int y, Pickup.Type t)
