@@ -7,13 +7,13 @@ namespace At
 {
     public class Pickup : Player
     {
-        public override void WriteTo(BinaryWriter p)
+        public override void WriteTo(BinaryWriter w)
         {
-            base.WriteTo(p);
+            base.WriteTo(w);
         }
-        public override void ReadFrom(BinaryReader p)
+        public override void ReadFrom(BinaryReader r)
         {
-            base.ReadFrom(p);
+            base.ReadFrom(r);
         }
 
         public enum Type
