@@ -76,8 +76,8 @@ namespace At
                 }
                 if (hiddenPorts.Count > 0)
                 {
-                    PortPos portPoss = hiddenPorts[match.Rnd.Next(hiddenPorts.Count)];
-                    hp.SignalCommand(new Player.CommandPickupMap(this.Id, portPoss.x, portPoss.y));
+                    PortPos hiddenPort = hiddenPorts[match.Rnd.Next(hiddenPorts.Count)];
+                    hp.SignalCommand(new Player.CommandPickupMap(this.Id, hiddenPort.x, hiddenPort.y));
                 }
                 else
                 {
@@ -104,14 +104,14 @@ namespace At
             HumanPlayer hp = p as HumanPlayer;
             if (hp != null)
             {
-                int ctx, cty, dx, dy;
+                int targetX, targetY, dx, dy;
                 do
                 {
-                    match.FindFreePosition(out ctx, out cty, null);
-                    dx = ctx - hp.ShipX;
-                    dy = cty - hp.ShipY;
+                    match.FindFreePosition(out targetX, out targetY, null);
+                    dx = targetX - hp.ShipX;
+                    dy = targetY - hp.ShipY;
                 } while (dx * dx + dy * dy <= 8 * 8);
-                hp.SignalCommand(new Player.CommandPickupWhirpool(this.Id, ctx, cty));
+                hp.SignalCommand(new Player.CommandPickupWhirpool(this.Id, targetX, targetY));
             }
         }
     }
