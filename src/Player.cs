@@ -1432,11 +1432,11 @@ namespace At
 
         static public float GetWinProbability(Attack my_attack, Attack enemy_attack)
         {
-            int my_as_verus_enemy = Combat.GetBonus(my_attack.type, enemy_attack.type);
-            int enemy_as_verus_my = Combat.GetBonus(enemy_attack.type, my_attack.type);
+            int my_bonus = Combat.GetBonus(my_attack.type, enemy_attack.type);
+            int enemy_bonus = Combat.GetBonus(enemy_attack.type, my_attack.type);
 
-            double my_strength = my_attack.level + (my_attack.level > 0 ? my_as_verus_enemy : 0);
-            double enemy_strength = enemy_attack.level + (enemy_attack.level > 0 ? enemy_as_verus_my : 0);
+            double my_strength = my_attack.level + (my_attack.level > 0 ? my_bonus : 0);
+            double enemy_strength = enemy_attack.level + (enemy_attack.level > 0 ? enemy_bonus : 0);
 
             my_strength += my_attack.level;
             enemy_strength += enemy_attack.level;
