@@ -1350,7 +1350,7 @@ namespace At
                 // the signaled command will transfer the command on both host and clients
                 // if game is offline or is not host then its result will be returned and processed
                 // otherwise it returned -1 and we wait for the next call, after signalled command arrive
-                return -1; ;
+                return -1;
             }
             else
             {
@@ -1662,7 +1662,6 @@ namespace At
         public virtual void MoveEnd()
         {
 			AtGame game = match.Game;
-			GameControlMode control_mode = game.GetGameControlMode();
 
             if (movement_cue != null)
                 if (movement_cue.IsPlaying)
@@ -1720,7 +1719,6 @@ namespace At
         public virtual void Move()
         {
 			AtGame game = match.Game;
-			GameControlMode control_mode = game.GetGameControlMode();
             CurrentCursor = null;
 
             double visual_speed = GetVisualMovementSpeed();
