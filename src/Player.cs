@@ -1842,7 +1842,7 @@ namespace At
                 case Combat.State.FightAnimation:
                     {
                         double dt = match.t - combat.state_change_t;
-                        if (!combat.sounds_played && dt > 0.8)
+                        if (!combat.sounds_played && dt > Combat.FIGHT_ANIMATION_CARD_MOVE)
                         {
                             combat.sounds_played = true;
                             Attack attacker_attack = combat.last_attacker_attack;
@@ -1874,7 +1874,7 @@ namespace At
                 case Combat.State.WaitAfterFight:
                     {
                         double dt = match.t - combat.state_change_t;
-                        if (combat.Silent || dt > 1.0)
+                        if (combat.Silent || dt > Combat.WAIT_AFTER_FIGHT)
                         {
                             if (combat.attacker_attacks_left.Count == 0 || combat.victim_attacks_left.Count == 0)
                             {
