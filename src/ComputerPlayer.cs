@@ -12,13 +12,13 @@ namespace At
 		[NonSerialized]
 		public Dictionary<Port,bool> KnownPort;
 		#region Computable
-		public override void WriteTo(BinaryWriter p)
+		public override void WriteTo(BinaryWriter w)
 		{
-			base.WriteTo(p);
+			base.WriteTo(w);
 		}
-		public override void ReadFrom(BinaryReader p)
+		public override void ReadFrom(BinaryReader r)
 		{
-			base.ReadFrom(p);
+			base.ReadFrom(r);
 		}
 		#endregion
 		public enum ControlFrameIndex
@@ -36,7 +36,7 @@ namespace At
 			Finish=2100,
 			MoreMoneyInit=3000,
 			MoreMoney=3001,
-			End=2147483647
+			End=int.MaxValue
 		};
 		public ControlFrameIndex ControlFrameVar;
 		public ControlFrameIndex ControlFrame
@@ -199,7 +199,7 @@ namespace At
 			VisiblePossiblePickups.Clear();
 			InvisibleMapTiles.Clear();
 			InterestingPorts.Clear();
-			match.ComputePath(new MapPathPoint(ShipX,ShipY),new MapPathPoint(),GetSpeed()+1-TileMovesInThisTurn-1,TileAttributeFlags.Obstacle | (AllArtefactsFound ? 0 : TileAttributeFlags.FinalMonster),TileAttributeFlags.Player,out PathsBitmap);
+			match.ComputePath(new MapPathPoint(ShipX,ShipY),new MapPathPoint(),MovesLeft,TileAttributeFlags.Obstacle | (AllArtefactsFound ? 0 : TileAttributeFlags.FinalMonster),TileAttributeFlags.Player,out PathsBitmap);
 			int border=match.MapBorder;
 			for(int y=0;y<match.Map.Height;y++)
 			{
@@ -316,13 +316,13 @@ namespace At
 				int attack_type=(int)CurrentPort.UpgradeAttack;
 				int p=UpgradePrice(attack_type);
 				if(p>0)price_list.Add(new PriceSortRec(p,0));
-				// speed
+				// cargo
 				p=UpgradePrice(3);
 				if(p>0)price_list.Add(new PriceSortRec(p,1));
-				// cargo
+				// speed
 				p=UpgradePrice(4);
 				if(p>0)price_list.Add(new PriceSortRec(p,2));
-				// defense
+				// artefact
 				p=UpgradePrice(5);
 				if(p>0)price_list.Add(new PriceSortRec(p,3));
 				if(price_list.Count>1)
@@ -506,15 +506,14 @@ namespace At
 				ControlFrame=ControlFrameIndex.MoveToCursor;
 				break;
 				case ControlFrameIndex.Pickup:
-				Pickup target1=VisiblePossiblePickups[0];
-				SignalCommand(new CommandHumanCursorMove(target1.ShipX,target1.ShipY));
+				Pickup pickup=VisiblePossiblePickups[0];
+				SignalCommand(new CommandHumanCursorMove(pickup.ShipX,pickup.ShipY));
 				SignalCommand(new CommandHumanMove());
 				SetInitialFrame();
 				break;
 				// Reach a port to sell/refill cargo/upgrades
 				case ControlFrameIndex.ReachPort:
-				Port target2=TargetPort;
-				SignalCommand(new CommandHumanCursorMove(target2.X,target2.Y));
+				SignalCommand(new CommandHumanCursorMove(TargetPort.X,TargetPort.Y));
 				ControlFrame=ControlFrameIndex.MoveToCursor;
 				break;
 
