@@ -98,20 +98,20 @@ namespace At
             w.Write((byte)StaticGoodsPrices[2]);
         }
 
-        public void ReadFrom(BinaryReader p)
+        public void ReadFrom(BinaryReader r)
         {
-            X = p.ReadInt32();
-            Y = p.ReadInt32();
-            Name = p.ReadString();
-            MapName = p.ReadString();
-            this.Icon = p.ReadString();
+            X = r.ReadInt32();
+            Y = r.ReadInt32();
+            Name = r.ReadString();
+            MapName = r.ReadString();
+            this.Icon = r.ReadString();
 
-            UpgradeAttack = (AttackType)p.ReadByte();
-            ArtefactInPort = p.ReadInt32();
+            UpgradeAttack = (AttackType)r.ReadByte();
+            ArtefactInPort = r.ReadInt32();
 
-            StaticGoodsPrices[0] = p.ReadByte();
-            StaticGoodsPrices[1] = p.ReadByte();
-            StaticGoodsPrices[2] = p.ReadByte();
+            StaticGoodsPrices[0] = r.ReadByte();
+            StaticGoodsPrices[1] = r.ReadByte();
+            StaticGoodsPrices[2] = r.ReadByte();
         }
     }
 }
