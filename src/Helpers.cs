@@ -24,8 +24,7 @@ namespace At
 	
 		public static XmlSerializer CreateXmlSerializer(Type type)
 		{
-			XmlSerializer s = new XmlSerializer(type);
-			return s;
+			return new XmlSerializer(type);
 		}
 	}
 };
