@@ -14,10 +14,10 @@ namespace At
             return Math.Abs(TargetPort.X - x) + Math.Abs(TargetPort.Y - y);
         }
 
-        public ExplorationQuest(Match m, Port port, Port quest_port)
+        public ExplorationQuest(Match m, Port target_port, Port quest_port)
             : base(m, 1, 0, 0)
         {
-            TargetPort = port;
+            TargetPort = target_port;
             Level = GetDistanceToTargetPort(quest_port.X, quest_port.Y) / Global.Settings.QuestExplorationLevelPerDistance;
             Level = Math.Min(Level, 6);
             Level = Math.Max(Level, 1);
@@ -82,8 +82,7 @@ namespace At
                 {
                     var player = Match.GetPlayerById(qp.PlayerId);
 
-                    int dist = GetDistanceToTargetPort(player.ShipX, player.ShipY);
-                    if (dist == 0)
+                    if (GetDistanceToTargetPort(player.ShipX, player.ShipY) == 0)
                         winner = player;
                 }
             }
