@@ -156,13 +156,13 @@ namespace At
 		uint WinnerId;
 		int TargetQuestCount, QuestsFinished;
 		bool AllQuestsFailed;
-		public FinishQuestsWinningCondition(Match m, int qc) : base(m)
+		public FinishQuestsWinningCondition(Match m, int quest_count) : base(m)
 		{
 			if(m.single_human_player == null) {
 				throw new System.InvalidProgramException();
 			}
 			WinnerId = uint.MaxValue;
-			TargetQuestCount = qc;
+			TargetQuestCount = quest_count;
 			QuestsFinished = 0;
 			AllQuestsFailed = false;
 		}
