@@ -604,11 +604,11 @@ namespace At
 						{
 							TileAttributeFlags flags = match.TileAttributes[x - match.MapBorder, y - match.MapBorder].Flags;
 							col = new Vector3();
-							if ((byte) ((byte) flags & (byte) TileAttributeFlags.Obstacle) != 0)
+							if ((flags & TileAttributeFlags.Obstacle) != 0)
 								col += Color.Red.ToVector3();
-							if ((byte) ((byte) flags & (byte) TileAttributeFlags.Port) != 0)
+							if ((flags & TileAttributeFlags.Port) != 0)
 								col += Color.Green.ToVector3();
-							if ((byte) ((byte) flags & (byte) TileAttributeFlags.Player) != 0)
+							if ((flags & TileAttributeFlags.Player) != 0)
 								col += Color.Blue.ToVector3();
 						}
 					}
@@ -825,10 +825,10 @@ namespace At
 			int sx_max = match.Map.Width + match.MapBorder * 2;
 			int sy_max = match.Map.Height + match.MapBorder * 2;
 			
-            float phase_y = (float) Global.Settings.FogPhaseY;
-			float ampl_y = (float) Global.Settings.FogAmplitudeY * 128;
-			float phase_x = (float) Global.Settings.FogPhaseX;
-			float ampl_x = (float) Global.Settings.FogAmplitudeX * 128;
+            float phase_y = Global.Settings.FogPhaseY;
+			float ampl_y = Global.Settings.FogAmplitudeY * 128;
+			float phase_x = Global.Settings.FogPhaseX;
+			float ampl_x = Global.Settings.FogAmplitudeX * 128;
 
 			float speed_base = Global.Settings.FogSpeedBase;
 			float speed_mul = Global.Settings.FogSpeedMul;
@@ -1147,8 +1147,8 @@ namespace At
 
 					src.X = scr_x + x * 128 - vx;
 
-					float sx = 1.0f / (float) src_tex.Width;
-					float sy = 1.0f / (float) src_tex.Height;
+					float sx = 1.0f / src_tex.Width;
+					float sy = 1.0f / src_tex.Height;
 
 					fragment_src.X *= sx;
 					fragment_src.Width *= sx;
@@ -1864,8 +1864,8 @@ namespace At
 
 			view_x = Math.Max(0.0, view_x);
 			view_y = Math.Max(0.0, view_y);
-			view_x = Math.Min((double) (LevelW - scr_w), view_x);
-			view_y = Math.Min((double) (LevelH - scr_h), view_y);
+			view_x = Math.Min(LevelW - scr_w, view_x);
+			view_y = Math.Min(LevelH - scr_h, view_y);
 
 			if (Math.Abs(old_view_x - view_x) < 1 && Math.Abs(old_view_y - view_y) < 1)
 				focus_view = false;
