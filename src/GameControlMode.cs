@@ -114,8 +114,8 @@ namespace At
 
 				// Define clip window
 
-				BaseRegion bra = scr.GetRegion("ClipArea");
-				var clip_rect = bra.GetRectangle(new Vector2(0, 0), game.GetVirtualScreenSize(), scr);
+				BaseRegion clip_region = scr.GetRegion("ClipArea");
+				var clip_rect = clip_region.GetRectangle(new Vector2(0, 0), game.GetVirtualScreenSize(), scr);
 				game.ClipWindow = new Vector4((int)clip_rect.X, (int)(clip_rect.X + clip_rect.Width), (int)clip_rect.Y, (int)(clip_rect.Y + clip_rect.Height));
 
 				// Attacker icon
@@ -247,28 +247,28 @@ namespace At
 						double z = game.match.t - game.match.combat.last_fight_start;
 
 						// Parameters:
-						double it_dist = 30;
-						double vh1 = 0.8d;
-						double vh2 = 3;
+						double swing_dist = 30;
+						double card_fly_time = 0.8d;
+						double swing_time = 3;
 
-						var fq = 0.0f;
+						var card_fly = 0.0f;
 
-						if (z <= vh1)
+						if (z <= card_fly_time)
 						{
-							fq = (float) (z / vh1);
+							card_fly = (float) (z / card_fly_time);
 							z = 0;
 						}
 						else
 						{
-							z -= vh1;
-							fq = 1;
+							z -= card_fly_time;
+							card_fly = 1;
 						}
 
-						z /= vh2;
+						z /= swing_time;
 						z = Math.Min(z, 1);
 
-						offset_top.X -= (float) (it_dist * Math.Sin(z * Math.PI));
-						offset_bottom.X += (float) (it_dist * Math.Sin(z * Math.PI));
+						offset_top.X -= (float) (swing_dist * Math.Sin(z * Math.PI));
+						offset_bottom.X += (float) (swing_dist * Math.Sin(z * Math.PI));
 
 						const float part = 0.5f;
 
@@ -308,7 +308,7 @@ namespace At
 
 						Color number_col = new Color(card_number_color.R, card_number_color.G, card_number_color.B, Math.Min(dialog_color.A, blend_bg_icons));
 
-						FRectangle unused_dest_rect = new FRectangle(0, 0, 0, 0);
+						FRectangle attacker_chosen_rect = new FRectangle(0, 0, 0, 0);
 
 						List<Attack> draw_attacks = c.draw_attacker_attacks_left;
 						if (draw_attacks != null)
@@ -321,7 +321,7 @@ namespace At
 								if (i != (c.draw_attacker_chosen_attack_index))
 									DrawCard(dest_rect, icol, number_col, null, draw_attacks[i], false, c.attacker);
 								else
-									unused_dest_rect = dest_rect;
+									attacker_chosen_rect = dest_rect;
 							}
 						}
 
@@ -330,7 +330,7 @@ namespace At
 						icol = show ? Color.White : Color.Gray;
 						icol.A = Math.Min(dialog_color.A, blend_bg_icons);
 
-						FRectangle unused_dest_rect2 = new FRectangle(0, 0, 0, 0);
+						FRectangle victim_chosen_rect = new FRectangle(0, 0, 0, 0);
 
 						draw_attacks = c.draw_victim_attacks_left;
 						if (draw_attacks != null)
@@ -343,13 +343,13 @@ namespace At
 								if (i != (c.draw_victim_chosen_attack_index))
 									DrawCard(dest_rect, icol, number_col, null, draw_attacks[i], true, c.victim);
 								else
-									unused_dest_rect2 = dest_rect;
+									victim_chosen_rect = dest_rect;
 							}
 						}
 
 						draw_waves();
 
-						fq = Smooth(fq, 3f);
+						card_fly = Smooth(card_fly, 3f);
 
 						// Draw chosen cards
 
@@ -361,13 +361,13 @@ namespace At
 							var cards_final_dest_rect = rg.GetRectangle(new Vector2(0, 0), game.GetVirtualScreenSize(), scr);
 
 							var attacker_col = new Color(1.0f, 1.0f, 1.0f, anim_blend_2);
-							FRectangle dest_rect_attacker = unused_dest_rect.Lerp(cards_final_dest_rect, fq);
+							FRectangle dest_rect_attacker = attacker_chosen_rect.Lerp(cards_final_dest_rect, card_fly);
 							
 							number_col = new Color(card_number_color.R, card_number_color.G, card_number_color.B, (byte) (anim_blend_2 * 255));
 
 							Attack attacker_attack = c.draw_attacker_chosen_attack;
 
-							if (c.last_fight_result == Combat.FightResult.VictimWon && fq >= 1)
+							if (c.last_fight_result == Combat.FightResult.VictimWon && card_fly >= 1)
 								DrawVanishingCard(dest_rect_attacker, attacker_col, number_col, null, attacker_attack, false);
 							else
 								DrawCard(dest_rect_attacker, attacker_col, card_number_color, null, attacker_attack, false, null);
@@ -380,13 +380,13 @@ namespace At
 							var cards_final_dest_rect = rg.GetRectangle(new Vector2(0, 0), game.GetVirtualScreenSize(), scr);
 							
 							var victim_col = new Color(1.0f, 1.0f, 1.0f, anim_blend_2);
-							FRectangle dest_rect_victim = unused_dest_rect2.Lerp(cards_final_dest_rect, fq);
+							FRectangle dest_rect_victim = victim_chosen_rect.Lerp(cards_final_dest_rect, card_fly);
 
 							number_col = new Color(card_number_color.R, card_number_color.G, card_number_color.B, (byte) (anim_blend_2 * 255));
 
 							Attack victim_attack = c.draw_victim_chosen_attack;
 
-							if (c.last_fight_result == Combat.FightResult.AttackerWon && fq >= 1)
+							if (c.last_fight_result == Combat.FightResult.AttackerWon && card_fly >= 1)
 								DrawVanishingCard(dest_rect_victim, victim_col, number_col, null, victim_attack, true);
 							else
 								DrawCard(dest_rect_victim, victim_col, card_number_color, null, victim_attack, true, null);
