@@ -531,10 +531,10 @@ namespace At
 					{
 						uint inc = 255 / (uint) Global.Settings.MaxPrice;
 
-						int val = Global.Settings.PriceRange;
-						int parm = Global.Settings.MaxPrice - 1;
+						int price_range = Global.Settings.PriceRange;
+						int max_price = Global.Settings.MaxPrice - 1;
 
-						int price = map.PriceByDistance(map.Distance(x - match.MapBorder, y - match.MapBorder, ctile.x, ctile.y), val, parm);
+						int price = map.PriceByDistance(map.Distance(x - match.MapBorder, y - match.MapBorder, ctile.x, ctile.y), price_range, max_price);
 						byte color = (byte) ((inc * price));
 
 						game.SpriteDraw(tex_white, src, new Color(color, color, color, (byte) 255));
@@ -1038,12 +1038,12 @@ namespace At
 			FRectangle src = new FRectangle(0, 0, 128, 128);
 			
 			// Paper
-			for (int scr_touch = 0; scr_touch < 4; scr_touch++)
+			for (int paper_y = 0; paper_y < 4; paper_y++)
 			{
-				for (int scr_touch2 = 0; scr_touch2 < 3; scr_touch2++)
+				for (int paper_x = 0; paper_x < 3; paper_x++)
 				{
-					src.X = scr_x + match.MapBorder * 128 - vx + 2048 * scr_touch2 - 128;
-					src.Y = scr_y + match.MapBorder * 128 - vy + 1024 * scr_touch - 128;
+					src.X = scr_x + match.MapBorder * 128 - vx + 2048 * paper_x - 128;
+					src.Y = scr_y + match.MapBorder * 128 - vy + 1024 * paper_y - 128;
 					src.Width = 2048;
 					src.Height = 1024;
 
@@ -1339,7 +1339,7 @@ namespace At
 			int vy = (int) view_y;
 
 			double fade_time = 3.5;	// How much time in seconds is arrow displayed until start of fade
-			double pp = 0.5;		// How much time in seconds it takes to fade the arrow
+			double fade_duration = 0.5;		// How much time in seconds it takes to fade the arrow
 
 			foreach (Player p in (new ValidPlayers(game.match.Players)))
 			{
@@ -1353,12 +1353,12 @@ namespace At
 				if (dt >= fade_time)
 					continue;
 
-				float timebcalc = 1.0f;
-				if (dt > fade_time - pp)
-					timebcalc = (float) (1 - (dt - (fade_time - pp)) / pp);
+				float arrow_alpha = 1.0f;
+				if (dt > fade_time - fade_duration)
+					arrow_alpha = (float) (1 - (dt - (fade_time - fade_duration)) / fade_duration);
 
 				dest_r.Width = dest_r.Height = 128;
-				Color col = new Color((byte)255, (byte)255, (byte)255, (byte) (128.0f * timebcalc));
+				Color col = new Color((byte)255, (byte)255, (byte)255, (byte) (128.0f * arrow_alpha));
 
 				for (int i = 0; i < p.MovementPath.points.Count - 1; i++)
 				{
@@ -1453,22 +1453,22 @@ namespace At
 							dest_r.Width = dest_r.Height = 128;
 
 							float cursor_t = 1.0f;
-							float v0         = Global.Settings.CursorFlashingTimeAttack;
+							float attack     = Global.Settings.CursorFlashingTimeAttack;
 							float visible    = Global.Settings.CursorFlashingTimeOn;
-							float v1         = Global.Settings.CursorFlashingTimeDecay;
+							float decay      = Global.Settings.CursorFlashingTimeDecay;
 							float invisible  = Global.Settings.CursorFlashingTimeOff;
 
-							float sum = v0 + visible + v1 + invisible;
+							float sum = attack + visible + decay + invisible;
 
 							float t = (float) game.match.t % sum;
 
-							if (t < v0)
+							if (t < attack)
 							{
-								cursor_t = t / v0;
+								cursor_t = t / attack;
 							}
 							else
 							{
-								t -= v0;
+								t -= attack;
 
 								if (t < visible)
 								{
@@ -1478,11 +1478,11 @@ namespace At
 								{
 									t -= visible;
 
-									if (t < v1)
-										cursor_t = 1.0f - (t / v1);
+									if (t < decay)
+										cursor_t = 1.0f - (t / decay);
 									else
 									{
-										t -= v1;
+										t -= decay;
 										cursor_t = 0.0f;
 									}
 								}
@@ -1688,8 +1688,8 @@ namespace At
 				game.DrawIcon(island.Icon, dest_r, Color.White, SpriteEffect.Normal);
 			}
 
-			Icon htouch = game.GetIcon("ship_symbol");
-			Icon ht2 = game.GetIcon("monster_symbol");
+			Icon ship_symbol = game.GetIcon("ship_symbol");
+			Icon monster_symbol = game.GetIcon("monster_symbol");
 
 			dest_r = new FRectangle(0, 0, 128, 128);
             
@@ -1705,15 +1705,15 @@ namespace At
 				dest_r.Y = (int) player_visual_pos.Y + mb * MINIMAP_TILE_SIZE + MINIMAP_TILE_SIZE - dest_r.Height / 2;
 
 				Color col = Color.White;
-				HumanPlayer hp_touch = p as HumanPlayer;
-				if (hp_touch != null)
+				HumanPlayer hp = p as HumanPlayer;
+				if (hp != null)
 				{
-					col = new Color(hp_touch.MapIconMaskColor.R, hp_touch.MapIconMaskColor.G, hp_touch.MapIconMaskColor.B, (byte) 255);
-					game.DrawIcon(htouch, dest_r, col, SpriteEffect.Normal);
+					col = new Color(hp.MapIconMaskColor.R, hp.MapIconMaskColor.G, hp.MapIconMaskColor.B, (byte) 255);
+					game.DrawIcon(ship_symbol, dest_r, col, SpriteEffect.Normal);
 				}
 				else
 				{
-					game.DrawIcon(ht2, dest_r, col, SpriteEffect.Normal);
+					game.DrawIcon(monster_symbol, dest_r, col, SpriteEffect.Normal);
 				}
             }
 
