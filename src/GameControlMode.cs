@@ -2296,16 +2296,16 @@ namespace At
 			game.SpriteEnd();
 			game.SpriteBegin();
 
-			Icon ai = game.GetIcon(attack.card.Icon);
-			Icon bi = game.GetIcon("card_vanish_0");
+			Icon card_icon = game.GetIcon(attack.card.Icon);
+			Icon vanish_icon = game.GetIcon("card_vanish_0");
 
-			FRectangle at = ai.ComputeFRectangle(ai.TextureHandle.Width, ai.TextureHandle.Height);
-			FRectangle bt = bi.ComputeFRectangle(bi.TextureHandle.Width, bi.TextureHandle.Height);
+			FRectangle card_src = card_icon.ComputeFRectangle(card_icon.TextureHandle.Width, card_icon.TextureHandle.Height);
+			FRectangle vanish_src = vanish_icon.ComputeFRectangle(vanish_icon.TextureHandle.Width, vanish_icon.TextureHandle.Height);
 
-			game.eff_sprites.Parameters["CardMask"].SetValue(new Vector4(at.X, at.Y, at.Width, at.Height));
-			game.eff_sprites.Parameters["VanishMask"].SetValue(new Vector4(bt.X, bt.Y, bt.Width, bt.Height));
+			game.eff_sprites.Parameters["CardMask"].SetValue(new Vector4(card_src.X, card_src.Y, card_src.Width, card_src.Height));
+			game.eff_sprites.Parameters["VanishMask"].SetValue(new Vector4(vanish_src.X, vanish_src.Y, vanish_src.Width, vanish_src.Height));
 				
-			game.DrawIconToRectangle(ai, dest_rect, col, AlignFlags.FillKeepRatio | (flip ? AlignFlags.HMirror : AlignFlags.NoAlign), SpriteEffect.VanishCard, 0);
+			game.DrawIconToRectangle(card_icon, dest_rect, col, AlignFlags.FillKeepRatio | (flip ? AlignFlags.HMirror : AlignFlags.NoAlign), SpriteEffect.VanishCard, 0);
 
 			game.SpriteEnd();
 			game.SpriteBegin();
@@ -2336,19 +2336,17 @@ namespace At
 				fsz);
 
 			Vector2 number_pos = new Vector2(dest_rect.X + dest_rect.Width / 3, dest_rect.Y + dest_rect.Height - dest_rect.Height / 4);
-			int lvl = attack.level;
-			string strnum = string.Format("{0}", lvl);			
+			string strnum = string.Format("{0}", attack.level);			
 
-			bool ba = game.SpecialCharsAnimationEnabled;
+			bool special_chars_anim = game.SpecialCharsAnimationEnabled;
 
-			var dest_rect2 = new FRectangle(dest_rect.X + dest_rect.Width / 2, dest_rect.Y + (dest_rect.Height * 0.15f), 0, 0);
+			var number_rect = new FRectangle(dest_rect.X + dest_rect.Width / 2, dest_rect.Y + (dest_rect.Height * 0.15f), 0, 0);
 
-			ba = game.SpecialCharsAnimationEnabled;
 			game.SpecialCharsAnimationEnabled = false;
 
-			game.DrawTextToRectangle(strnum, dest_rect2, game.menu_font, 0, 0, number_color, AlignFlags.HCenter | AlignFlags.VCenter, 0.4f);
+			game.DrawTextToRectangle(strnum, number_rect, game.menu_font, 0, 0, number_color, AlignFlags.HCenter | AlignFlags.VCenter, 0.4f);
 
-			game.SpecialCharsAnimationEnabled = ba;
+			game.SpecialCharsAnimationEnabled = special_chars_anim;
 		}
 		
 		private void DrawPlayerInfoScreen()
