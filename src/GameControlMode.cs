@@ -2439,8 +2439,8 @@ namespace At
 			            
 							game.DrawIconToRegion(scr, string.Format("level_" + (quest.Level - 1), i), string.Format("Diff{0}", i), col, AlignFlags.HCenter | AlignFlags.VCenter);
 
-							int dx_turns = (pq.StartTurn + quest.TurnsToFinish) - game.match.Turn;
-							game.DrawTextToRegion(scr, string.Format(game.texts["QuestFinishTurnsLeft"], dx_turns), string.Format("Expire{0}", i), game.game_font, text_scale, text_scale, col, AlignFlags.HCenter | AlignFlags.VCenter, 0.8f);
+							int turns_left = (pq.StartTurn + quest.TurnsToFinish) - game.match.Turn;
+							game.DrawTextToRegion(scr, string.Format(game.texts["QuestFinishTurnsLeft"], turns_left), string.Format("Expire{0}", i), game.game_font, text_scale, text_scale, col, AlignFlags.HCenter | AlignFlags.VCenter, 0.8f);
 						}
 					}
 
@@ -2497,15 +2497,15 @@ namespace At
 
 	                    var orig = ship_pos_src + item_pos_src[i];
 	                    
-						var itma = game.GetIcon(x.MapIcon);
-						var frt = itma.ComputeFRectangle(itma.TextureHandle.Width, itma.TextureHandle.Height);
-						game.SpriteDraw(itma.TextureHandle, orig, frt, Color.White, SpriteEffect.Normal, 0);
+						var ship_icon = game.GetIcon(x.MapIcon);
+						var ship_src = ship_icon.ComputeFRectangle(ship_icon.TextureHandle.Width, ship_icon.TextureHandle.Height);
+						game.SpriteDraw(ship_icon.TextureHandle, orig, ship_src, Color.White, SpriteEffect.Normal, 0);
 
 						if (!string.IsNullOrEmpty(x.MapIconMask))
 						{
-							var msk = game.GetIcon(x.MapIconMask);
-							var frtm = msk.ComputeFRectangle(msk.TextureHandle.Width, msk.TextureHandle.Height);
-							game.SpriteDraw(msk.TextureHandle, orig, frtm, x.MapIconMaskColor, SpriteEffect.Multiply, 0);
+							var mask_icon = game.GetIcon(x.MapIconMask);
+							var mask_src = mask_icon.ComputeFRectangle(mask_icon.TextureHandle.Width, mask_icon.TextureHandle.Height);
+							game.SpriteDraw(mask_icon.TextureHandle, orig, mask_src, x.MapIconMaskColor, SpriteEffect.Multiply, 0);
 						}
 
 						game.DrawTextToRectangle((1 + i).ToString(), number_pos_src + item_pos_src[i], game.game_font, text_scale, text_scale, c, AlignFlags.Left | AlignFlags.VCenter, 1.2f);
@@ -2561,11 +2561,11 @@ namespace At
 
                 // Movement speed
 
-                int ts = human_player.GetSpeed();
-                int tu = human_player.TileMovesInThisTurn;
-                int tp = ts - tu;
+                int speed = human_player.GetSpeed();
+                int moves_used = human_player.TileMovesInThisTurn;
+                int moves_left = speed - moves_used;
 
-                for (int i = 0; i < tp; i++)
+                for (int i = 0; i < moves_left; i++)
                 {
                     game.DrawIconToRegion(scr, "wind_small", string.Format("Speed_{0}", i), Color.White, AlignFlags.Fill);
                 }
@@ -2665,17 +2665,17 @@ namespace At
 			var player_draw_list = new List<PlayerSortItem>();
 			foreach (Player p in (new AlivePlayers(match)))
 			{
-				var px = new PlayerSortItem();
+				var psi = new PlayerSortItem();
 
 				int pi_x, pi_y;
 				p.GetTilePosition(out pi_x, out pi_y);
-				px.sort_key = pi_y * 1000 + pi_x;
+				psi.sort_key = pi_y * 1000 + pi_x;
 				
 				if (p is Monster)
-					px.sort_key += 2;
+					psi.sort_key += 2;
 				
-				px.player = p;
-				player_draw_list.Add(px);
+				psi.player = p;
+				player_draw_list.Add(psi);
 			}
 			player_draw_list.Sort((psi1, psi2) => psi1.sort_key - psi2.sort_key);
 			
@@ -2704,9 +2704,9 @@ namespace At
 
 			DrawGameScreen();
 			
-			HumanPlayer focus_screen_level_player = GetLocalPlayer();
+			HumanPlayer local_player = GetLocalPlayer();
 
-			if (focus_screen_level_player == game.match.GetCurrentHumanPlayer() && match.state == Match.State.PlayerInPort)
+			if (local_player == game.match.GetCurrentHumanPlayer() && match.state == Match.State.PlayerInPort)
 			{
 				DrawPlayerInPort();
 			}
@@ -2715,7 +2715,7 @@ namespace At
 			{
 				if (game.NetIsOk)
 				{
-					if (match.combat.attacker == focus_screen_level_player || match.combat.victim == focus_screen_level_player)
+					if (match.combat.attacker == local_player || match.combat.victim == local_player)
 						DrawAttackScreen();
 				}
 				else if ((match.combat.attacker as HumanPlayer != null) || (match.combat.victim as HumanPlayer != null))
@@ -2723,7 +2723,7 @@ namespace At
 					DrawAttackScreen();
 				}
 			}
-			else if (focus_screen_level_player != null && focus_screen_level_player.ShowInfo)
+			else if (local_player != null && local_player.ShowInfo)
 			{
 				DrawPlayerInfoScreen();
 			}
@@ -2862,15 +2862,15 @@ namespace At
 
                     var orig = ship_pos_src + item_pos_src[cnt];
                     
-					var itma = game.GetIcon(x.MapIcon);
-					var frt = itma.ComputeFRectangle(itma.TextureHandle.Width, itma.TextureHandle.Height);
-					game.SpriteDraw(itma.TextureHandle, orig, frt, Color.White, SpriteEffect.Normal, 0);
+					var ship_icon = game.GetIcon(x.MapIcon);
+					var ship_src = ship_icon.ComputeFRectangle(ship_icon.TextureHandle.Width, ship_icon.TextureHandle.Height);
+					game.SpriteDraw(ship_icon.TextureHandle, orig, ship_src, Color.White, SpriteEffect.Normal, 0);
 
 					if (!string.IsNullOrEmpty(x.MapIconMask))
 					{
-						var msk = game.GetIcon(x.MapIconMask);
-						var frtm = msk.ComputeFRectangle(msk.TextureHandle.Width, msk.TextureHandle.Height);
-						game.SpriteDraw(msk.TextureHandle, orig, frtm, x.MapIconMaskColor, SpriteEffect.Multiply, 0);
+						var mask_icon = game.GetIcon(x.MapIconMask);
+						var mask_src = mask_icon.ComputeFRectangle(mask_icon.TextureHandle.Width, mask_icon.TextureHandle.Height);
+						game.SpriteDraw(mask_icon.TextureHandle, orig, mask_src, x.MapIconMaskColor, SpriteEffect.Multiply, 0);
 					}
 
 					game.DrawTextToRectangle((1 + cnt).ToString(), number_pos_src + item_pos_src[cnt], game.game_font, 2, 2, text_color, AlignFlags.Left | AlignFlags.VCenter, 1.2f);
@@ -2884,13 +2884,13 @@ namespace At
 					cnt++;
 				}
 
-				double pt = game.RealTime - game.match.GameOverStartTime;
-				byte btn_bl = 0;
-				if (pt > 3.5)
+				double elapsed = game.RealTime - game.match.GameOverStartTime;
+				byte button_alpha = 0;
+				if (elapsed > 3.5)
 				{
-					btn_bl = (byte) (255.0f * Math.Min(1.0, (pt - 3.5) / 0.5));
+					button_alpha = (byte) (255.0f * Math.Min(1.0, (elapsed - 3.5) / 0.5));
 				}
-				game.DrawButton(scr, "button_ok", "ButtonOk", new Color(dialog_color.R, dialog_color.G, dialog_color.B, btn_bl));
+				game.DrawButton(scr, "button_ok", "ButtonOk", new Color(dialog_color.R, dialog_color.G, dialog_color.B, button_alpha));
 
 				game.SpriteEnd();
 			}
@@ -2913,17 +2913,17 @@ namespace At
 			n.GameEnded += new EventHandler<GameEndedEventArgs>(GameEnded);
 			n.SessionEnded += new EventHandler<NetworkSessionEndedEventArgs>(SessionEnded);
 
-			var lin = new List<HumanPlayer>();
+			var human_players = new List<HumanPlayer>();
 
 			foreach (HumanPlayer p in (new ValidHumanPlayers(game.match)))
 			{
-				lin.Add(p);
+				human_players.Add(p);
 			}
 
 			for (int i = 0; i < n.AllGamers.Count; i++)
 			{
 				var g = n.AllGamers[i];
-				g.Tag = lin[i];
+				g.Tag = human_players[i];
 			}
 		}
 
@@ -2957,15 +2957,15 @@ namespace At
 		{
 			game_menu = new GameMenu(g);
 			
-            int dimt = 32;
+            int bg_map_size = 32;
             DebugDisableFog = false;
 			view_x = view_y = 0;
 
 			Random rnd = new Random();
-			random_bg_map = new int[dimt, dimt];
-			for (int y = 0; y < dimt; y++)
+			random_bg_map = new int[bg_map_size, bg_map_size];
+			for (int y = 0; y < bg_map_size; y++)
 			{
-				for (int x = 0; x < dimt; x++)
+				for (int x = 0; x < bg_map_size; x++)
 				{
 					random_bg_map[x, y] = y & 3;
 				}
@@ -2973,11 +2973,11 @@ namespace At
 			
 			for (int i = 0; i < 10000; i++)
 			{
-				int x0 = rnd.Next(dimt);
-				int y0 = rnd.Next(dimt);
+				int x0 = rnd.Next(bg_map_size);
+				int y0 = rnd.Next(bg_map_size);
 
-				int x1 = rnd.Next(dimt);
-				int y1 = rnd.Next(dimt);
+				int x1 = rnd.Next(bg_map_size);
+				int y1 = rnd.Next(bg_map_size);
 
 				int t = random_bg_map[x0, y0];
 				random_bg_map[x0, y0] = random_bg_map[x1, y1];
