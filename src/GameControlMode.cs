@@ -836,7 +836,7 @@ namespace At
 
 			float an = (float) (game.match.t * 0.5);
 
-			int ptr = Global.Settings.FogDensity;
+			int fog_density = Global.Settings.FogDensity;
 
 			src.Width = 128;
 			src.Height = 128;
@@ -855,7 +855,7 @@ namespace At
 
 					if (x >= sx_max || y >= sy_max || p == null || !p.VisibleBitmap[x, y])
 					{
-						for (int iter = 0; iter < ptr; iter++)
+						for (int iter = 0; iter < fog_density; iter++)
 						{
 							float sin_x = (float) rnd.NextDouble();
 							float wave_y;
@@ -901,7 +901,7 @@ namespace At
 								tile_t = Math.Min(1.0f, tile_t);
 								Color col_faded = new Color((byte)255, (byte)255, (byte)255, (byte) ((1.0f - tile_t) * 255));
 
-								for (int iter = 0; iter < ptr; iter++)
+								for (int iter = 0; iter < fog_density; iter++)
 								{
 									float sin_x = (float) rnd.NextDouble();
 									float wave_y;
