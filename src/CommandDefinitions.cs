@@ -25,12 +25,12 @@ namespace At
 
         public CommandFightQuest()
         {
-            id = 17;
+            id = (byte)Id.FightQuest;
         }
 
         public CommandFightQuest(Match m, Port quest_port, int level)
         {
-            id = 17;
+            id = (byte)Id.FightQuest;
 
             this.level = (byte)Math.Max(1, Math.Min(level, 6));
 
@@ -103,12 +103,12 @@ namespace At
        
         public CommandExploreQuest()
         {
-            id = 18;
+            id = (byte)Id.ExploreQuest;
         }
 
         public CommandExploreQuest(Match m, Port quest_port)
         {
-            id = 18;
+            id = (byte)Id.ExploreQuest;
                 
             //Get random port and random position around that port
             List<Port> usable_ports = new List<Port>(from p in m.Map.Ports where p != quest_port && Math.Abs(p.X - quest_port.X) + Math.Abs(p.Y - quest_port.Y) > 10 select p);
@@ -165,12 +165,12 @@ namespace At
 
         public CommandExploreQuestFinished()
         {
-            id = 34;
+            id = (byte)Id.ExploreQuestFinished;
         }
 
         public CommandExploreQuestFinished(uint pid, int x, int y, int m)
         {
-            id = 34;
+            id = (byte)Id.ExploreQuestFinished;
             player_id = pid;
             port_x = x;
             port_y = y;
@@ -214,12 +214,12 @@ namespace At
 
         public CommandFightQuestFinished()
         {
-            id = 35;
+            id = (byte)Id.FightQuestFinished;
         }
 
         public CommandFightQuestFinished(uint pid, int x, int y, int m)
         {
-            id = 35;
+            id = (byte)Id.FightQuestFinished;
             player_id = pid;
             port_x = x;
             port_y = y;
@@ -262,12 +262,12 @@ namespace At
 
         public CommandKillPlayer()
         {
-            id = 22;
+            id = (byte)Id.KillPlayer;
         }
 
         public CommandKillPlayer(uint player_id)
         {
-            id = 22;
+            id = (byte)Id.KillPlayer;
             pid = player_id;
         }
 
@@ -301,12 +301,12 @@ namespace At
 
         public CommandNewTurn()
         {
-            id = 26;
+            id = (byte)Id.NewTurn;
         }
 
         public CommandNewTurn(int turn, List<uint> p)
         {
-            id = 26;
+            id = (byte)Id.NewTurn;
             NewTurn = turn;
             PlayersInTurn = p;
         }
@@ -358,14 +358,14 @@ namespace At
 
         public CommandAllArtefactsFound(int monster_x, int monster_y)
         {
-            id = 19;
+            id = (byte)Id.AllArtefactsFound;
             x = (byte)monster_x;
             y = (byte)monster_y;
         }
 
         public CommandAllArtefactsFound()
         {
-            id = 19;
+            id = (byte)Id.AllArtefactsFound;
         }
 
         public override void WriteTo(PacketWriter pw)
@@ -418,12 +418,12 @@ namespace At
 
         public CommandSpawnMonster()
         {
-            id = 16;
+            id = (byte)Id.SpawnMonster;
         }
 
         public CommandSpawnMonster(Monster m)
         {
-            id = 16;
+            id = (byte)Id.SpawnMonster;
             Icon = m.Icon;
             BigIcon = m.BigIcon;
             MapIcon = m.MapIcon;
@@ -554,12 +554,12 @@ namespace At
 
         public CommandGameOver()
         {
-            id = 28;
+            id = (byte)Id.GameOver;
         }
 
         public CommandGameOver(uint win_id)
         {
-            id = 28;
+            id = (byte)Id.GameOver;
             win_player_id = win_id;
         }
 
@@ -599,12 +599,12 @@ namespace At
     {
         public CommandSpawnPickup()
         {
-            id = 15;
+            id = (byte)Id.SpawnPickup;
         }
 
         public CommandSpawnPickup(int x, int y, Pickup.Type t)
         {
-            id = 15;
+            id = (byte)Id.SpawnPickup;
             type = (byte)t;
             this.x = (byte)x;
             this.y = (byte)y;
@@ -647,12 +647,12 @@ namespace At
     {
         public CommandSyncTime()
         {
-            id = 27;
+            id = (byte)Id.SyncTime;
         }
 
         public CommandSyncTime(double t)
         {
-            id = 27;
+            id = (byte)Id.SyncTime;
             Time = t;
         }
 
