@@ -645,17 +645,17 @@ namespace At
 				pw.Write(local_gamer.Id); // tell everybody who sent these commands
 
 				foreach (Net.Command cmd in match_commands) {
-					pw.Write((uint)uint.MaxValue); // ignore destination id
+					pw.Write(uint.MaxValue); // ignore destination id
 					cmd.WriteTo(pw);
-					pw.Write((byte)123); // checksum
+					pw.Write((byte)Net.Command.Id.Delimiter);
 				}
 				match_commands.Clear();
 
 				foreach (Player player in new ValidPlayers(Players)) {
 					foreach (Net.Command cmd in player.server_cmds) {
-						pw.Write((uint)(uint)player.Id); // send to specific player
+						pw.Write(player.Id); // send to specific player
 						cmd.WriteTo(pw);
-						pw.Write((byte)123); // checksum
+						pw.Write((byte)Net.Command.Id.Delimiter);
 					}
 					player.server_cmds.Clear();
 				}
