@@ -343,9 +343,9 @@ namespace At
 		}
 		public void MakeLastPlayerMessageFirst() {
 			if (PlayerMessages.Count > 2) {
-				PlayerMessage t = PlayerMessages[PlayerMessages.Count - 1];
+				PlayerMessage last = PlayerMessages[PlayerMessages.Count - 1];
 				PlayerMessages.RemoveAt(PlayerMessages.Count - 1);
-				PlayerMessages.Insert(1, t);
+				PlayerMessages.Insert(1, last);
 			}
 		}
 
@@ -793,21 +793,21 @@ namespace At
 		public void GetAttackLevelsForNewMonster(out int a_min, out int a_max)
 		{
 			int avg_level = ComputeMedianAttackLevel();
-			int attacks = 0;
-			int strong_attacks = 0;
+			int monsters = 0;
+			int strong_monsters = 0;
 			foreach (Monster m in new ValidMonsters(this)) {
-				++attacks;
+				++monsters;
 				if (m.DisplayLevel > avg_level) {
-					++strong_attacks;
+					++strong_monsters;
 				}
 			}
-			float strong_attacks_coef = (float)strong_attacks / (float)attacks;
-			if (strong_attacks == 0) strong_attacks_coef = 0;
+			float strong_monsters_coef = (float)strong_monsters / (float)monsters;
+			if (strong_monsters == 0) strong_monsters_coef = 0;
 			Log.Out(string.Format("GetAttackLevelsForNewMonster: {0} strong monsters\n",
-				Math.Ceiling(strong_attacks_coef * 100.0f)));
+				Math.Ceiling(strong_monsters_coef * 100.0f)));
 			int a_min_new;
 			int a_max_new;
-			if (strong_attacks_coef > Global.Settings.StrongMonstersCoef) {
+			if (strong_monsters_coef > Global.Settings.StrongMonstersCoef) {
 				a_min_new = avg_level + Global.Settings.WeakMonstersLevelBiasMin;
 				a_max_new = avg_level + Global.Settings.WeakMonstersLevelBiasMax;
 			} else {
@@ -989,10 +989,10 @@ namespace At
 				for (int i = 0; i < 4; ++i) {
 					MapPathPoint mp = points[checks[i + best_dir * 4]];
 					if (mp != null) {
-						MapPath mpm = bmp[mp.x, mp.y];
-						int mpm_len = (mpm == null) ? 100000 : mpm.GetLength();
-						int newmp_len = bp.GetLength() + 1;
-						if (newmp_len < mpm_len && newmp_len <= maxlen) {
+						MapPath known_path = bmp[mp.x, mp.y];
+						int known_len = (known_path == null) ? 100000 : known_path.GetLength();
+						int new_len = bp.GetLength() + 1;
+						if (new_len < known_len && new_len <= maxlen) {
 							bmp[mp.x, mp.y] = bp.CloneAndAddPoint(mp);
 							if (!MapPathPoint.Equals(mp, dest) && (m.TileAttributes[mp.x,mp.y].Flags & path_stop_flags) == TileAttributeFlags.Nothing) {
 								queue_todo.Add(mp);
