@@ -102,10 +102,8 @@ namespace At
 			return next;
 		}
 		public Player GetPlayerById(uint id) {
-			Player p;
 			if (Players.ContainsKey(id)) {
-				p = Players[id];
-				return p;
+				return Players[id];
 			}
 			return null;
 		}
@@ -237,9 +235,9 @@ namespace At
 
 		public int FlushLocalCommands() {
 			int num = local_match_commands.Count;
-			var s = local_match_commands;
+			var commands = local_match_commands;
 			local_match_commands = new List<Net.Command>();
-			foreach (var c in s) {
+			foreach (var c in commands) {
 				c.Execute(this.Game, null);
 			}
 			return num;
