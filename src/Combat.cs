@@ -105,7 +105,7 @@ namespace At
             Log.Out("draw_attacker_chosen_attack_index = {0}\n", draw_attacker_chosen_attack_index);
 			if (attacker_chosen_attack >= 0)
 			{
-				Attack a = attacker_attacks_left[(int)attacker_chosen_attack];
+				Attack a = attacker_attacks_left[attacker_chosen_attack];
 				draw_attacker_chosen_attack = new Attack(a.level, a.card);
 			}
 			draw_attacker_attacks_left = new List<Attack>();
@@ -118,7 +118,7 @@ namespace At
             Log.Out("draw_victim_chosen_attack_index = {0}\n", draw_victim_chosen_attack_index);
 			if (victim_chosen_attack >= 0)
 			{
-				Attack a = victim_attacks_left[(int)victim_chosen_attack];
+				Attack a = victim_attacks_left[victim_chosen_attack];
 				draw_victim_chosen_attack = new Attack(a.level, a.card);
 			}
 			draw_victim_attacks_left = new List<Attack>();
@@ -149,12 +149,12 @@ namespace At
 
         public FightResult FightCompute()
         {
-            Attack attack = attacker_attacks_left[(int)attacker_chosen_attack];
-            Attack victim = victim_attacks_left[(int)victim_chosen_attack];
-            int attack_bonus = GetBonus(attack.type, victim.type);
-            int victim_bonus = GetBonus(victim.type, attack.type);
-            double attack_stat = (double)attack.level + (attack.level > 0 ? attack_bonus : 0);
-            double victim_stat = (double)victim.level + (victim.level > 0 ? victim_bonus : 0);
+            Attack attacker_attack = attacker_attacks_left[attacker_chosen_attack];
+            Attack victim_attack = victim_attacks_left[victim_chosen_attack];
+            int attack_bonus = GetBonus(attacker_attack.type, victim_attack.type);
+            int victim_bonus = GetBonus(victim_attack.type, attacker_attack.type);
+            double attack_stat = attacker_attack.level + (attacker_attack.level > 0 ? attack_bonus : 0);
+            double victim_stat = victim_attack.level + (victim_attack.level > 0 ? victim_bonus : 0);
             FightResult res;
             if (attack_stat > victim_stat)
                 res = FightResult.AttackerWon;
