@@ -42,7 +42,7 @@ namespace At
             Random rng = new Random();
             int diff = level < DisplayLevel ? -1 : 1;
             List<int> weak_indices = new List<int>();
-            int change_level;
+            int attack_index;
             do
             {
                 if (diff < 0)
@@ -55,13 +55,13 @@ namespace At
                     }
                     if (weak_indices.Count == 0)
                         return;
-                    change_level = weak_indices[rng.Next(weak_indices.Count)];
+                    attack_index = weak_indices[rng.Next(weak_indices.Count)];
                 }
                 else
                 {
-                    change_level = rng.Next(Attacks.Count);
+                    attack_index = rng.Next(Attacks.Count);
                 }
-                Attacks[change_level].level += diff;
+                Attacks[attack_index].level += diff;
             }
             while (level != DisplayLevel);
 		  }
@@ -277,15 +277,15 @@ namespace At
 					if (++WanderCurTurns > WanderTurnsCount)
 					{
 						WanderCurTurns = 0;
-						WanderDirection = (int)match.Rnd.Next(360);
+						WanderDirection = match.Rnd.Next(360);
 					}
 
 					ComputePathBitmap();
 					MapPath best_dir_path = null;
 					float best_dir_dot = -1.0f;
 					const double wander_dir_coef = Math.PI * 2.0 / 360.0;
-					float dir_x = (float)Math.Cos((double)WanderDirection * wander_dir_coef);
-					float dir_y = (float)Math.Sin((double)WanderDirection * wander_dir_coef);
+					float dir_x = (float)Math.Cos(WanderDirection * wander_dir_coef);
+					float dir_y = (float)Math.Sin(WanderDirection * wander_dir_coef);
                     SearchPathBitmap((x, y, mp) =>
                         {
                             TileAttribute t = match.TileAttributes[x, y];
