@@ -32,20 +32,20 @@ namespace At
         {
             string s2 = s.ToLower();
             if (s2 == "fruit")
-                return 2;
+                return (int)MatchGood.Fruit;
             if (s2 == "spice")
-                return 1;
+                return (int)MatchGood.Spice;
             if (s2 == "tea")
-                return 0;
+                return (int)MatchGood.Tea;
             throw new InvalidOperationException();
         }
 
         public void Set(List<ResourceState> l)
         {
-            amounts = new float[3];
+            amounts = new float[(int)MatchGood.Count];
             for (int i = 0; i < l.Count; i++)
             {
-                ResourceState rs = (ResourceState) l[i];
+                ResourceState rs = l[i];
                 amounts[ToMatchGood(rs.Name)] = rs.Amount;
             }
         }
