@@ -316,9 +316,9 @@ namespace At
             base.WriteTo(pw);
             pw.Write(NewTurn);
             pw.Write(PlayersInTurn.Count);
-            foreach (uint i in PlayersInTurn)
+            foreach (uint player_id in PlayersInTurn)
             {
-                pw.Write(i);
+                pw.Write(player_id);
             }
         }
 
@@ -339,9 +339,9 @@ namespace At
             if (NewTurn > 1)
                 game.match.TurnFinished();
             game.match.PlayersInTurn.Clear();
-            foreach (uint i in PlayersInTurn)
+            foreach (uint player_id in PlayersInTurn)
             {
-                game.match.PlayersInTurn.Add(game.match.GetPlayerById(i));
+                game.match.PlayersInTurn.Add(game.match.GetPlayerById(player_id));
             }
             game.match.Turn = NewTurn;
             game.match.TurnStarted();
@@ -583,8 +583,8 @@ namespace At
             game.match.GameOver = true;
             game.match.GameOverStartTime = game.RealTime;
             game.match.WinnerId = win_player_id;
-            Player winP = game.match.GetPlayerById(game.match.WinnerId);
-            if (Match.IsHumanPlayer(winP) && game.IsLocalPlayer(winP))
+            Player winner = game.match.GetPlayerById(game.match.WinnerId);
+            if (Match.IsHumanPlayer(winner) && game.IsLocalPlayer(winner))
             {
                 if (game.match.WinSetMap >= 0)
                     game.CurrentSettings.FinishMap(game.match.WinSetMap, game.match.WinSetDiff);
