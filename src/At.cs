@@ -211,11 +211,11 @@ namespace At
 
 		private Glyph GetGlyph(char c)
 		{
-			if (c >= 61440 && c < 61504)
+			if (c >= 0xF000 && c < 0xF040)
 			{
-				return this.SpecialGlyphs[(int)(c - 61440)];
+				return this.SpecialGlyphs[c - 0xF000];
 			}
-			return this.Glyphs[(int)(c > this.MaxGlyph ? 0 : this.TransTable[(int)c])];
+			return this.Glyphs[c > this.MaxGlyph ? 0 : this.TransTable[c]];
 		}
 
 		public AtgFont(AtGame game, string name, short btm, short top, short top2, short special_char_grow)
@@ -291,19 +291,19 @@ namespace At
 			this.TopPadding = ReadFloat();
 			this.BottomPadding = ReadFloat();
 			this.LineSpacing = ReadFloat();
-			this.MaxGlyph = (uint)ReadWord();
-			this.TransTable = new char[(ulong)(this.MaxGlyph + 1u)];
-			for (int i = 0; (long)i <= (long)((ulong)this.MaxGlyph); i++)
+			this.MaxGlyph = ReadWord();
+			this.TransTable = new char[this.MaxGlyph + 1];
+			for (int i = 0; i <= this.MaxGlyph; i++)
 			{
 				this.TransTable[i] = ReadWChar();
 			}
 			this.Texture = game.Content.Load<Texture2D>("Font/" + name);
-			this.NumGlyphs = (uint)ReadDword();
+			this.NumGlyphs = ReadDword();
 			
-			this.Glyphs = new Glyph[(int)this.NumGlyphs];
+			this.Glyphs = new Glyph[this.NumGlyphs];
 			float su = 1f / (float)this.Texture.Width;
 			float sv = 1f / (float)this.Texture.Height;
-			for (uint j = 0u; j < this.NumGlyphs; j += 1u)
+			for (uint j = 0; j < this.NumGlyphs; j++)
 			{
 				this.Glyphs[j] = new Glyph();
 				this.Glyphs[j].Special = false;
@@ -320,7 +320,7 @@ namespace At
 			this.TextureSpecialCharsPressed = game.Content.Load<Texture2D>("Menu/buttons_pressed_pc");
 			su = 1f / (float)this.TextureSpecialChars.Width;
 			sv = 1f / (float)this.TextureSpecialChars.Height;
-			short ch_height = (short)((int)this.FontGraphicsBottom - (int)this.FontGraphicsTop + 2 * SpecialCharGrow);
+			short ch_height = (short)(this.FontGraphicsBottom - this.FontGraphicsTop + 2 * SpecialCharGrow);
 			this.DisplayLineSpacing = LineSpacing - FontGraphicsTop2;
 			this.SpecialGlyphs = new Glyph[64];
 			for (int k = 0; k < 64; k++)
@@ -438,10 +438,8 @@ namespace At
 
 		public void WriteText(WriteOpt opt, EmitSprite out_sprite, EmitSpecialSprite out_special_sprite)
 		{
-			float sx = 1f / (float)this.Texture.Width;
-			float sy = 1f / (float)this.Texture.Height;
 			WriteOpt.Flag flags = opt.Flags;
-			float tp = -opt.ScaleY * (float)this.FontGraphicsTop2;
+			float tp = -opt.ScaleY * this.FontGraphicsTop2;
 			float left = opt.Left;
 			float right = opt.Right;
 			float top = opt.Top + tp;
@@ -559,7 +557,7 @@ namespace At
 				line.Width *= opt.ScaleX;
 				line.Height *= opt.ScaleY;
 			}
-			float total_height = this.DisplayLineSpacing * (float)lines.Count * opt.ScaleY * 1f;
+			float total_height = this.DisplayLineSpacing * lines.Count * opt.ScaleY;
 			float ly;
 			if ((flags & WriteOpt.Flag.VAlignBottom) != 0)
 			{
@@ -589,7 +587,7 @@ namespace At
 				else if ((flags & WriteOpt.Flag.HAlignFill) != 0)
 				{
 					line.X = left;
-					line.ExtraSpace = (w - line.Width) / (float)line.NumSpaces;
+					line.ExtraSpace = (w - line.Width) / line.NumSpaces;
 					if (j == lines.Count - 1 && line.ExtraSpace > sp_adv * 3f)
 					{
 						line.ExtraSpace = 0f;
@@ -619,7 +617,7 @@ namespace At
 								float adv = (float)g.Advance * opt.ScaleX;
 								float offset = (float)g.Offset * opt.ScaleX;
 								float wd = (float)g.Width * opt.ScaleX;
-								float hh = (float)this.FontHeight * opt.ScaleY;
+								float hh = this.FontHeight * opt.ScaleY;
 								if (c == ' ')
 								{
 									adv += line.ExtraSpace;
@@ -627,9 +625,9 @@ namespace At
 								lx += offset;
 								if (g.Special)
 								{
-									float btm = (FontGraphicsBottom + SpecialCharGrow) * opt.ScaleY;
-									float top2 = (FontGraphicsTop - SpecialCharGrow) * opt.ScaleY;
-									out_special_sprite(TextureSpecialChars, c, lx, lx + wd, cy + top2, cy + btm, g.u0, g.u1, g.v0, g.v1);
+									float special_bottom = (FontGraphicsBottom + SpecialCharGrow) * opt.ScaleY;
+									float special_top = (FontGraphicsTop - SpecialCharGrow) * opt.ScaleY;
+									out_special_sprite(TextureSpecialChars, c, lx, lx + wd, cy + special_top, cy + special_bottom, g.u0, g.u1, g.v0, g.v1);
 									
 								}
 								else
