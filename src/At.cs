@@ -378,10 +378,10 @@ namespace At
 
 			public WriteOpt()
 			{
-				this.ScaleX = (this.ScaleY = 1f);
-				this.Flags = (Flag.VAlignCenter | Flag.HAlignCenter);
+				this.ScaleX = this.ScaleY = 1f;
+				this.Flags = Flag.VAlignCenter | Flag.HAlignCenter;
 				this.Text = "...";
-				this.Left = (this.Top = 0f);
+				this.Left = this.Top = 0f;
 				this.Right = 1920f;
 				this.Bottom = 1080f;
 			}
