@@ -104,11 +104,8 @@ namespace At
         {
             int old_value = value;
 
-            bool button_left = false;
-            bool button_right = false;
-
-            button_left = game.ButtonClicked(id + "_left");
-            button_right = game.ButtonClicked(id + "_right");
+            bool button_left = game.ButtonClicked(id + "_left");
+            bool button_right = game.ButtonClicked(id + "_right");
 
             if (button_left)
             {
@@ -173,10 +170,8 @@ namespace At
             int n_index = cur_index;
             int n = content.Count;
 
-            bool button_left = false;
-            bool button_right = false;
-            button_left = game.ButtonClicked(id + "_left");
-            button_right = game.ButtonClicked(id + "_right");
+            bool button_left = game.ButtonClicked(id + "_left");
+            bool button_right = game.ButtonClicked(id + "_right");
 
             if (button_left)
                 n_index = ((n_index - 1) + n) % n;
@@ -337,8 +332,7 @@ namespace At
 
         public override void Update(GameTime gt)
         {
-            bool button_back = false;
-            button_back = game.ButtonClicked("ButtonBack");
+            bool button_back = game.ButtonClicked("ButtonBack");
 
             if (button_back || game.RealTime - this.start_time > this.show_time)
             {
@@ -385,10 +379,8 @@ namespace At
 
         public override void Update(GameTime gt)
         {
-            bool button_next = false;
-            bool button_prev = false;
-            button_next = game.ButtonClicked("ButtonNext");
-            button_prev = game.ButtonClicked("ButtonPrev");
+            bool button_next = game.ButtonClicked("ButtonNext");
+            bool button_prev = game.ButtonClicked("ButtonPrev");
 
             if (button_next)
             {
