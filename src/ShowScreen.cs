@@ -16,10 +16,8 @@ namespace At
 
         public override void Update(GameTime gameTime)
         {
-            bool clickedOk = false, clickedCancel = false;
-
-            clickedOk = game.ButtonClicked("ButtonOK");
-            clickedCancel = game.ButtonClicked("ButtonCancel");
+            bool clickedOk = game.ButtonClicked("ButtonOK");
+            bool clickedCancel = game.ButtonClicked("ButtonCancel");
 
             if (clickedOk)
                 game.SwitchControlMode(NextControlMode);
@@ -29,10 +27,6 @@ namespace At
 
         public override void Draw(GameTime gameTime)
         {
-            GraphicsDevice device = game.GraphicsDevice;
-            var sb = game.spriteBatch;
-            AtgFont font = game.menu_font;
-
             Screen screen = game.GetScreen(Screen);
 
             if (screen != null) {
