@@ -274,7 +274,7 @@ namespace At
             Color col = Global.Settings.BackgroundFadeColor;
             if (timeout_opacity < 1)
                 col = Color.Lerp(new Color(255, 255, 255, 0), col, timeout_opacity);
-            game.DrawIcon("white", new FRectangle(0, 0, 3840, 1080), col, SpriteEffect.Multiply);
+            game.DrawIcon("white", new FRectangle(0, 0, 3840, AtGame.VirtualScreenHeight), col, SpriteEffect.Multiply);
             // Display menu message to the user
             Screen screen = game.GetScreen("PlayerControlMessageBig");
             if (screen != null)
@@ -291,7 +291,7 @@ namespace At
     public class ScrollingScreen : Menu
     {
         AtGame game;
-        string screen;
+        string screen_name;
         double start_time;
         double show_time;
         string bottom_text_id;
@@ -305,25 +305,19 @@ namespace At
         public ScrollingScreen(AtGame g, string scr, double st, string bt_id)
         {
             this.game = g;
-            this.screen = scr;
+            this.screen_name = scr;
             this.show_time = st;
             this.bottom_text_id = bt_id;
         }
 
         public override void Draw()
         {
-            Screen screen = game.GetScreen(this.screen);
+            Screen screen = game.GetScreen(this.screen_name);
             if (screen != null)
             {
                 double d = game.RealTime - this.start_time;
 
                 Rectangle r = game.GetVirtualScreenRectangle();
-                int border_x = r.Width / 13;
-                int border_y = r.Height / 13;
-                byte alpha = (byte)Math.Min(255, d * 1.0 * 255);
-                int buttons_h = ((r.Height / 10));
-                FRectangle bottom_rect = new FRectangle(r.X + border_x, (r.Y + r.Height) - border_y - buttons_h, buttons_h * 2, buttons_h);
-                Color col = this.game.GetFontColor(alpha, TextColor.Normal);
                 game.DrawButton(screen, "button_back", "ButtonBack", Color.White);
                 r.Y -= (int)(d * 60);
                 game.DrawScreen(r, screen, 1f);
@@ -561,8 +555,6 @@ namespace At
         public override void Draw(GameTime gameTime)
         {
             int pixel_size = 2;
-            GraphicsDevice g = this.game.GraphicsDevice;
-            SpriteBatch spriteBatch = this.game.spriteBatch;
             AtgFont menu_font = this.game.menu_font;
 
             this.game.SpriteBegin();
