@@ -77,8 +77,7 @@ namespace At
 
                 if (replace_dict.ContainsKey(scope_str))
                 {
-                    string to_replace = replace_dict[scope_str];
-                    res += to_replace;
+                    res += replace_dict[scope_str];
                 }
                 else
                 {
@@ -114,8 +113,7 @@ namespace At
             try
             {
                 using var fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-                var o = xs.Deserialize(fs);
-                TextDB texts = o as TextDB;
+                TextDB texts = xs.Deserialize(fs) as TextDB;
                 
                 text_db = new Dictionary<string, string>();
                 foreach (TextRec rec in texts.texts)
