@@ -137,7 +137,7 @@ namespace At
         public string Name;
 
         [XmlElement("EraseColor")]
-        public Microsoft.Xna.Framework.Color EraseColor = new Microsoft.Xna.Framework.Color(0, 0, 0, 0);
+        public Color EraseColor = new Color(0, 0, 0, 0);
 
         [XmlElement("Icon")]
         public List<ScreenIcon> IconList;
@@ -211,7 +211,7 @@ namespace At
         }
     }
 
-    [System.Xml.Serialization.XmlRootAttribute("Screens")]
+    [XmlRoot("Screens")]
     public class Screens
     {
         [XmlElement("Screen")]
