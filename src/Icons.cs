@@ -88,7 +88,7 @@ namespace At
 
 		public static Icons LoadFromXMLFile(string path)
 		{
-			System.Xml.Serialization.XmlSerializer serializer = Helpers.CreateXmlSerializer(typeof(Icons));
+			XmlSerializer serializer = Helpers.CreateXmlSerializer(typeof(Icons));
 			XmlReaderSettings settings = new XmlReaderSettings();
 			settings.DtdProcessing = DtdProcessing.Prohibit;
 			settings.XmlResolver = null;
