@@ -146,10 +146,7 @@ namespace At
 						if (min_dist > best_dist)
 						{
 							best_dist = min_dist;
-							best_rect.X1 = rect.X1;
-							best_rect.Y1 = rect.Y1;
-							best_rect.X2 = rect.X2;
-							best_rect.Y2 = rect.Y2;
+							best_rect = rect;
 						}
 					}
 
@@ -158,7 +155,7 @@ namespace At
 						break;
 					}
 
-					CurStains.Add(new Rect(best_rect.X1, best_rect.X2, best_rect.Y1, best_rect.Y2));
+					CurStains.Add(best_rect);
 
 					GraphicObject go = new GraphicObject();
 					go.X = best_rect.X1;
@@ -168,7 +165,7 @@ namespace At
 					go.Icon = def.Icon;
 					go.Color = new Color((byte)255, (byte)255, (byte)255, (byte)(opacity * 255));
 					go.Effect = def.Effect;
-					go.Rotation = def.EnableRandomRotation ? (float)(rand.NextDouble() * Math.PI * 2.0) : (float)0.0;
+					go.Rotation = def.EnableRandomRotation ? (float)(rand.NextDouble() * Math.PI * 2.0) : 0f;
 					gen.Add(go);
 				}
 
