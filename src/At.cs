@@ -20,7 +20,7 @@ namespace At
 
 		public IconColor()
 		{
-			A = B = G = R = (byte)255;
+			A = B = G = R = 255;
 		}
 	}
 
@@ -825,7 +825,7 @@ namespace At
 		public int LooserBonusThreshold = 100;
 		public float LooserBonusMultiplier = 2f;
 		public int LooserBonusCargoMax = 20;
-		public byte CursorMinOpacity = (byte)128;
+		public byte CursorMinOpacity = 128;
 		public float CursorFlashingTimeAttack = 0.5f;
 		public float CursorFlashingTimeOn = 0.5f;
 		public float CursorFlashingTimeDecay = 0.5f;
